@@ -236,7 +236,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
             stopwatch.Stop();
             // Cancellation is given its own code, so a cancelled prepare is not reported as a
             // generic agent failure.
-            var exception = new EngineException(error is OperationCanceledException ? "PREPARE_CANCELLED" : "DEVICE_AGENT_FAILURE", error.Message, details: error);
+            var exception = new EngineException(error is OperationCanceledException ? "PREPARE_CANCELLED" : "DEVICE_AGENT_FAILURE", error.Message, inner: error);
             var failedAgent = agentRecord ?? new AgentRecord
             {
                 AgentId = agentId,
@@ -384,8 +384,8 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
                 // time, so it is reported as a plain timeout with recent logs.
                 var nonIdempotent = !DeviceAgentOperations.IsIdempotent(operation);
                 var cancellationError = nonIdempotent
-                    ? new EngineException("AMBIGUOUS_SIDE_EFFECT", operation + " was cancelled after its side effect may have started.", details: error)
-                    : new EngineException("STAGE_TIMEOUT", $"{operation} did not satisfy its observable condition within budgetMs={stage.BudgetMs}.", details: error);
+                    ? new EngineException("AMBIGUOUS_SIDE_EFFECT", operation + " was cancelled after its side effect may have started.", inner: error)
+                    : new EngineException("STAGE_TIMEOUT", $"{operation} did not satisfy its observable condition within budgetMs={stage.BudgetMs}.", inner: error);
                 var timeoutReference = nonIdempotent
                     ? await WriteFailureDiagnosticAsync(agent, operation, stage, cancellationError, startedAt, stopwatch.ElapsedMilliseconds)
                     : await WriteTimeoutDiagnosticAsync(agent, operation, stage, startedAt, stopwatch.ElapsedMilliseconds);
@@ -423,8 +423,8 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
             {
                 stopwatch.Stop();
                 var exception = DeviceAgentOperations.IsIdempotent(operation)
-                    ? new EngineException("DEVICE_AGENT_FAILURE", error.Message, details: error)
-                    : new EngineException("AMBIGUOUS_SIDE_EFFECT", operation + " ended without a certain side-effect result.", details: error);
+                    ? new EngineException("DEVICE_AGENT_FAILURE", error.Message, inner: error)
+                    : new EngineException("AMBIGUOUS_SIDE_EFFECT", operation + " ended without a certain side-effect result.", inner: error);
                 envelope = FailureEnvelope(agent, request.RequestId, requestSha256, operation, stage, startedAt, stopwatch.ElapsedMilliseconds, request, exception,
                     DeviceAgentOperations.IsIdempotent(operation) ? "FAILED" : "BLOCKED");
                 if (!DeviceAgentOperations.IsIdempotent(operation))
@@ -475,7 +475,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
                 {
                     agent.State = DeviceAgentState.Blocked;
                     agent.RecoveryBlockCode = "AMBIGUOUS_SIDE_EFFECT";
-                    var ambiguity = new EngineException("AMBIGUOUS_SIDE_EFFECT", operation + " completed without a safely persisted side-effect result.", details: persistenceFailure);
+                    var ambiguity = new EngineException("AMBIGUOUS_SIDE_EFFECT", operation + " completed without a safely persisted side-effect result.", inner: persistenceFailure);
                     var blockedEnvelope = FailureEnvelope(agent, request.RequestId, requestSha256, operation, stage, startedAt, stopwatch.ElapsedMilliseconds, request, ambiguity, "BLOCKED");
                     if (!string.IsNullOrWhiteSpace(agent.RecoveryDiagnosticRef))
                     {
@@ -695,7 +695,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
             throw new EngineException(
                 "AMBIGUOUS_SIDE_EFFECT",
                 $"{operation} did not complete with a certain send result after {receipts.Count} confirmed chunk(s).",
-                details: error) { Data = { ["evidenceRef"] = partialEvidenceRef } };
+                inner: error) { Data = { ["evidenceRef"] = partialEvidenceRef } };
         }
         var reference = await agent.Writer.WritePayloadAsync("send", operation, allBytes, request.Format, new
         {
@@ -1030,7 +1030,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
             .OrderBy(log => log.Timestamp)
             .FirstOrDefault();
 
-        var existing = Find(await _engine.QueryLogsForAgentAsync(agent.SessionId, maximum: 2000, token));
+        var existing = Find(await _engine.QueryLogsForAgentAsync(agent.SessionId, limit: 2000, token));
         if (existing is not null)
         {
             return existing;
@@ -1054,7 +1054,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
         _engine.EventRaised += Handler;
         try
         {
-            existing = Find(await _engine.QueryLogsForAgentAsync(agent.SessionId, maximum: 2000, token));
+            existing = Find(await _engine.QueryLogsForAgentAsync(agent.SessionId, limit: 2000, token));
             if (existing is not null)
             {
                 return existing;
@@ -1297,7 +1297,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
         }
         catch (JsonException error)
         {
-            throw new EngineException("ARTIFACT_INTEGRITY_FAILURE", "Device agent recovery checkpoint is malformed.", details: error);
+            throw new EngineException("ARTIFACT_INTEGRITY_FAILURE", "Device agent recovery checkpoint is malformed.", inner: error);
         }
         if (!string.Equals(checkpoint.AgentId, agentId, StringComparison.Ordinal))
         {
@@ -2012,7 +2012,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
         var assertions = matchers.Select(matcher => new AssertionSpec(
             matcher.Selector,
             matcher.Operator,
-            JsonSerializer.Deserialize<object>(matcher.Expected.GetRawText(), DRALALINJson.Options))).ToList();
+            JsonSerializer.Deserialize<object>(matcher.Expected.GetRawText(), DRALALINJson.Options), null, null)).ToList();
         return new AssertionEngine().Evaluate(observation, assertions).Passed;
     }
 
@@ -2201,7 +2201,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
             }
             catch (FormatException error)
             {
-                throw new EngineException("CHECKPOINT_PUBLISH_INVALID", "Recovered publish checkpoint contains invalid Base64.", details: error);
+                throw new EngineException("CHECKPOINT_PUBLISH_INVALID", "Recovered publish checkpoint contains invalid Base64.", inner: error);
             }
             var bytes = rawChunks.SelectMany(value => value).ToArray();
             var digest = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();

@@ -363,7 +363,7 @@ public static class ProtocolSmokeScenarios
         // points[0].
         var points = Enumerable.Range(1, 10).Select(index => new Dlt645PointDefinition
         {
-            DataIdentifier = version == Dlt645ProtocolVersion.V1997 ? $"{0x9000 + index - 1:X4}" : $"{0x00010000 + (index - 1) * 0x00010000:X8}",
+            DataIdentifier = version == Dlt645ProtocolVersion.Dlt645_1997 ? $"{0x9000 + index - 1:X4}" : $"{0x00010000 + (index - 1) * 0x00010000:X8}",
             ValueHex = $"{index:00}000000",
             Writable = index == 1
         }).ToList();

@@ -162,7 +162,7 @@ public static class RuntimeCapabilityProbe
             });
             var store = new ModbusDataStore();
             store.WriteRegister(ModbusArea.HoldingRegisters, 0, 0x1234);
-            var codec = new ModbusCodec(store);
+            var codec = new ModbusCodec(store, 1);
             // MBAP header: transaction 0x1234, protocol 0, length 6 (the unit id plus the 5-byte
             // PDU), unit 1. The PDU reads one holding register with function 3 from address 0. The
             // reply is 7 MBAP bytes + function + byte count 2 + 2 data bytes = 11, and the data
@@ -187,7 +187,7 @@ public static class RuntimeCapabilityProbe
             });
             var store = new ModbusDataStore();
             store.WriteRegister(ModbusArea.HoldingRegisters, 0, 0x5678);
-            var codec = new ModbusCodec(store);
+            var codec = new ModbusCodec(store, 1);
             byte[] pdu = [1, 3, 0, 0, 0, 1];
             // The RTU frame is the PDU (unit 1, function 3, address 0, count 1) followed by its
             // CRC, low byte first. The reply is address, function, byte count 2, two data bytes
@@ -241,7 +241,7 @@ public static class RuntimeCapabilityProbe
             });
             // This is a round trip only: the decoded message id, sequence and phone number must
             // match what was encoded.
-            var frame = Jt808Codec.Encode(0x0002, 1, "018912345678", "2013");
+            var frame = Jt808Codec.Encode(0x0002, 1, "018912345678", "2013", []);
             var decoded = Jt808Codec.Decode(frame);
             if (decoded.MessageId != 0x0002 || decoded.Sequence != 1 || decoded.Phone != "018912345678")
                 throw new InvalidOperationException("JT808 基础帧探针响应不符合预期。");

@@ -88,7 +88,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
                     || !identity.RootElement.TryGetProperty("endpoint", out _) || !identity.RootElement.TryGetProperty("versionOrDigest", out _) || !identity.RootElement.TryGetProperty("dependencies", out _))
                     throw new EngineException("ENVIRONMENT_SUBSTITUTION", "Target identity must include deploymentSource, endpoint, versionOrDigest and dependencies; the platform owner must attest the existing deployment.");
             }
-            catch (JsonException ex) { throw new EngineException("ENVIRONMENT_SUBSTITUTION", "targetIdentity must be a JSON object describing the deployment.", innerException: ex); }
+            catch (JsonException ex) { throw new EngineException("ENVIRONMENT_SUBSTITUTION", "targetIdentity must be a JSON object describing the deployment.", inner: ex); }
         }
         var run = new TestRunSnapshot { StartedAt = _engine.Clock.GetLocalNow(), ScenarioId = scenario.Id, ScenarioName = scenario.Name, Status = "pending", TotalSteps = CountSteps(scenario.Steps) };
         var state = new RunState(run, scenario, yaml, environment, _engine.Clock);
@@ -255,12 +255,12 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
         {
             var store = Convert.ToString(step.Parameters.GetValueOrDefault("storeAs")) ?? string.Empty;
             if (string.IsNullOrWhiteSpace(store)) throw new EngineException("DEVICE_COMPUTE_STORE", "device.compute 必须填写 storeAs。");
-            var parameters = step.Parameters.ToDictionary(pair => pair.Key, pair => InterpolateParameterValue(pair.Value, state.Variables), StringComparer.OrdinalIgnoreCase);
-            var keyReference = Convert.ToString(parameters.GetValueOrDefault("keyRef"));
+            var computeParameters = step.Parameters.ToDictionary(pair => pair.Key, pair => InterpolateParameterValue(pair.Value, state.Variables), StringComparer.OrdinalIgnoreCase);
+            var keyReference = Convert.ToString(computeParameters.GetValueOrDefault("keyRef"));
             if (keyReference?.StartsWith("env.", StringComparison.Ordinal) == true &&
                 state.Variables.TryGetValue(keyReference[4..], out var secret))
                 lock (state.SecretValues) state.SecretValues.Add(secret);
-            var value = ScenarioDeviceOperations.Compute(parameters, state.Variables);
+            var value = ScenarioDeviceOperations.Compute(computeParameters, state.Variables);
             ScenarioDeviceOperations.ValidateVariable(store, value); state.Variables[store] = value; state.SensitiveVariables.Add(store);
             return new { variable = store, value = "[computed]" };
         }
@@ -280,12 +280,12 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
             var store = Convert.ToString(step.Parameters.GetValueOrDefault("storeAs")) ?? string.Empty;
             if (string.IsNullOrWhiteSpace(store)) throw new EngineException("MESSAGE_CAPTURE_STORE", "message.capture 必须填写 storeAs。");
             var direction = Convert.ToString(step.Parameters.GetValueOrDefault("direction")) ?? "in";
-            var route = Interpolate(step.Route ?? step.Topic ?? string.Empty, state.Variables);
+            var captureRoute = Interpolate(step.Route ?? step.Topic ?? string.Empty, state.Variables);
             var futureOnly = step.Parameters.TryGetValue("futureOnly", out var future) &&
                 bool.TryParse(Convert.ToString(future), out var parsedFuture) && parsedFuture;
             var unique = step.Parameters.TryGetValue("unique", out var uniqueValue) &&
                 bool.TryParse(Convert.ToString(uniqueValue), out var parsedUnique) && parsedUnique;
-            var log = await WaitForLogAsync(sessionId, route, direction, step.TimeoutMs, token, state.Inbox, futureOnly,
+            var log = await WaitForLogAsync(sessionId, captureRoute, direction, step.TimeoutMs, token, state.Inbox, futureOnly,
                 step.Parameters.TryGetValue("match", out var match)
                     ? AutomationJson.Element(InterpolateParameterValue(match, state.Variables) ?? new { }) : null,
                 unique);

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using DRALALIN.Core;
-using DRALALIN.Devices;
 using DRALALIN.Models;
 using DRALALIN.Protocols;
 using MQTTnet.Packets;
@@ -187,7 +186,7 @@ public sealed class RawSessionRuntime : SessionRuntimeBase
         await SendCoreWithResultAsync(request, payload, token);
     }
 
-    protected override async Task<(string Endpoint, MqttPublishConfirmation? Confirmation)> SendCoreWithResultAsync(
+    protected override async Task<(string Route, MqttPublishConfirmation? Confirmation)> SendCoreWithResultAsync(
         SendMessageRequest request, byte[] payload, CancellationToken token)
     {
         if (Definition.Protocol == "MQTT")
@@ -964,7 +963,7 @@ public sealed class RawSessionRuntime : SessionRuntimeBase
                             }, token);
                         }
                         catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-                        catch (Exception ex) { throw new EngineException("JSON_DEVICE_REPLY_FAILED", ex.Message, cause: ex); }
+                        catch (Exception ex) { throw new EngineException("JSON_DEVICE_REPLY_FAILED", ex.Message, inner: ex); }
                     }
                     finally { _deviceStateGate.Release(); }
                 }

@@ -205,7 +205,7 @@ public sealed class SessionEngine : IAsyncDisposable
         var plannedProtocols = new[] { "DLT645_1997", "DLT645_2007", "IEC104" };
         var groups = GetGroups();
         var snapshots = GetSnapshots();
-        var logs = await _store.QueryLogsAsync(500, cancellationToken: token);
+        var recentLogs = await _store.QueryLogsAsync(500, token: token);
         var resources = await _resources.SnapshotAsync(token);
         return new
         {
@@ -214,7 +214,7 @@ public sealed class SessionEngine : IAsyncDisposable
           planned = plannedProtocols,
           groups,
           sessions = snapshots,
-          logs,
+          logs = recentLogs,
           resources
         };
 
@@ -330,12 +330,11 @@ public sealed class SessionEngine : IAsyncDisposable
             "This session does not provide a JSON device state reporter.");
         }
 
-        // The receipt is copied with `with` before Frame is set, so the runtime's own instance is
-        // left unchanged.
+        // The receipt is copied with `with` as Frame is set, so the runtime's own instance is left
+        // unchanged.
         var jsonReceipt = (JsonDeviceStateReportReceipt)await jsonRuntime.ExecuteAsync(method, parameters, token);
-        var sentReport = jsonReceipt with { };
         var sentFrame = await FindSentReportFrameAsync(jsonReceipt, token);
-        sentReport.Frame = sentFrame;
+        var sentReport = jsonReceipt with { Frame = sentFrame };
         return sentReport;
       case "message.wait":
         return await Automation.WaitMessageAsync(parameters, token);
@@ -506,7 +505,7 @@ public sealed class SessionEngine : IAsyncDisposable
           // inside it. Here the limit must be a JSON number.
           var limit = parameters.TryGetProperty("limit", out var interactionLimit) ? Math.Clamp(interactionLimit.GetInt32(), 1, 500) : 100;
           var sessionId = parameters.TryGetProperty("sessionId", out var interactionSession) ? interactionSession.GetString() : null;
-          var logs = await _store.QueryLogsAsync(Math.Clamp(limit * 4, 1, 2000), sessionId, cancellationToken: token);
+          var logs = await _store.QueryLogsAsync(Math.Clamp(limit * 4, 1, 2000), sessionId, token: token);
           return logs
             .Where(log => log.Metadata.TryGetValue("interactionId", out _))
             .GroupBy(log => log.Metadata.GetValueOrDefault("interactionId")?.ToString() ?? log.Id, StringComparer.Ordinal)
@@ -533,7 +532,7 @@ public sealed class SessionEngine : IAsyncDisposable
 
           // Only the newest 2000 records are searched. Older interactions give an empty array, and
           // evidence.get gives null.
-          var logs = await _store.QueryLogsAsync(2000, cancellationToken: token);
+          var logs = await _store.QueryLogsAsync(2000, token: token);
           return logs.Where(log => string.Equals(
             log.Metadata.GetValueOrDefault("interactionId")?.ToString(),
             id,
@@ -547,7 +546,7 @@ public sealed class SessionEngine : IAsyncDisposable
             throw new EngineException("REQUEST_INVALID", "logId is required");
           }
 
-          var logs = await _store.QueryLogsAsync(2000, cancellationToken: token);
+          var logs = await _store.QueryLogsAsync(2000, token: token);
           var match = logs.FirstOrDefault(item => item.Id == logId);
           return match is null ? null : new
           {
@@ -2031,7 +2030,7 @@ public sealed class SessionEngine : IAsyncDisposable
     var sessionId = parameters.TryGetProperty("sessionId", out var sessionElement) ? sessionElement.GetString() : null;
     // Four times the limit is fetched, because only records with an interactionId count. A limit
     // of 500 scans the newest 2000 records.
-    var records = await _store.QueryLogsAsync(limit * 4, sessionId, cancellationToken: token);
+    var records = await _store.QueryLogsAsync(limit * 4, sessionId, token: token);
     var evidence = records.Where(log => log.Metadata.ContainsKey("interactionId")).Take(limit).Select(log => new EvidenceExportEntry(
       log.Id,
       log.Timestamp,
@@ -2183,7 +2182,7 @@ public sealed class SessionEngine : IAsyncDisposable
   {
     var path = GetRequiredPath(parameters);
     var sessionId = parameters.TryGetProperty("sessionId", out var session) ? session.GetString() : null;
-    var logs = await _store.QueryLogsAsync(2000, sessionId, cancellationToken: token);
+    var logs = await _store.QueryLogsAsync(2000, sessionId, token: token);
     var builder = new StringBuilder();
     builder.AppendLine("Timestamp,Session,Protocol,Direction,Source,Endpoint,Length,Payload");
     foreach (var log in logs)
@@ -2498,7 +2497,7 @@ public sealed class SessionEngine : IAsyncDisposable
         queue.ToArray().TakeLast(Math.Max(1, limit)).ToList());
     }
 
-    return _store.QueryLogsAsync(limit, id, cancellationToken: token);
+    return _store.QueryLogsAsync(limit, id, token: token);
   }
 
   internal bool IsEphemeralSession(string id) => _ephemeralSessionIds.ContainsKey(id);

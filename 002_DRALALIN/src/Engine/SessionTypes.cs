@@ -576,7 +576,7 @@ public static class AutoReplyRules
             }
             catch (ArgumentException exception)
             {
-                throw new EngineException("AUTO_REPLY_REGEX_INVALID", "Payload 正则表达式无效", innerException: exception);
+                throw new EngineException("AUTO_REPLY_REGEX_INVALID", "Payload 正则表达式无效", inner: exception);
             }
         }
 

@@ -101,4 +101,7 @@ public static class RuntimeHostLifecycle
         // this throws.
         return await WaitForExitAsync(result.GetProperty("processId").GetInt32(), token);
     }
+
+    // PLACEHOLDER: to be written (issue 7).
+    public static Task WaitForShutdownVerificationAsync(string evidenceDirectory, int runtimeProcessId, CancellationToken token = default) => throw new NotImplementedException();
 }

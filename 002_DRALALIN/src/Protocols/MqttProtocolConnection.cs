@@ -1,10 +1,10 @@
+using System.Buffers;
 using System.Net.Sockets;
 using DRALALIN.Core;
 using DRALALIN.Engine;
 using DRALALIN.Models;
 using MQTTnet;
 using MQTTnet.Adapter;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 
@@ -24,7 +24,7 @@ public sealed class MqttProtocolConnection : ProtocolConnectionBase
 
     public MqttProtocolConnection(ConnectionConfig config) : base(config)
     {
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         _client = factory.CreateMqttClient();
         // An empty or whitespace ClientId gets a generated one: the Guid "N" form is 32 hex
         // digits, of which the first 12 are kept. Keep-alive is at least 5 s and the timeout at
@@ -61,7 +61,7 @@ public sealed class MqttProtocolConnection : ProtocolConnectionBase
         _client.ApplicationMessageReceivedAsync += async e =>
         {
             // The payload segment is copied to an array so the bytes outlive the event callback.
-            OnMessage(e.ApplicationMessage.PayloadSegment.ToArray(), e.ApplicationMessage.Topic, MessageDirection.Inbound,
+            OnMessage(e.ApplicationMessage.Payload.ToArray(), e.ApplicationMessage.Topic, MessageDirection.Inbound,
                 new Dictionary<string, object?> { ["qos"] = (int)e.ApplicationMessage.QualityOfServiceLevel, ["retain"] = e.ApplicationMessage.Retain });
             await Task.CompletedTask;
         };

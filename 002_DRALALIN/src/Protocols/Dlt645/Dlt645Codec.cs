@@ -75,11 +75,13 @@ public sealed class Dlt645Codec
     public Dlt645Frame Decode(
         ReadOnlySpan<byte> frame,
         Dlt645ProtocolVersion fallbackVersion,
-        bool allowTrailingBytes = false)
+        bool allowTrailingBytes = false,
+        bool strictChecksum = true,
+        bool acceptPreamble = true)
     {
         // Only FE bytes may precede the head; any other leading byte is rejected, not skipped.
         var start = FirstFrameHead(frame);
-        if (start < 0 || frame.Length - start < 12)
+        if (start < 0 || frame.Length - start < 12 || (!acceptPreamble && start > 0))
             throw new Dlt645FrameException("DLT645_FRAME_HEAD_INVALID", "DL/T 645 帧头不存在或帧长度不足。");
         if (frame[start] != FrameHead || frame[start + 7] != FrameHead)
             throw new Dlt645FrameException("DLT645_FRAME_SEPARATOR_INVALID", "DL/T 645 帧分隔符无效。");
@@ -96,7 +98,7 @@ public sealed class Dlt645Codec
 
         var checksum = ComputeChecksum(frame.Slice(start, expectedLength - 2));
         var wireChecksum = frame[start + expectedLength - 2];
-        if (checksum != wireChecksum)
+        if (strictChecksum && checksum != wireChecksum)
             throw new Dlt645FrameException(
                 "DLT645_CHECKSUM_INVALID",
                 $"DL/T 645 校验和错误，接收 0x{wireChecksum:X2}，计算 0x{checksum:X2}。");
@@ -106,7 +108,7 @@ public sealed class Dlt645Codec
         var controlCode = frame[start + 8];
         // The version always comes from the caller; the data is not inspected.
         var version = ResolveVersion(fallbackVersion, data);
-        // ChecksumValid is always true here, because a mismatch throws earlier.
+        // A mismatch throws earlier unless the checksum is lenient.
         return new Dlt645Frame
         {
             Version = version,
@@ -116,7 +118,7 @@ public sealed class Dlt645Codec
             Data = data,
             Raw = raw,
             HasPreamble = start > 0,
-            ChecksumValid = true,
+            ChecksumValid = checksum == wireChecksum,
             IsAbnormal = IsAbnormal(controlCode)
         };
     }

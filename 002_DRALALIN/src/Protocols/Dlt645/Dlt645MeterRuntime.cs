@@ -93,7 +93,7 @@ public sealed class Dlt645MeterRuntime : SessionRuntimeBase
             // state that remains.
             await DisconnectAsync(token);
             SetState("faulted", "DLT645_CONNECT_FAILED", ex.Message);
-            throw new EngineException("DLT645_CONNECT_FAILED", ex.Message, retryable: true, innerException: ex);
+            throw new EngineException("DLT645_CONNECT_FAILED", ex.Message, retryable: true, inner: ex);
         }
     }
 
@@ -401,7 +401,7 @@ public sealed class Dlt645MeterRuntime : SessionRuntimeBase
             return;
         }
 
-        if (frame.Operation is Dlt645Operation.ReadData or Dlt645Operation.Propagate)
+        if (frame.Operation is Dlt645Operation.ReadData or Dlt645Operation.ReadNext)
         {
             if (!_store.TryRead(identifier, out var value, out var exists))
             {

@@ -272,7 +272,7 @@ public sealed class Iec103DeviceRuntime : SessionRuntimeBase
                     buffered.AddRange(chunk.AsSpan(0, read).ToArray());
                     // One read can hold several frames. All complete ones are drained before the
                     // next read.
-                    while (Framing.Iec103.TryExtractCompleteFrame(buffered, out byte[] frame))
+                    while (Iec103Codec.TryTake(buffered, out byte[] frame))
                     {
                         await Process(frame, cancellation);
                     }
@@ -295,7 +295,7 @@ public sealed class Iec103DeviceRuntime : SessionRuntimeBase
         string requestHash = Convert.ToHexString(SHA256.HashData(request)).ToLowerInvariant();
         // The same hash and log id are attached to the request, the execution event and every
         // response, so they can be matched in the log.
-        var received = Receive(request, source: $"{Definition.Host}:{Definition.Port}", new Dictionary<string, object?>
+        var received = Receive(request, route: $"{Definition.Host}:{Definition.Port}", new Dictionary<string, object?>
         {
             ["transport"] = Definition.Transport,
             ["requestSha256"] = requestHash
@@ -373,4 +373,4 @@ public sealed record Iec103DeviceReply(
     bool Executed,
     bool Duplicate,
     int ExecutionCount,
-    byte? ReturnInformationIdentifier);
+    byte? ReturnInformationIdentifier = null);

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using DRALALIN.Engine;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 
 namespace DRALALIN.Protocols.Modbus;
@@ -154,7 +153,7 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
         try
         {
             SetState("connecting");
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _mqttClient = factory.CreateMqttClient();
             _mqttClient.ApplicationMessageReceivedAsync += OnMqttMessageAsync;
             // This only records the state. No reconnect is attempted.
@@ -468,7 +467,7 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
 
     private Task OnMqttMessageAsync(MqttApplicationMessageReceivedEventArgs args)
     {
-        var frame = args.ApplicationMessage.PayloadSegment.ToArray();
+        var frame = args.ApplicationMessage.Payload.ToArray();
         // CancellationToken.None means a disconnect does not cancel a request that is already
         // being processed.
         return ProcessRequestAsync(frame, args.ApplicationMessage.Topic, CancellationToken.None);

@@ -44,7 +44,7 @@ public sealed class OpcUaDeviceRuntime : SessionRuntimeBase
             // OPC_UA_DEVICE_START_FAILED.
             var code = error is EngineException x ? x.Code : "OPC_UA_DEVICE_START_FAILED";
             SetState("faulted", code, error.Message);
-            throw new EngineException(code, error.Message, cause: error);
+            throw new EngineException(code, error.Message, inner: error);
         }
     }
     public override async Task DisconnectAsync(CancellationToken token = default)
