@@ -32,7 +32,7 @@ public sealed class OpcUaDeviceRuntime : SessionRuntimeBase
             // Start gets at least 5 seconds: a TimeoutMs of 2000 still waits 5000 ms, while 8000
             // waits 8000 ms.
             deadline.CancelAfter(Math.Max(5000, Definition.TimeoutMs));
-            await _worker.RequestAsync("start", new { endpoint = Endpoint, spec = Definition.OpcUa }, deadline.Token);
+            await _worker.RequestAsync("start", new { endpoint = Endpoint, definition = Definition.OpcUa }, deadline.Token);
             SetState("connected");
         }
         catch (Exception error)
@@ -44,7 +44,7 @@ public sealed class OpcUaDeviceRuntime : SessionRuntimeBase
             // OPC_UA_DEVICE_START_FAILED.
             var code = error is EngineException x ? x.Code : "OPC_UA_DEVICE_START_FAILED";
             SetState("faulted", code, error.Message);
-            throw new EngineException(code, error.Message, cause: error);
+            throw new EngineException(code, error.Message, inner: error);
         }
     }
     public override async Task DisconnectAsync(CancellationToken token = default)
