@@ -277,7 +277,7 @@ public sealed class ModbusCodec
 
     private byte[] WriteMultipleCoils(ReadOnlySpan<byte> pdu)
     {
-        EnsureLength(pdu, 6);
+        if (pdu.Length < 6) throw new ModbusValueException(); // the exact length follows from the byte count below
         var start = BinaryPrimitives.ReadUInt16BigEndian(pdu.Slice(1, 2));
         var count = BinaryPrimitives.ReadUInt16BigEndian(pdu.Slice(3, 2));
         var byteCount = pdu[5];
@@ -300,7 +300,7 @@ public sealed class ModbusCodec
 
     private byte[] WriteMultipleRegisters(ReadOnlySpan<byte> pdu)
     {
-        EnsureLength(pdu, 6);
+        if (pdu.Length < 6) throw new ModbusValueException(); // the exact length follows from the byte count below
         var start = BinaryPrimitives.ReadUInt16BigEndian(pdu.Slice(1, 2));
         var count = BinaryPrimitives.ReadUInt16BigEndian(pdu.Slice(3, 2));
         var byteCount = pdu[5];

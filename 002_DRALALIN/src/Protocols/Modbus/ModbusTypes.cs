@@ -1,7 +1,10 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DRALALIN.Protocols.Modbus;
 
+/// <summary>Written and read by name in JSON ("HoldingRegisters"), as the RPC "area" parameter is; numbers are read too.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ModbusArea>))]
 public enum ModbusArea
 {
     Coils,
