@@ -154,6 +154,204 @@ public sealed class EngineCoreTests
         Assert.Equal("POST /api/echo {\"on\":true}", response.GetProperty("body").GetString());
     }
 
+    [Fact]
+    public async Task TcpSessionAutoRepliesAndSendsOnSchedule()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var sessionId = await CreateAsync(engine, "TCP", ((IPEndPoint)listener.LocalEndpoint).Port);
+        await engine.CallAsync("autoReply.save", new { sessionId, enabled = true, matchMode = "PayloadContains", matchValue = "ping", responsePayload = "pong" });
+        await engine.CallAsync("autoReply.rule.save", new { sessionId, rule = new { id = "hex-rule", enabled = true, matchMode = "PayloadRegex", matchValue = "^stat", responsePayload = "4f4b", responseFormat = "Hex" } });
+        var rules = await engine.CallAsync("autoReply.list", new { sessionId });
+        Assert.Equal(2, rules.GetProperty("rules").GetArrayLength());
+        await engine.CallAsync("session.connect", new { sessionId });
+        using var peer = await listener.AcceptTcpClientAsync().WaitAsync(Wait);
+        var stream = peer.GetStream();
+
+        await stream.WriteAsync(Encoding.ASCII.GetBytes("ping"));
+        Assert.Equal("pong", Encoding.ASCII.GetString(await ReadAsync(stream, 4)));
+        await stream.WriteAsync(Encoding.ASCII.GetBytes("status"));
+        Assert.Equal("OK", Encoding.ASCII.GetString(await ReadAsync(stream, 2)));
+        await engine.CallAsync("autoReply.rule.setEnabled", new { sessionId, ruleId = "hex-rule", enabled = false });
+        await engine.CallAsync("autoReply.disable", new { sessionId });
+
+        await engine.CallAsync("schedule.save", new { sessionId, enabled = true, intervalMs = 100, repeatCount = 2, sendImmediately = true, payload = "tick" });
+        var started = await engine.CallAsync("schedule.start", new { sessionId });
+        Assert.True(started.GetProperty("timerRunning").GetBoolean());
+        Assert.Equal("ticktick", Encoding.ASCII.GetString(await ReadAsync(stream, 8)));
+        await WaitUntilAsync(async () => !(await engine.CallAsync("session.list")).EnumerateArray().Single().GetProperty("timerRunning").GetBoolean());
+        await engine.CallAsync("schedule.executeOnce", new { sessionId });
+        Assert.Equal("tick", Encoding.ASCII.GetString(await ReadAsync(stream, 4)));
+
+        var stored = await engine.CallAsync("session.getDefinition", new { sessionId });
+        Assert.Equal("tick", stored.GetProperty("scheduledSend").GetProperty("payload").GetString());
+        Assert.False(stored.GetProperty("autoReply").GetProperty("enabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task LogsInteractionsEvidenceAndFrameDecodeDescribeTheTraffic()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var sessionId = await CreateAsync(engine, "TCP", ((IPEndPoint)listener.LocalEndpoint).Port);
+        await engine.CallAsync("session.connect", new { sessionId });
+        using var peer = await listener.AcceptTcpClientAsync().WaitAsync(Wait);
+        var receipt = await engine.CallAsync("message.sendWithReceipt", new { sessionId, payload = "A1B2", format = "Hex", correlationId = "corr-1" });
+        var interactionId = receipt.GetProperty("interactionId").GetString();
+        var logId = receipt.GetProperty("logId").GetString();
+        await WaitForLogAsync(engine, sessionId, log => log.GetProperty("id").GetString() == logId);
+
+        var interactions = await engine.CallAsync("interaction.list", new { sessionId });
+        Assert.Equal("corr-1", Assert.Single(interactions.EnumerateArray()).GetProperty("correlationId").GetString());
+        var records = await engine.CallAsync("interaction.get", new { id = interactionId });
+        Assert.Equal(logId, Assert.Single(records.EnumerateArray()).GetProperty("id").GetString());
+        var evidence = await engine.CallAsync("evidence.get", new { logId });
+        Assert.Equal("A1B2", evidence.GetProperty("rawHex").GetString());
+        Assert.Equal("PASS", evidence.GetProperty("parseStatus").GetString());
+
+        var root = Directory.CreateDirectory(Path.Combine(TestSupport.NewDirectory(), "Soldebex_core")).FullName;
+        Environment.SetEnvironmentVariable("SOLDEBEX_ARTIFACT_ROOT", root);
+        try
+        {
+            var exported = await engine.CallAsync("evidence.export", new { sessionId, formats = new[] { "json", "junit" } });
+            Assert.Equal(1, exported.GetProperty("count").GetInt32());
+            Assert.Contains("A1B2", await File.ReadAllTextAsync(Path.Combine(root, exported.GetProperty("artifactPaths")[1].GetProperty("path").GetString()!)));
+            Assert.Equal("EVIDENCE_PATH_FORBIDDEN", (await engine.CallFailsAsync("evidence.export", new { path = Path.Combine(root, "..", "out.json") })).Code);
+        }
+        finally { Environment.SetEnvironmentVariable("SOLDEBEX_ARTIFACT_ROOT", null); }
+
+        var csv = Path.Combine(TestSupport.NewDirectory(), "logs.csv");
+        await engine.CallAsync("logs.export", new { path = csv, sessionId });
+        Assert.Contains("\"out\"", await File.ReadAllTextAsync(csv));
+        var decoded = await engine.CallAsync("frame.decode", new { protocol = "TCP", rawHex = "0A:1b-2C" });
+        Assert.Equal(3, decoded.GetProperty("byteCount").GetInt32());
+        Assert.Equal("FRAME_HEX_INVALID", (await engine.CallFailsAsync("frame.decode", new { protocol = "TCP", rawHex = "ABC" })).Code);
+
+        await engine.CallAsync("logs.clear", new { sessionId });
+        Assert.Equal(0, (await engine.CallAsync("logs.query", new { sessionId })).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task ResourcesPointMapsAndPollingTasksAreStoredExportedAndImported()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        await engine.CallAsync("resource.save", new { kind = "devices", resource = new { id = "dev-1", name = "Meter", protocol = "ModbusTCP" } });
+        await engine.CallAsync("pointmap.save", new
+        {
+            resource = new { id = "map-1", name = "Meter map", protocol = "ModbusTCP", deviceResourceId = "dev-1", points = new[] { new { id = "p-1", pointMapId = "map-1", name = "Voltage", address = 10, dataType = "UInt16" } } }
+        });
+        await engine.CallAsync("polling.save", new { resource = new { id = "poll-1", deviceResourceId = "dev-1", enabled = false, pointIds = new[] { "p-1" } } });
+        var device = await engine.CallAsync("resource.get", new { kind = "devices", id = "dev-1" });
+        Assert.Equal("map-1", device.GetProperty("pointMapId").GetString());
+        Assert.Equal("poll-1", Assert.Single(device.GetProperty("pollingTaskIds").EnumerateArray()).GetString());
+        Assert.Equal("Voltage", (await engine.CallAsync("pointmap.get", new { id = "map-1" })).GetProperty("points")[0].GetProperty("name").GetString());
+        Assert.Single((await engine.CallAsync("polling.list")).EnumerateArray());
+        Assert.Single((await engine.CallAsync("pointmap.list")).EnumerateArray());
+
+        Assert.Equal("CAPABILITY_NOT_SUPPORTED", (await engine.CallFailsAsync("polling.save", new { resource = new { id = "poll-2", deviceResourceId = "dev-1", enabled = true } })).Code);
+        Assert.Equal("RESOURCE_IN_USE", (await engine.CallFailsAsync("resource.delete", new { kind = "devices", id = "dev-1" })).Code);
+
+        var file = Path.Combine(TestSupport.NewDirectory(), "resources.json");
+        await engine.CallAsync("resource.export", new { path = file });
+        Assert.True((await engine.CallAsync("resource.delete", new { kind = "pollingtasks", id = "poll-1" })).GetProperty("deleted").GetBoolean());
+        await engine.CallAsync("resource.import", new { path = file });
+        var all = await engine.CallAsync("resource.list");
+        Assert.Equal("poll-1", Assert.Single(all.GetProperty("pollingTasks").EnumerateArray()).GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public async Task ConfigExportThenImportRestoresSessionsAndGroups()
+    {
+        var file = Path.Combine(TestSupport.NewDirectory(), "config.json");
+        await using (var engine = await TestSupport.StartEngineAsync())
+        {
+            var sessionId = await CreateAsync(engine, "TCP", 7001);
+            var group = await engine.CallAsync("session.group.create", new { name = "Bench" });
+            await engine.CallAsync("session.group.assign", new { sessionId, groupId = group.GetProperty("id").GetString() });
+            var exported = await engine.CallAsync("config.export", new { path = file });
+            Assert.Equal(1, exported.GetProperty("sessions").GetInt32());
+        }
+
+        await using (var engine = await TestSupport.StartEngineAsync())
+        {
+            Assert.Equal(1, (await engine.CallAsync("config.import", new { path = file })).GetProperty("imported").GetInt32());
+            var session = Assert.Single((await engine.CallAsync("session.list")).EnumerateArray());
+            Assert.Equal("Bench", session.GetProperty("groupName").GetString());
+            Assert.Equal(7001, session.GetProperty("port").GetInt32());
+        }
+    }
+
+    [Fact]
+    public async Task AppInitializeReportsTheWorkspaceAndDiagnosticsTheRuntime()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        await CreateAsync(engine, "UDP", 7002);
+        var app = await engine.CallAsync("app.initialize");
+        Assert.Contains("MQTT", app.GetProperty("supported").EnumerateArray().Select(item => item.GetString()));
+        Assert.Single(app.GetProperty("sessions").EnumerateArray());
+        Assert.Single(app.GetProperty("resources").GetProperty("devices").EnumerateArray());
+        Assert.Contains(app.GetProperty("groups").EnumerateArray(), group => group.GetProperty("id").GetString() == "system-ungrouped");
+        var diagnostics = await engine.CallAsync("app.getDiagnostics");
+        Assert.Equal(1, diagnostics.GetProperty("runtime").GetInt32());
+        Assert.True(File.Exists(diagnostics.GetProperty("database").GetString()));
+    }
+
+    [Fact]
+    public async Task JsonDeviceExecutesCommandsReportsStateAndRestoresACheckpoint()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var device = new { format = "JSON", initialState = new Dictionary<string, object> { ["setpoint"] = 0 } };
+        var sessionId = await CreateAsync(engine, "TCP", port, new { clientId = "SN-0001", jsonDevice = device });
+        Assert.Equal(0, (await engine.CallAsync("device.state.get", new { sessionId })).GetProperty("values").GetProperty("setpoint").GetInt32());
+        await engine.CallAsync("session.connect", new { sessionId });
+        using var peer = await listener.AcceptTcpClientAsync().WaitAsync(Wait);
+        var stream = peer.GetStream();
+
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"id\":\"Soldebex_cmd1\",\"method\":\"thing.service.property.set\",\"params\":{\"setpoint\":42}}"));
+        var reply = await ReadJsonAsync(stream);
+        Assert.Equal(200, reply.GetProperty("code").GetInt32());
+        Assert.Equal(42, (await engine.CallAsync("device.state.get", new { sessionId })).GetProperty("values").GetProperty("setpoint").GetInt32());
+
+        var report = await engine.CallAsync("device.state.report", new { sessionId, batchId = "Soldebex_batch", commandId = "Soldebex_cmd1", reportId = "Soldebex_r1" });
+        Assert.Equal(report.GetProperty("logId").GetString(), report.GetProperty("frame").GetProperty("id").GetString());
+        Assert.Equal(42, (await ReadJsonAsync(stream)).GetProperty("setpoint").GetInt32());
+        Assert.Equal("JSON_DEVICE_REPORT_DUPLICATE", (await engine.CallFailsAsync("device.state.report", new { sessionId, batchId = "Soldebex_batch", commandId = "Soldebex_cmd1", reportId = "Soldebex_r1" })).Code);
+
+        var checkpoint = await engine.CallAsync("device.state.checkpoint.get", new { sessionId });
+        Assert.Equal("JSON_DEVICE_RESTORE_CONNECTED", (await engine.CallFailsAsync("device.state.restore", new { sessionId, checkpoint })).Code);
+        var copy = await CreateAsync(engine, "TCP", port, new { clientId = "SN-0001", jsonDevice = device });
+        Assert.Equal("JSON_DEVICE_CHECKPOINT_INVALID", (await engine.CallFailsAsync("device.state.restore", new { sessionId = copy, checkpoint })).Code);
+    }
+
+    [Fact]
+    public async Task OtaSimulationIsConfiguredOnAConnectedMqttSession()
+    {
+        var port = TestSupport.FreeTcpPort();
+        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+        await broker.StartAsync();
+        await using var engine = await TestSupport.StartEngineAsync();
+        var sessionId = await CreateAsync(engine, "MQTT", port);
+        var ota = new
+        {
+            sessionId, expectedSha256 = new string('a', 64), currentVersion = "1.0.0", deviceKey = "dev42",
+            commandTopic = "ota/dev42/command", replyTopic = "ota/dev42/reply", allowedHosts = new[] { "127.0.0.1" }, allowedPorts = new[] { 8080 }
+        };
+        Assert.Equal("OTA_DEVICE_NOT_CONNECTED", (await engine.CallFailsAsync("ota.configure", ota)).Code);
+        await engine.CallAsync("session.connect", new { sessionId });
+        var configured = await engine.CallAsync("ota.configure", ota);
+        Assert.True(configured.GetProperty("configured").GetBoolean());
+        var state = await engine.CallAsync("ota.state.get", new { sessionId });
+        Assert.Equal("1.0.0", state.GetProperty("installedVersion").GetString());
+        Assert.Equal("OTA_COMMAND_TOPIC_DEVICE_KEY_MISMATCH", (await engine.CallFailsAsync("ota.configure", ota with { commandTopic = "ota/other/command" })).Code);
+        await engine.CallAsync("session.disconnect", new { sessionId });
+        await broker.StopAsync();
+    }
+
     // ---------- helpers ----------
 
     private static async Task<string> CreateAsync(SessionEngine engine, string protocol, int port, object? extra = null)
@@ -177,6 +375,14 @@ public sealed class EngineCoreTests
         using var timeout = new CancellationTokenSource(Wait);
         await stream.ReadExactlyAsync(buffer, timeout.Token);
         return buffer;
+    }
+
+    private static async Task<JsonElement> ReadJsonAsync(NetworkStream stream)
+    {
+        var buffer = new byte[4096];
+        using var timeout = new CancellationTokenSource(Wait);
+        var count = await stream.ReadAsync(buffer, timeout.Token);
+        return JsonDocument.Parse(buffer.AsMemory(0, count)).RootElement.Clone();
     }
 
     private static async Task<JsonElement> WaitForLogAsync(SessionEngine engine, string sessionId, Func<JsonElement, bool> match)
