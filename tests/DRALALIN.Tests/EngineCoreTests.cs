@@ -44,8 +44,10 @@ public sealed class EngineCoreTests
             await engine.CallAsync("session.delete", new { sessionId = copyId });
         }
 
-        var database = await File.ReadAllBytesAsync(Path.Combine(directory, "dralalin.db"));
-        Assert.DoesNotContain("s3cret-token", Encoding.UTF8.GetString(database));
+        foreach (var file in Directory.GetFiles(directory, "dralalin.db*"))
+        {
+            Assert.DoesNotContain("s3cret-token", Encoding.UTF8.GetString(await File.ReadAllBytesAsync(file)));
+        }
 
         await using (var engine = await TestSupport.StartEngineAsync(directory))
         {
@@ -71,7 +73,8 @@ public sealed class EngineCoreTests
         await using var engine = await TestSupport.StartEngineAsync();
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var sessionId = await CreateAsync(engine, "TCP", ((IPEndPoint)listener.LocalEndpoint).Port);
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var sessionId = await CreateAsync(engine, "TCP", port);
         await engine.CallAsync("session.connect", new { sessionId });
         using var peer = await listener.AcceptTcpClientAsync().WaitAsync(Wait);
         var stream = peer.GetStream();
@@ -86,6 +89,8 @@ public sealed class EngineCoreTests
         await stream.WriteAsync(Encoding.ASCII.GetBytes("pong"));
         var inbound = await WaitForLogAsync(engine, sessionId, log => log.GetProperty("direction").GetString() == "in");
         Assert.Equal("pong", inbound.GetProperty("payload").GetString());
+        // Replies carry the peer under the same name as the frames sent to it.
+        Assert.Equal($"127.0.0.1:{port}", inbound.GetProperty("endpoint").GetString());
 
         Assert.Equal("HEX_INVALID", (await engine.CallFailsAsync("message.send", new { sessionId, payload = "0g", format = "Hex" })).Code);
         var state = await engine.CallAsync("session.disconnect", new { sessionId });

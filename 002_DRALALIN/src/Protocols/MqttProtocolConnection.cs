@@ -395,7 +395,7 @@ public sealed class TcpProtocolConnection : ProtocolConnectionBase
             if (Config.TcpLineMode)
                 EmitCompleteLines(payload);
             else
-                OnMessage(payload, _client?.Client.RemoteEndPoint?.ToString(), MessageDirection.Inbound);
+                OnMessage(payload, RemoteEndpoint(), MessageDirection.Inbound);
         }
         // The state is changed only when the loop ended by itself, through a remote close or a
         // read error, not when it was cancelled locally.
@@ -477,16 +477,24 @@ public sealed class TcpProtocolConnection : ProtocolConnectionBase
     {
         var stream = _stream ?? throw new InvalidOperationException("TCP not connected");
         if (!IsConnected) throw new InvalidOperationException("TCP not connected");
-        var remote = stream.Socket.RemoteEndPoint as System.Net.IPEndPoint
-            ?? throw new InvalidOperationException("TCP remote endpoint unavailable");
-        var endpoint = remote.Address.IsIPv4MappedToIPv6
-            ? new System.Net.IPEndPoint(remote.Address.MapToIPv4(), remote.Port).ToString()
-            : remote.ToString();
+        var endpoint = RemoteEndpoint(stream.Socket) ?? throw new InvalidOperationException("TCP remote endpoint unavailable");
         await stream.WriteAsync(request.Payload, token);
         await stream.FlushAsync(token);
         // Outbound data is reported only after the write and flush succeed.
         OnMessage(request.Payload, endpoint, MessageDirection.Outbound);
         return endpoint;
+    }
+
+    /// <summary>
+    /// The dual-mode socket reports an IPv4 peer as "[::ffff:127.0.0.1]:port"; inbound and
+    /// outbound frames both name it in its IPv4 form, "127.0.0.1:port".
+    /// </summary>
+    private string? RemoteEndpoint(Socket? socket = null)
+    {
+        if ((socket ?? _client?.Client)?.RemoteEndPoint is not System.Net.IPEndPoint remote) return null;
+        return remote.Address.IsIPv4MappedToIPv6
+            ? new System.Net.IPEndPoint(remote.Address.MapToIPv4(), remote.Port).ToString()
+            : remote.ToString();
     }
 
     public override Task SubscribeAsync(string topic, int qos = 0, CancellationToken token = default)
@@ -514,7 +522,7 @@ public sealed class TcpProtocolConnection : ProtocolConnectionBase
             if (_lineBuffer[i] != (byte)'\n') continue;
             var count = i - start + 1;
             var line = _lineBuffer.GetRange(start, count).ToArray();
-            OnMessage(line, _client?.Client.RemoteEndPoint?.ToString(), MessageDirection.Inbound);
+            OnMessage(line, RemoteEndpoint(), MessageDirection.Inbound);
             start = i + 1;
         }
         // Removal happens once after the scan so the indices stay valid during the loop.
