@@ -353,6 +353,21 @@ public sealed class EngineCoreTests
         var state = await engine.CallAsync("ota.state.get", new { sessionId });
         Assert.Equal("1.0.0", state.GetProperty("installedVersion").GetString());
         Assert.Equal("OTA_COMMAND_TOPIC_DEVICE_KEY_MISMATCH", (await engine.CallFailsAsync("ota.configure", ota with { commandTopic = "ota/other/command" })).Code);
+
+        // A command is accepted (status 1), then its loopback download is refused (status 4).
+        var replies = new System.Collections.Concurrent.ConcurrentQueue<JsonElement>();
+        broker.InterceptingPublishAsync += e =>
+        {
+            if (e.ApplicationMessage.Topic == "ota/dev42/reply") replies.Enqueue(JsonDocument.Parse(System.Buffers.BuffersExtensions.ToArray(e.ApplicationMessage.Payload)).RootElement.Clone());
+            return Task.CompletedTask;
+        };
+        await engine.CallAsync("mqtt.subscribe", new { sessionId, topic = "ota/dev42/command", qos = 1 });
+        await broker.InjectApplicationMessage(new InjectedMqttApplicationMessage(new MqttApplicationMessageBuilder().WithTopic("ota/dev42/command").WithPayload(
+            "{\"id\":\"cmd-1\",\"method\":\"thing.service.ota.upgrade.invoke\",\"params\":{\"taskId\":7,\"version\":\"2.0.0\",\"url\":\"http://127.0.0.1:8080/fw.bin\"}}").Build()));
+        await WaitUntilAsync(() => Task.FromResult(replies.Count >= 2));
+        Assert.Equal([1, 4], replies.Select(reply => reply.GetProperty("params").GetProperty("status").GetInt32()));
+        Assert.Equal("OTA_ENDPOINT_REJECTED", replies.Last().GetProperty("params").GetProperty("errorCode").GetString());
+        Assert.Equal(1, (await engine.CallAsync("ota.state.get", new { sessionId })).GetProperty("handledCommands").GetInt32());
         await engine.CallAsync("session.disconnect", new { sessionId });
         await broker.StopAsync();
     }
