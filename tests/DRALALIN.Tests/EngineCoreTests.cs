@@ -304,33 +304,41 @@ public sealed class EngineCoreTests
     }
 
     [Fact]
-    public async Task JsonDeviceExecutesCommandsReportsStateAndRestoresACheckpoint()
+    public async Task JsonDeviceExecutesCommandsReportsStateAndRestoresACheckpointAfterARestart()
     {
-        await using var engine = await TestSupport.StartEngineAsync();
+        var directory = TestSupport.NewDirectory();
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var device = new { format = "JSON", initialState = new Dictionary<string, object> { ["setpoint"] = 0 } };
-        var sessionId = await CreateAsync(engine, "TCP", port, new { clientId = "SN-0001", jsonDevice = device });
-        Assert.Equal(0, (await engine.CallAsync("device.state.get", new { sessionId })).GetProperty("values").GetProperty("setpoint").GetInt32());
-        await engine.CallAsync("session.connect", new { sessionId });
-        using var peer = await listener.AcceptTcpClientAsync().WaitAsync(Wait);
-        var stream = peer.GetStream();
+        string sessionId;
+        JsonElement checkpoint;
+        await using (var engine = await TestSupport.StartEngineAsync(directory))
+        {
+            var device = new { format = "JSON", initialState = new Dictionary<string, object> { ["setpoint"] = 0 } };
+            sessionId = await CreateAsync(engine, "TCP", ((IPEndPoint)listener.LocalEndpoint).Port, new { clientId = "SN-0001", jsonDevice = device });
+            await engine.CallAsync("session.connect", new { sessionId });
+            using var peer = await listener.AcceptTcpClientAsync().WaitAsync(Wait);
+            var stream = peer.GetStream();
 
-        await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"id\":\"Soldebex_cmd1\",\"method\":\"thing.service.property.set\",\"params\":{\"setpoint\":42}}"));
-        var reply = await ReadJsonAsync(stream);
-        Assert.Equal(200, reply.GetProperty("code").GetInt32());
-        Assert.Equal(42, (await engine.CallAsync("device.state.get", new { sessionId })).GetProperty("values").GetProperty("setpoint").GetInt32());
+            await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"id\":\"Soldebex_cmd1\",\"method\":\"thing.service.property.set\",\"params\":{\"setpoint\":42}}"));
+            Assert.Equal(200, (await ReadJsonAsync(stream)).GetProperty("code").GetInt32());
+            Assert.Equal(42, (await engine.CallAsync("device.state.get", new { sessionId })).GetProperty("values").GetProperty("setpoint").GetInt32());
 
-        var report = await engine.CallAsync("device.state.report", new { sessionId, batchId = "Soldebex_batch", commandId = "Soldebex_cmd1", reportId = "Soldebex_r1" });
-        Assert.Equal(report.GetProperty("logId").GetString(), report.GetProperty("frame").GetProperty("id").GetString());
-        Assert.Equal(42, (await ReadJsonAsync(stream)).GetProperty("setpoint").GetInt32());
-        Assert.Equal("JSON_DEVICE_REPORT_DUPLICATE", (await engine.CallFailsAsync("device.state.report", new { sessionId, batchId = "Soldebex_batch", commandId = "Soldebex_cmd1", reportId = "Soldebex_r1" })).Code);
+            var report = new { sessionId, batchId = "Soldebex_batch", commandId = "Soldebex_cmd1", reportId = "Soldebex_r1" };
+            var receipt = await engine.CallAsync("device.state.report", report);
+            Assert.Equal(receipt.GetProperty("logId").GetString(), receipt.GetProperty("frame").GetProperty("id").GetString());
+            Assert.Equal(42, (await ReadJsonAsync(stream)).GetProperty("setpoint").GetInt32());
+            Assert.Equal("JSON_DEVICE_REPORT_DUPLICATE", (await engine.CallFailsAsync("device.state.report", report)).Code);
 
-        var checkpoint = await engine.CallAsync("device.state.checkpoint.get", new { sessionId });
-        Assert.Equal("JSON_DEVICE_RESTORE_CONNECTED", (await engine.CallFailsAsync("device.state.restore", new { sessionId, checkpoint })).Code);
-        var copy = await CreateAsync(engine, "TCP", port, new { clientId = "SN-0001", jsonDevice = device });
-        Assert.Equal("JSON_DEVICE_CHECKPOINT_INVALID", (await engine.CallFailsAsync("device.state.restore", new { sessionId = copy, checkpoint })).Code);
+            checkpoint = await engine.CallAsync("device.state.checkpoint.get", new { sessionId });
+            Assert.Equal("JSON_DEVICE_RESTORE_CONNECTED", (await engine.CallFailsAsync("device.state.restore", new { sessionId, checkpoint })).Code);
+        }
+
+        await using (var engine = await TestSupport.StartEngineAsync(directory))
+        {
+            var restored = await engine.CallAsync("device.state.restore", new { sessionId, checkpoint });
+            Assert.Equal(42, restored.GetProperty("values").GetProperty("setpoint").GetInt32());
+            Assert.Equal("RESTORED_CHECKPOINT", restored.GetProperty("stateOrigin").GetString());
+        }
     }
 
     [Fact]
@@ -370,6 +378,111 @@ public sealed class EngineCoreTests
         Assert.Equal(1, (await engine.CallAsync("ota.state.get", new { sessionId })).GetProperty("handledCommands").GetInt32());
         await engine.CallAsync("session.disconnect", new { sessionId });
         await broker.StopAsync();
+    }
+
+    [Fact]
+    public async Task SessionAndGroupRequestsAreCheckedBeforeAnythingChanges()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        var sessionId = await CreateAsync(engine, "TCP", 7003);
+        Assert.Equal("REQUEST_INVALID", (await engine.CallFailsAsync("session.create", new { protocol = "TCP", persistent = true })).Code);
+        Assert.Equal("SESSION_CONFIG_INVALID", (await engine.CallFailsAsync("session.create", new { definition = new { name = "x", protocol = "TCP", port = 0 } })).Code);
+        Assert.Equal("SESSION_NOT_FOUND", (await engine.CallFailsAsync("session.connect", new { sessionId = "missing" })).Code);
+        Assert.Equal("SESSION_PIN_REQUIRED", (await engine.CallFailsAsync("session.setPinned", new { sessionId, pinned = "yes" })).Code);
+
+        var group = await engine.CallAsync("session.group.create", new { name = "Rack" });
+        var groupId = group.GetProperty("id").GetString();
+        Assert.Equal("SESSION_GROUP_NAME_CONFLICT", (await engine.CallFailsAsync("session.group.create", new { name = "rack" })).Code);
+        Assert.Equal("SESSION_GROUP_PROTECTED", (await engine.CallFailsAsync("session.group.delete", new { groupId = "system-ungrouped" })).Code);
+        var assigned = await engine.CallAsync("session.group.assign", new { sessionId, groupId });
+        Assert.False(assigned.TryGetProperty("ungroupedExpiresAt", out _));
+
+        // Deleting a group hands its sessions back to "ungrouped", which starts their 30-minute deadline.
+        Assert.Equal(1, (await engine.CallAsync("session.group.delete", new { groupId })).GetProperty("movedCount").GetInt32());
+        var session = Assert.Single((await engine.CallAsync("session.list")).EnumerateArray());
+        Assert.Equal("system-ungrouped", session.GetProperty("groupId").GetString());
+        Assert.True(session.GetProperty("ungroupedExpiresAt").GetDateTimeOffset() > DateTimeOffset.UtcNow.AddMinutes(29));
+    }
+
+    [Fact]
+    public async Task UngroupedSessionsAreDeletedOnceTheirDeadlinePasses()
+    {
+        TestSupport.UseDataDirectory(TestSupport.NewDirectory());
+        var clock = new ManualClock();
+        await using var engine = new SessionEngine(clock);
+        await engine.InitializeAsync();
+        var expiring = await CreateAsync(engine, "TCP", 7004);
+        await engine.CallAsync("session.group.assign", new { sessionId = expiring, groupId = "system-ungrouped" });
+        await CreateAsync(engine, "UDP", 7005);
+        var grouped = await CreateAsync(engine, "TCP", 7006);
+        await engine.CallAsync("session.group.assign", new { sessionId = grouped, groupId = "system-local-test" });
+
+        clock.Advance(TimeSpan.FromMinutes(29));
+        Assert.Equal(3, (await engine.CallAsync("session.list")).GetArrayLength());
+        clock.Advance(TimeSpan.FromMinutes(2));
+        var left = await engine.CallAsync("session.list");
+        Assert.Equal(grouped, Assert.Single(left.EnumerateArray()).GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public async Task ConnectFailuresFaultTheSessionAndSendsNeedAWorkingTransport()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        var sessionId = await CreateAsync(engine, "TCP", TestSupport.FreeTcpPort());
+        var failure = await engine.CallFailsAsync("session.connect", new { sessionId });
+        Assert.Equal("CONNECT_FAILED", failure.Code);
+        Assert.True(failure.Retryable);
+        var session = Assert.Single((await engine.CallAsync("session.list")).EnumerateArray());
+        Assert.Equal("faulted", session.GetProperty("state").GetString());
+        var test = await engine.CallAsync("session.testConnection", new { sessionId });
+        Assert.False(test.GetProperty("connected").GetBoolean());
+
+        Assert.Equal("TCP_CHUNKS_REQUIRED", (await engine.CallFailsAsync("tcp.sendChunks", new { sessionId, chunks = Array.Empty<string>() })).Code);
+        Assert.Equal("CAPABILITY_NOT_SUPPORTED", (await engine.CallFailsAsync("mqtt.subscribe", new { sessionId, topic = "a/b" })).Code);
+        Assert.Equal("CAPABILITY_NOT_SUPPORTED", (await engine.CallFailsAsync("ota.configure", new { sessionId })).Code);
+        Assert.Equal("CAPABILITY_NOT_SUPPORTED", (await engine.CallFailsAsync("device.state.get", new { sessionId })).Code);
+        Assert.Equal("COMMAND_NOT_SUPPORTED", (await engine.CallFailsAsync("modbus.start", new { sessionId })).Code);
+    }
+
+    [Fact]
+    public async Task AutoReplyRulesAndSchedulesAreValidatedBeforeTheyAreUsed()
+    {
+        await using var engine = await TestSupport.StartEngineAsync();
+        var sessionId = await CreateAsync(engine, "TCP", 7007);
+        Assert.Equal("AUTO_REPLY_REGEX_INVALID", (await engine.CallFailsAsync("autoReply.rule.save", new { sessionId, rule = new { matchMode = "PayloadRegex", matchValue = "(" } })).Code);
+        Assert.Equal("HEX_INVALID", (await engine.CallFailsAsync("autoReply.rule.save", new { sessionId, rule = new { responsePayload = "xyz", responseFormat = "Hex" } })).Code);
+        Assert.Equal("AUTO_REPLY_ROUTE_INVALID", (await engine.CallFailsAsync("autoReply.rule.save", new { sessionId, rule = new { useOriginalRoute = false } })).Code);
+        Assert.Equal("AUTO_REPLY_RULE_NOT_FOUND", (await engine.CallFailsAsync("autoReply.rule.delete", new { sessionId, ruleId = "none" })).Code);
+        var test = await engine.CallAsync("autoReply.test", new { sessionId, rule = new { matchMode = "TopicContains", matchValue = "DOWN" }, route = "dev/down", payload = "x" });
+        Assert.True(test.GetProperty("matched").GetBoolean());
+
+        Assert.Equal("SCHEDULE_RETRY_INVALID", (await engine.CallFailsAsync("schedule.save", new { sessionId, retryCount = 11 })).Code);
+        await engine.CallAsync("schedule.save", new { sessionId, intervalMs = 50, payload = "x" });
+        Assert.Equal("SCHEDULE_INTERVAL_INVALID", (await engine.CallFailsAsync("schedule.start", new { sessionId })).Code);
+
+        var device = await CreateAsync(engine, "TCP", 7008, new { clientId = "SN-2", jsonDevice = new { initialState = new { on = true } } });
+        Assert.Equal("JSON_DEVICE_AUTO_REPLY_CONFLICT", (await engine.CallFailsAsync("autoReply.save", new { sessionId = device, enabled = true, matchMode = "Any", responsePayload = "ok" })).Code);
+    }
+
+    [Fact]
+    public async Task ConfigImportAddsNewSessionsEachTimeAndRefusesUnknownVersions()
+    {
+        var file = Path.Combine(TestSupport.NewDirectory(), "config.json");
+        await using var engine = await TestSupport.StartEngineAsync();
+        var sessionId = await CreateAsync(engine, "MQTT", 1883, new { password = "never-exported" });
+        var group = await engine.CallAsync("session.group.create", new { name = "Bench" });
+        await engine.CallAsync("session.group.assign", new { sessionId, groupId = group.GetProperty("id").GetString() });
+        await engine.CallAsync("config.export", new { path = file });
+        Assert.DoesNotContain("never-exported", await File.ReadAllTextAsync(file));
+
+        await engine.CallAsync("config.import", new { path = file });
+        var sessions = (await engine.CallAsync("session.list")).EnumerateArray().ToList();
+        Assert.Equal(2, sessions.Select(item => item.GetProperty("id").GetString()).Distinct().Count());
+        Assert.All(sessions, item => Assert.Equal("Bench", item.GetProperty("groupName").GetString()));
+        Assert.Single((await engine.CallAsync("session.group.list")).EnumerateArray(), item => item.GetProperty("name").GetString() == "Bench");
+
+        await File.WriteAllTextAsync(file, "{\"schemaVersion\":1,\"sessions\":[]}");
+        Assert.Equal("CONFIG_VERSION_UNSUPPORTED", (await engine.CallFailsAsync("config.import", new { path = file })).Code);
     }
 
     // ---------- helpers ----------
@@ -434,6 +547,14 @@ public sealed class EngineCoreTests
     {
         using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>A clock the test moves by hand; timers still run on real time.</summary>
+    private sealed class ManualClock : TimeProvider
+    {
+        private DateTimeOffset _now = DateTimeOffset.UtcNow;
+        public override DateTimeOffset GetUtcNow() => _now;
+        public void Advance(TimeSpan by) => _now += by;
     }
 
     /// <summary>An HTTP server on 127.0.0.1 that answers every request with its method, path and body.</summary>
