@@ -134,6 +134,9 @@ public sealed class EngineCoreTests
         var confirmation = receipt.GetProperty("protocolConfirmation");
         Assert.Equal("PUBACK", confirmation.GetProperty("acknowledgementType").GetString());
         Assert.True(confirmation.GetProperty("isSuccess").GetBoolean());
+        Assert.Equal("MQTT_TOPIC_INVALID", (await engine.CallFailsAsync("message.send", new { sessionId, route = "lab/+/up", payload = "x" })).Code);
+        Assert.Equal("MQTT_TOPIC_REQUIRED", (await engine.CallFailsAsync("message.send", new { sessionId, payload = "x" })).Code);
+        Assert.Equal("MQTT_TOPIC_INVALID", (await engine.CallFailsAsync("mqtt.subscribe", new { sessionId, topic = "lab/#/down" })).Code);
 
         var generation = connected.GetProperty("connectionGeneration").GetInt64();
         await engine.CallAsync("mqtt.forceClose", new { sessionId });
@@ -143,6 +146,10 @@ public sealed class EngineCoreTests
             return session.GetProperty("state").GetString() == "connected" && session.GetProperty("connectionGeneration").GetInt64() > generation
                 && session.GetProperty("subscriptionGeneration").GetInt64() == session.GetProperty("connectionGeneration").GetInt64();
         });
+        // The subscription is restored on the new connection.
+        await broker.InjectApplicationMessage(new InjectedMqttApplicationMessage(
+            new MqttApplicationMessageBuilder().WithTopic("lab/dev-2/down").WithPayload("cmd").Build()));
+        await WaitForLogAsync(engine, sessionId, log => log.GetProperty("endpoint").GetString() == "lab/dev-2/down");
         await engine.CallAsync("session.disconnect", new { sessionId });
         await broker.StopAsync();
     }
