@@ -7,8 +7,6 @@ public interface IProtocolConnection : IAsyncDisposable
 {
     event EventHandler<ConnectionStateEventArgs>? StateChanged;
     event EventHandler<ProtocolMessageEventArgs>? MessageReceived;
-    ConnectionConfig Config { get; }
-    SessionState State { get; }
     bool IsConnected { get; }
     Task ConnectAsync(CancellationToken token = default);
     Task DisconnectAsync();
