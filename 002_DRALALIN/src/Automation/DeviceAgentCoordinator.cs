@@ -36,7 +36,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
         {
             var prepareRequest = DeviceAgentJson.Deserialize<PrepareAgentRequest>(parameters);
             DeviceAgentRequestValidation.ValidatePrepare(prepareRequest);
-            return await PrepareAsync(prepareRequest, token);
+            return await PrepareAsync(prepareRequest, parameters, token);
         }
         if (operation == "waitDownlink")
         {
@@ -53,11 +53,13 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
         return await ExecuteCommandAsync(operation, DeviceAgentJson.Deserialize<AgentCommandRequest>(parameters), token);
     }
 
-    private async Task<DeviceAgentEnvelope> PrepareAsync(PrepareAgentRequest request, CancellationToken token)
+    private async Task<DeviceAgentEnvelope> PrepareAsync(PrepareAgentRequest request, JsonElement parameters, CancellationToken token)
     {
         ValidateRequestId(request.RequestId);
         request.RunContext.Validate();
-        var requestSha256 = ComputeRequestSha256(request);
+        // The prepare request is hashed as sent: a parsed sessionDefinition gets a fresh id and
+        // creation time, so its hash would differ on every retransmission.
+        var requestSha256 = ComputeRequestSha256(parameters);
         // One gate per requestId serialises duplicate prepares, so a retransmission waits and then
         // reads the first result instead of creating a second agent. Gates are removed only on
         // dispose.
