@@ -223,6 +223,26 @@ public sealed class DeviceAgentTests
         Assert.Equal(agentId, (await second.CallAsync("device.agent.prepare", flow.PrepareRequest(new { protocol = "TCP", host = "127.0.0.1", port, autoReconnect = false }))).GetProperty("agentId").GetString());
     }
 
+    [Fact]
+    public async Task AnAlteredEvidencePackBlocksRecovery()
+    {
+        var data = TestSupport.NewDirectory();
+        string agentId;
+        AgentFlow flow;
+        await using (var first = await TestSupport.StartEngineAsync(data))
+        {
+            flow = new AgentFlow(first, WriteContract(Operations));
+            agentId = await flow.PrepareAsync(new { protocol = "TCP", host = "127.0.0.1", port = TestSupport.FreeTcpPort(), autoReconnect = false });
+        }
+        var prepare = Directory.GetFiles(Path.Combine(flow.PackDirectory(agentId), "commands")).Single();
+        await File.WriteAllTextAsync(prepare, (await File.ReadAllTextAsync(prepare)).Replace("SUCCESS", "FAILED"));
+        Assert.Contains(await DeviceEvidencePackWriter.VerifyIntegrityAsync(flow.PackDirectory(agentId), CancellationToken.None), error => error.Contains("0001-prepare.json"));
+
+        await using var second = await TestSupport.StartEngineAsync(data);
+        var refused = await second.CallFailsAsync("device.agent.get", new { agentId, requestId = "r-get", stageId = "s-get" });
+        Assert.Equal("ARTIFACT_INTEGRITY_FAILURE", refused.Code);
+    }
+
     private static string WriteContract(IEnumerable<string> operations)
     {
         var path = Path.Combine(TestSupport.NewDirectory(), "capture-contract.json");

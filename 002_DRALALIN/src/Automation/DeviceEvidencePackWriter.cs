@@ -245,10 +245,30 @@ public sealed class DeviceEvidencePackWriter
         return recovery;
     }
 
+    /// <summary>
+    /// Checks the last completed generation of a pack: every file the manifest lists is present
+    /// with its digest, and no other file is. While a commit is open, that generation is the one
+    /// its transaction saved, so files of the open commit are not counted against the pack.
+    /// </summary>
     public static async Task<IReadOnlyList<string>> VerifyIntegrityAsync(string directory, CancellationToken token)
     {
         var errors = new List<string>();
-        var manifestPath = Path.Combine(directory, ManifestFile);
+        var transactionsRoot = Path.Combine(directory, CommitDirectory);
+        var openBackup = Directory.Exists(transactionsRoot)
+            ? Directory.EnumerateDirectories(transactionsRoot, "tx-*")
+                .Where(transaction => File.Exists(Path.Combine(transaction, TransactionFile)) && !File.Exists(Path.Combine(transaction, "commit.complete")))
+                .Select(transaction => Path.Combine(transaction, "backup"))
+                .FirstOrDefault()
+            : null;
+        // A pack whose first commit is still open has no completed generation to check yet.
+        if (openBackup is not null && !File.Exists(Path.Combine(openBackup, ManifestFile)))
+        {
+            return errors;
+        }
+        string Current(string relative) => openBackup is not null && MutableFiles.Contains(relative)
+            ? Resolve(openBackup, relative)
+            : Resolve(directory, relative);
+        var manifestPath = Current(ManifestFile);
         if (!File.Exists(manifestPath))
         {
             errors.Add(ManifestFile + " is missing.");
@@ -278,7 +298,7 @@ public sealed class DeviceEvidencePackWriter
         {
             listed.Add(entry.Path);
             string path;
-            try { path = Resolve(directory, entry.Path); }
+            try { path = Current(entry.Path); }
             catch (EngineException error) { errors.Add(error.Message); continue; }
             if (!File.Exists(path))
             {
@@ -291,9 +311,12 @@ public sealed class DeviceEvidencePackWriter
                 errors.Add("Evidence file was modified: " + entry.Path + ".");
             }
         }
-        foreach (var file in EnumeratePackFiles(directory))
+        if (openBackup is null)
         {
-            if (!listed.Contains(file)) errors.Add("Unlisted evidence file: " + file + ".");
+            foreach (var file in EnumeratePackFiles(directory))
+            {
+                if (!listed.Contains(file)) errors.Add("Unlisted evidence file: " + file + ".");
+            }
         }
         return errors;
     }
