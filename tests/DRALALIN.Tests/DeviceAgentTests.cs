@@ -190,37 +190,40 @@ public sealed class DeviceAgentTests
     }
 
     [Fact]
-    public async Task AnInterruptedCommitIsRolledBackAndRecordedAfterARestart()
+    public async Task AnInterruptedCommitIsRolledBackAndTheAgentGoesOnAfterARestart()
     {
         var data = TestSupport.NewDirectory();
         var contract = WriteContract(Operations);
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var definition = new { protocol = "TCP", host = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port, autoReconnect = false };
         string agentId;
         AgentFlow flow;
-        var port = TestSupport.FreeTcpPort();
         await using (var first = await TestSupport.StartEngineAsync(data))
         {
             flow = new AgentFlow(first, contract);
-            agentId = await flow.PrepareAsync(new { protocol = "TCP", host = "127.0.0.1", port, autoReconnect = false });
+            agentId = await flow.PrepareAsync(definition);
         }
-        // A runtime dies in the middle of a publish: its commit began and wrote a payload, and the
-        // lock went with the process.
+        // The runtime died in the middle of a connect: its commit had begun and written a
+        // diagnostic, and the commit lock went with the process.
         var context = JsonSerializer.Deserialize<DeviceRunContext>(JsonSerializer.Serialize(RunContext), DRALALINJson.Options)!;
         var contractSha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(contract))).ToLowerInvariant();
         var dying = new DeviceEvidencePackWriter(flow.EvidenceRoot, agentId, context, context.ComputeSha256(), contract, contractSha, new System.Text.Json.Nodes.JsonObject());
-        var commit = await dying.BeginCommitAsync("publish", "r-lost", "00", CancellationToken.None);
-        await dying.WritePayloadAsync("send-attempt", "publish", "lost"u8.ToArray(), "Text", new { }, CancellationToken.None);
+        var commit = await dying.BeginCommitAsync("connect", "r-connect", "00", CancellationToken.None);
+        await dying.WriteDiagnosticAsync("half-written", new { }, CancellationToken.None);
         commit.ReleaseForRecovery();
 
         await using var second = await TestSupport.StartEngineAsync(data);
-        var get = await second.CallAsync("device.agent.get", new { agentId, requestId = "r-get", stageId = "s-get" });
-        Assert.Equal("SUCCESS", get.GetProperty("status").GetString());
-        // The publish may have reached the peer, so the agent is blocked rather than restarted.
-        Assert.Equal("BLOCKED", get.GetProperty("output").GetProperty("state").GetString());
-        var archive = get.GetProperty("diagnosticRefs").EnumerateArray().Select(item => item.GetString()!).Single(item => item.Contains("commit-recovery"));
-        Assert.Contains("r-lost", await File.ReadAllTextAsync(Path.Combine(flow.PackDirectory(agentId), archive)));
-        Assert.Empty(await DeviceEvidencePackWriter.VerifyIntegrityAsync(flow.PackDirectory(agentId), CancellationToken.None));
         // The same prepare sent again finds the persisted agent instead of making a second one.
-        Assert.Equal(agentId, (await second.CallAsync("device.agent.prepare", flow.PrepareRequest(new { protocol = "TCP", host = "127.0.0.1", port, autoReconnect = false }))).GetProperty("agentId").GetString());
+        Assert.Equal(agentId, (await second.CallAsync("device.agent.prepare", flow.PrepareRequest(definition))).GetProperty("agentId").GetString());
+        var connect = await second.CallAsync("device.agent.connect", new { agentId, requestId = "r-connect", stageId = "s-connect" });
+        Assert.True(connect.GetProperty("status").GetString() == "SUCCESS", connect.GetRawText());
+        using var accepted = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        var archive = connect.GetProperty("diagnosticRefs").EnumerateArray().Select(item => item.GetString()!).Single(item => item.Contains("commit-recovery"));
+        var recovered = await File.ReadAllTextAsync(Path.Combine(flow.PackDirectory(agentId), archive));
+        Assert.Contains("r-connect", recovered);
+        Assert.Contains("half-written", recovered);
+        await flow.AssertPackHoldsAsync(agentId, ["prepare", "connect"]);
     }
 
     [Fact]
