@@ -492,11 +492,9 @@ public sealed class DeviceEvidencePackWriter
         _manifest = File.Exists(manifestPath)
             ? JsonSerializer.Deserialize<PackManifest>(File.ReadAllBytes(manifestPath), DeviceAgentJson.StrictOptions) ?? new PackManifest()
             : new PackManifest();
-        _sequence = _manifest.Files
-            .Select(entry => Path.GetFileName(entry.Path))
-            .Select(name => name.Length > 4 && int.TryParse(name[..4], out var value) ? value : 0)
-            .DefaultIfEmpty(0)
-            .Max();
+        _sequence = LastSequence(_manifest);
+        // A rolled-back commit may have taken the ownership record with it.
+        _ownershipWritten = false;
         foreach (var entry in _manifest.Files
                      .Where(entry => entry.Path.StartsWith("commands/", StringComparison.Ordinal))
                      .OrderBy(entry => entry.Path, StringComparer.Ordinal))
@@ -519,6 +517,17 @@ public sealed class DeviceEvidencePackWriter
     }
 
     private int NextSequence() => ++_sequence;
+
+    /// <summary>
+    /// Commands, payloads and diagnostics are numbered in one sequence, written as the file
+    /// name's leading digits.
+    /// </summary>
+    private static int LastSequence(PackManifest manifest)
+        => manifest.Files
+            .Select(entry => Path.GetFileName(entry.Path).Split('-')[0])
+            .Select(prefix => int.TryParse(prefix, out var value) ? value : 0)
+            .DefaultIfEmpty(0)
+            .Max();
 
     private static async Task<EvidenceCommitRecovery?> RollBackTransactionsAsync(string agentDirectory, CancellationToken token)
     {
@@ -571,10 +580,7 @@ public sealed class DeviceEvidencePackWriter
             if (manifest is not null)
             {
                 // The rolled-back files are listed by digest only; their content is not kept.
-                var next = manifest.Files
-                    .Select(entry => Path.GetFileName(entry.Path))
-                    .Select(name => name.Length > 4 && int.TryParse(name[..4], out var value) ? value : 0)
-                    .DefaultIfEmpty(0).Max() + 1;
+                var next = LastSequence(manifest) + 1;
                 archive = $"diagnostics/{next:D4}-commit-recovery.json";
                 var bytes = JsonSerializer.SerializeToUtf8Bytes(new
                 {
