@@ -21,7 +21,9 @@ public sealed class DeviceEvidencePackWriter
     public static Task RecoverInterruptedPrepareCommitsAsync(string evidenceRoot, string requestId, string requestSha256, CancellationToken token) => throw new NotImplementedException();
     public static Task<EvidenceCommitRecovery?> RecoverInterruptedCommitAsync(string agentId, string evidenceRoot, CancellationToken token) => throw new NotImplementedException();
     public static Task<IReadOnlyList<string>> VerifyIntegrityAsync(string directory, CancellationToken token) => throw new NotImplementedException();
-    public static object DescribeFrame(LogRecord frame) => throw new NotImplementedException();
-    public static object DescribeStateReport(JsonDeviceStateReportReceipt receipt) => throw new NotImplementedException();
+    // TEMPORARY (automation branch only): a minimal description so scenario runs proceed until the
+    // owner of this placeholder lands the real class.
+    public static object DescribeFrame(LogRecord frame) => new { frame.Id, frame.Timestamp, frame.Direction, frame.Protocol, frame.SessionId, frame.Endpoint, frame.Source, frame.Format, payloadHex = Convert.ToHexString(frame.PayloadBytes), frame.Status };
+    public static object DescribeStateReport(JsonDeviceStateReportReceipt receipt) => new { receipt.SessionId, receipt.BatchId, receipt.CommandId, receipt.ReportId, receipt.ExecutionCount, receipt.ExecutedAt };
     public static Task WriteRuntimeShutdownVerificationAsync(string directory, int runtimeProcessId, CancellationToken token) => throw new NotImplementedException();
 }
