@@ -23,11 +23,11 @@ public static class HttpDeviceCapabilityProbe
         await runtime.ConnectAsync(token);
         var methodProbe = (HttpDeviceResponse)await runtime.ExecuteAsync("http.request", JsonSerializer.SerializeToElement(new { method = "PUT", path = "/probe", body = new { clientId = definition.ClientId } }), token);
         if (methodProbe.StatusCode != 200) throw new InvalidOperationException("HTTP method probe failed");
-        _ = await runtime.ExecuteAsync("http.multipart", JsonSerializer.SerializeToElement(new { path = "/event", fields = new { client_id = definition.ClientId }, files = new[] { new { fileName = "Soldebex_probe.bin", contentType = "application/octet-stream", dataBase64 = Convert.ToBase64String(new byte[] { 1, 2, 3 }) } } }), token);
+        _ = await runtime.ExecuteAsync("http.multipart", JsonSerializer.SerializeToElement(new { path = "/event", fields = new { client_id = definition.ClientId }, files = new[] { new { filename = "Soldebex_probe.bin", contentType = "application/octet-stream", base64 = Convert.ToBase64String(new byte[] { 1, 2, 3 }) } } }), token);
         var command = JsonSerializer.SerializeToElement(await runtime.ExecuteAsync("http.rociot.step", default, token));
         // Exactly five calls are expected: the PUT, the multipart upload and three made by the
         // command step. Any retry or skipped call changes the count.
-        if (command.GetProperty("status").GetString() != "RESULT_SENT" || handler.Calls != 5) throw new InvalidOperationException("HTTP command/result probe failed");
+        if (command.GetProperty("State").GetString() != "RESULT_SENT" || handler.Calls != 5) throw new InvalidOperationException("HTTP command/result probe failed");
         await runtime.DisconnectAsync(token);
         if (runtime.Snapshot.State != "disconnected") throw new InvalidOperationException("HTTP resource cleanup probe failed");
     }

@@ -37,7 +37,7 @@ internal static class Iec103CapabilityProbe
         {
             var bytes = Iec103Codec.Variable(control, 1, asdu); if (stream is not null) await stream.WriteAsync(bytes, deadline.Token); else await udp.SendAsync(bytes, endpoint!, deadline.Token);
         }
-        await runtime.ExecuteAsync("iec103.emitEvent", JsonSerializer.SerializeToElement(new { typeId = 160, informationNumber = 1 }), deadline.Token);
+        await runtime.ExecuteAsync("iec103.emitEvent", JsonSerializer.SerializeToElement(new { functionType = 160, informationNumber = 1 }), deadline.Token);
         var spont = await ReadFrameAsync(); if (spont.Asdu.Length != 12 || spont.Asdu[0] != 1 || spont.Asdu[2] != 1) throw new InvalidOperationException("IEC103 event probe failed.");
         // The control field goes from 0x53 to 0x73 on the next command, toggling the frame count
         // bit. Three frames come back, and only the second is checked: cause 0x14, DCO 2, RII 42.

@@ -57,7 +57,7 @@ internal static class PassiveRtuCapabilityProbe
             await stream.ReadExactlyAsync(readback, deadline.Token);
             if (!readback.SequenceEqual(Rtu([1, 3, 2, 0, 42])))
                 throw new InvalidOperationException("RTU wire readback did not prove FC06 state.");
-            var register = JsonSerializer.SerializeToElement(await runtime.ExecuteAsync("modbus.readRegisters", JsonSerializer.SerializeToElement(new { table = "HoldingRegisters", address = 8, count = 1 }), deadline.Token));
+            var register = JsonSerializer.SerializeToElement(await runtime.ExecuteAsync("modbus.readRegisters", JsonSerializer.SerializeToElement(new { area = "HoldingRegisters", start = 8, count = 1 }), deadline.Token));
             if (register.GetProperty("values")[0].GetInt32() != 42)
                 throw new InvalidOperationException("RTU register state differs from wire readback.");
             await runtime.DisconnectAsync(deadline.Token);

@@ -382,8 +382,8 @@ public static class RuntimeCapabilityProbe
         {
             var configured = JsonSerializer.SerializeToElement(await runtime.ExecuteAsync("dlt645.writeAuthorization.set", JsonSerializer.SerializeToElement(new
             {
-                password = Convert.ToHexString(writePassword),
-                operatorCode = Convert.ToHexString(operatorCode)
+                passwordHex = Convert.ToHexString(writePassword),
+                operatorCodeHex = Convert.ToHexString(operatorCode)
             }), deadline.Token), DRALALINJson.Options);
             if (!configured.GetProperty("configured").GetBoolean())
                 throw new InvalidOperationException("DL/T 645 write authorization configuration was not confirmed.");
@@ -550,16 +550,14 @@ public static class RuntimeCapabilityProbe
         if (commandResponse.RootElement.GetProperty("id").GetString() != "Soldebex_probe_command" ||
             commandResponse.RootElement.GetProperty("data").GetProperty("Soldebex_setpoint").GetInt32() != 42)
             throw new InvalidOperationException("JSON command was not executed by the loopback device.");
-        // With an empty payload, the posted report must still carry the current state: setpoint 42
+        // The request carries no payload; the posted report must carry the current state: setpoint 42
         // from the command and temperature 21 from the initial state.
         var receipt = (JsonDeviceStateReportReceipt)await runtime.ExecuteAsync("device.state.report", JsonSerializer.SerializeToElement(new
         {
             sessionId = runtime.Definition.Id,
             batchId = "Soldebex_probe_batch",
             commandId = "Soldebex_probe_command",
-            reportId = "Soldebex_probe_report",
-            payload = "",
-            delayMs = 0
+            reportId = "Soldebex_probe_report"
         }), deadline.Token);
         var postedBytes = await ReadJsonValueAsync(stream, deadline.Token);
         // Single throws unless exactly one logged message has the receipt's LogId.
@@ -568,7 +566,7 @@ public static class RuntimeCapabilityProbe
         var root = document.RootElement;
         int Value(string name) => format switch
         {
-            "JSON_ARRAY" => root.GetProperty("data").EnumerateArray().Single(item => item.GetProperty("id").GetString() == name).GetProperty("value").GetInt32(),
+            "JSON_ARRAY" => root.GetProperty("fields").EnumerateArray().Single(item => item.GetProperty("key").GetString() == name).GetProperty("value").GetInt32(),
             "ALINK_JSON" => root.GetProperty("params").GetProperty(name).GetInt32(),
             _ => root.GetProperty(name).GetInt32()
         };
@@ -664,18 +662,17 @@ public static class RuntimeCapabilityProbe
             sessionId = runtime.Definition.Id,
             batchId = "Soldebex_probe_batch",
             commandId = "Soldebex_probe_command",
-            reportId = "Soldebex_probe_udp_report",
-            payload = "",
-            delayMs = 0
+            reportId = "Soldebex_probe_udp_report"
         }), deadline.Token);
         var posted = await peer.ReceiveAsync(deadline.Token);
         var postedMessage = messages.Single(message => message.Id == receipt.LogId);
         using var document = JsonDocument.Parse(posted.Buffer);
         var root = document.RootElement;
-        // Values come from the data entries for JSON_ARRAY, from params for ALINK_JSON, and from
-        // the top-level object otherwise. ToDictionary throws if a name repeats.
+        // Values come from the key/value entries under "fields" for JSON_ARRAY (the layout
+        // JsonDeviceReportEncoding writes), from params for ALINK_JSON, and from the top-level
+        // object otherwise. ToDictionary throws if a name repeats.
         var values = format == "JSON_ARRAY"
-            ? root.GetProperty("data").EnumerateArray().ToDictionary(item => item.GetProperty("id").GetString()!, item => item.GetProperty("value"))
+            ? root.GetProperty("fields").EnumerateArray().ToDictionary(item => item.GetProperty("key").GetString()!, item => item.GetProperty("value"))
             : (format == "ALINK_JSON" ? root.GetProperty("params") : root).EnumerateObject().ToDictionary(pair => pair.Name, pair => pair.Value);
         if (!posted.Buffer.SequenceEqual(postedMessage.Payload) || postedMessage.Source != "DeviceStateReport" ||
             root.GetProperty("clientId").GetString() != runtime.Definition.ClientId || receipt.DeviceClientId != runtime.Definition.ClientId || values["Soldebex_setpoint"].GetInt32() != 42 ||

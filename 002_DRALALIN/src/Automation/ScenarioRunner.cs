@@ -184,7 +184,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
             foreach (var subscription in definition.Subscriptions) subscription.Topic = Interpolate(subscription.Topic, state.Variables);
             if (definition.JsonDevice is not null) definition.JsonDevice.ResponseRoute = Interpolate(definition.JsonDevice.ResponseRoute, state.Variables);
             if (string.Equals(definition.Protocol, "UDP", StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(spec.PortVariable)) definition.UdpTargetPort = definition.Port;
-            using var created = JsonDocument.Parse(JsonSerializer.Serialize(await _engine.ExecuteAsync("session.create", AutomationJson.Element(new { definition.Name, definition.Protocol, connect = false, persistent = string.Equals(spec.Isolation, "persistent", StringComparison.OrdinalIgnoreCase), definition }), token), DRALALINJson.Options));
+            using var created = JsonDocument.Parse(JsonSerializer.Serialize(await _engine.ExecuteAsync("session.create", AutomationJson.Element(new { definition.Name, definition.Protocol, connect = false, persist = string.Equals(spec.Isolation, "persistent", StringComparison.OrdinalIgnoreCase), definition }), token), DRALALINJson.Options));
             var id = created.RootElement.GetProperty("session").GetProperty("id").GetString()!; state.SessionMap[alias] = id; state.OwnedSessions[id] = 0; if (!string.Equals(spec.Isolation, "persistent", StringComparison.OrdinalIgnoreCase)) state.TemporarySessions.Add(id);
         }
     }
@@ -207,7 +207,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
         var result = new StepResult { StartedAt = _engine.Clock.GetLocalNow(), StepId = step.Id, Action = step.Action, CorrelationId = string.IsNullOrWhiteSpace(step.CorrelationId) ? Guid.NewGuid().ToString("N") : Interpolate(step.CorrelationId, state.Variables) };
         lock (state.Gate) state.Run.Steps.Add(result);
         state.Variables["correlationId"] = result.CorrelationId; state.Variables["correlation." + step.Id] = result.CorrelationId;
-        Emit(state, "run.step.started", null, new { state.Run.RunId, step.Id, step.Action, result.CorrelationId });
+        Emit(state, "run.step.started", null, new { state.Run.RunId, stepId = step.Id, step.Action, result.CorrelationId });
         var stopwatch = Stopwatch.StartNew(); Exception? finalError = null; object? output = null;
         var retries = Interpolate(step.Action, state.Variables) == "device.state.report" ? 0 : step.Retries;
         for (var attempt = 0; attempt <= retries; attempt++)
@@ -235,7 +235,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
         lock (state.Gate) { if (finalError is null) state.Run.PassedSteps++; else state.Run.FailedSteps++; }
         await _store.SaveStepAsync(state.Run.RunId, result, CancellationToken.None);
         await SafeSaveRunAsync(state);
-        Emit(state, "run.step.completed", null, new { state.Run.RunId, step = result });
+        Emit(state, "run.step.completed", null, new { state.Run.RunId, result });
         return finalError is null;
     }
 

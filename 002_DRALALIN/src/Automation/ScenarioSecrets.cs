@@ -115,8 +115,9 @@ internal static class ScenarioSecrets
                 {
                     var text = Text(pair.Value);
                     // References are kept so the masked YAML can still run with supplied values. A
-                    // number under a sensitive name also becomes the string mask.
-                    if (text is not null && !IsReference(text)) { obj[pair.Key] = Redacted; continue; }
+                    // number under a sensitive name also becomes the string mask. Empty text holds no
+                    // secret and stays empty, so a saved definition's blank authCode can still run.
+                    if (!string.IsNullOrEmpty(text) && !IsReference(text)) { obj[pair.Key] = Redacted; continue; }
                 }
                 if (pair.Value is JsonValue value && value.TryGetValue<string>(out var stringValue)) obj[pair.Key] = RedactString(stringValue, secrets);
                 else RedactNode(pair.Value!, secrets, propertySensitive);
@@ -129,7 +130,7 @@ internal static class ScenarioSecrets
                 if (sensitive)
                 {
                     var text = Text(array[index]);
-                    if (text is not null && !IsReference(text)) { array[index] = Redacted; continue; }
+                    if (!string.IsNullOrEmpty(text) && !IsReference(text)) { array[index] = Redacted; continue; }
                 }
                 if (array[index] is JsonValue value && value.TryGetValue<string>(out var stringValue)) array[index] = RedactString(stringValue, secrets);
                 else RedactNode(array[index]!, secrets, sensitive);

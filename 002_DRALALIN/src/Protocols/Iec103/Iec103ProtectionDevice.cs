@@ -47,7 +47,7 @@ public sealed class Iec103ProtectionDevice
     {
         get { lock (_gate) return new
         {
-            Executions = _executions,
+            ExecutionCount = _executions,
             Points = _points.Values.Select(point => new { point.FunctionType, point.InformationNumber, point.Value, point.Writable }).ToArray()
         }; }
     }
