@@ -107,7 +107,10 @@ public sealed class AutomationTests
     {
         await using var engine = await TestSupport.StartEngineAsync();
         var compiled = await engine.CallAsync("scenario.compile", new { yaml = Echo("hello") });
-        Assert.Equal("sequence", compiled.GetProperty("flow").GetProperty("kind").GetString());
+        var flow = compiled.GetProperty("flow");
+        Assert.Equal("sequence", flow.GetProperty("kind").GetString());
+        Assert.Equal(["connect", "send_hello", "wait_reply"], flow.GetProperty("children").EnumerateArray().Select(x => x.GetProperty("id").GetString()));
+        Assert.Equal("message.send", flow.GetProperty("children")[1].GetProperty("step").GetProperty("action").GetString());
         Assert.Contains("send_hello", compiled.GetProperty("canonicalYaml").GetString());
 
         var withPassword = Echo("hello").Replace("      autoReconnect: false", "      autoReconnect: false\n      password: Soldebex_s3cret");

@@ -28,7 +28,14 @@ public sealed record AssertionBatchResult(bool Passed, IReadOnlyList<AssertionRe
 
 /// <summary>
 /// Kind is set by each derived record, "action" or "sequence", and is never passed in by callers.
+/// The derived types are listed so scenario.compile returns the whole tree, not only the root's
+/// base fields.
 /// </summary>
+[System.Text.Json.Serialization.JsonDerivedType(typeof(ActionNode))]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(SequenceNode))]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(ParallelNode))]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(RepeatNode))]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(ConditionNode))]
 public abstract record FlowNode(string Id, string Kind, bool Enabled);
 
 public sealed record ActionNode(string Id, bool Enabled, TestStep Step) : FlowNode(Id, "action", Enabled);
