@@ -40,8 +40,6 @@ public sealed class AutomationTests
             action: message.wait
             session: dev
             timeoutMs: 3000
-            parameters:
-              direction: in
             assertions:
               - selector: payload.text
                 operator: contains

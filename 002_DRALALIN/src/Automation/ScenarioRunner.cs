@@ -279,7 +279,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
         {
             var store = Convert.ToString(step.Parameters.GetValueOrDefault("storeAs")) ?? string.Empty;
             if (string.IsNullOrWhiteSpace(store)) throw new EngineException("MESSAGE_CAPTURE_STORE", "message.capture 必须填写 storeAs。");
-            var direction = Convert.ToString(step.Parameters.GetValueOrDefault("direction")) ?? "in";
+            var direction = Convert.ToString(step.Parameters.GetValueOrDefault("direction") ?? "in");
             var captureRoute = Interpolate(step.Route ?? step.Topic ?? string.Empty, state.Variables);
             var futureOnly = step.Parameters.TryGetValue("futureOnly", out var future) &&
                 bool.TryParse(Convert.ToString(future), out var parsedFuture) && parsedFuture;
@@ -300,7 +300,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
                 string.Equals(x.Type, "notReceivedWithin", StringComparison.OrdinalIgnoreCase));
             try
             {
-                return await WaitForLogAsync(sessionId, Interpolate(step.Route ?? step.Topic ?? string.Empty, state.Variables), Convert.ToString(step.Parameters.GetValueOrDefault("direction")) ?? "in",
+                return await WaitForLogAsync(sessionId, Interpolate(step.Route ?? step.Topic ?? string.Empty, state.Variables), Convert.ToString(step.Parameters.GetValueOrDefault("direction") ?? "in"),
                     step.TimeoutMs, token, state.Inbox, unique,
                     match: step.Parameters.TryGetValue("match", out var match) ? AutomationJson.Element(InterpolateParameterValue(match, state.Variables) ?? new { }) : null);
             }
