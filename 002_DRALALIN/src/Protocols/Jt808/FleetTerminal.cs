@@ -176,7 +176,7 @@ internal sealed class FleetTerminal : IAsyncDisposable
     /// delimiter is buffered at all, everything buffered is dropped. A frame is kept pending until
     /// its closing delimiter arrives.
     /// </summary>
-    private static bool TryTakeFrame(List<byte> pending, out byte[] frame)
+    internal static bool TryTakeFrame(List<byte> pending, out byte[] frame)
     {
         frame = [];
         var start = pending.IndexOf((byte)0x7e);

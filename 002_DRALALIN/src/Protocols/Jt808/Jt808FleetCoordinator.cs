@@ -201,7 +201,17 @@ public sealed class Jt808FleetCoordinator : IAsyncDisposable
                 {
                     case "heartbeat": await terminal.SendAsync(0x0002, Array.Empty<byte>(), token).ConfigureAwait(false); Interlocked.Increment(ref _sent); break;
                     case "location": await terminal.SendLocationAsync(_options, token).ConfigureAwait(false); Interlocked.Increment(ref _sent); break;
-                    case "reconnect": await terminal.ConnectAsync(token).ConfigureAwait(false); await terminal.SendRegistrationAsync(token).ConfigureAwait(false); break;
+                    case "reconnect":
+                        // A failed heartbeat and location each queue a reconnect; the one that
+                        // finds the terminal connected again has nothing left to do. A successful
+                        // reconnect restarts the heartbeat and location chains instead of
+                        // queuing itself again.
+                        if (terminal.Connected) continue;
+                        await terminal.ConnectAsync(token).ConfigureAwait(false);
+                        await terminal.SendRegistrationAsync(token).ConfigureAwait(false);
+                        Schedule(new("heartbeat", terminal, Stopwatch.GetTimestamp()), TimeSpan.FromSeconds(_options.HeartbeatSeconds));
+                        Schedule(new("location", terminal, Stopwatch.GetTimestamp()), TimeSpan.FromMilliseconds(_options.LocationIntervalMs));
+                        continue;
                 }
                 Reschedule(action);
             }
