@@ -77,25 +77,26 @@ public sealed class Jt808Tests
         await engine.CallAsync("jt808.fleet.start", new
         {
             host = "127.0.0.1", port = platform.Port, version = "2013", terminalCount = 3, basePhone = "018900000000",
-            connectPerSecond = 100, locationIntervalMs = 500, heartbeatSeconds = 5
+            connectPerSecond = 5, locationIntervalMs = 500, heartbeatSeconds = 5
         });
+        // Paused while still connecting: terminals register and authenticate, but report nothing,
+        // and the pause outlasts the end of connecting.
+        Assert.Equal("paused", (await engine.CallAsync("jt808.fleet.pause")).GetProperty("status").GetString());
         await WaitUntilAsync(async () =>
         {
             var fleet = await engine.CallAsync("jt808.fleet.get");
-            return fleet.GetProperty("registered").GetInt32() == 3 && fleet.GetProperty("authenticated").GetInt32() == 3 &&
-                   fleet.GetProperty("acknowledged").GetInt64() >= 3;
+            return fleet.GetProperty("registered").GetInt32() == 3 && fleet.GetProperty("authenticated").GetInt32() == 3;
         });
+        await Task.Delay(600);
+        Assert.Equal("paused", (await engine.CallAsync("jt808.fleet.get")).GetProperty("status").GetString());
+        Assert.Equal(0, platform.Count(0x0200));
         Assert.Equal(3, platform.Count(0x0102));
+
+        Assert.Equal("running", (await engine.CallAsync("jt808.fleet.resume")).GetProperty("status").GetString());
+        await WaitUntilAsync(async () => (await engine.CallAsync("jt808.fleet.get")).GetProperty("acknowledged").GetInt64() >= 3);
         var terminal = await engine.CallAsync("jt808.fleet.terminal.get", new { terminalId = "018900000001" });
         Assert.True(terminal.GetProperty("authenticated").GetBoolean());
-
-        Assert.Equal("paused", (await engine.CallAsync("jt808.fleet.pause")).GetProperty("status").GetString());
-        await Task.Delay(100);
-        var count = platform.Count(0x0200);
-        await Task.Delay(700);
-        Assert.Equal(count, platform.Count(0x0200));
-        Assert.Equal("running", (await engine.CallAsync("jt808.fleet.resume")).GetProperty("status").GetString());
-        await platform.WaitForAsync(0x0200, _ => platform.Count(0x0200) > count);
+        Assert.True(terminal.GetProperty("sent").GetInt64() >= 3);
 
         var stopped = await engine.CallAsync("jt808.fleet.stop");
         Assert.Equal("stopped", stopped.GetProperty("status").GetString());

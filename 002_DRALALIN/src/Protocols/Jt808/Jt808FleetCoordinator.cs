@@ -143,8 +143,8 @@ public sealed class Jt808FleetCoordinator : IAsyncDisposable
             await Task.Delay(cadence, token).ConfigureAwait(false);
         }
         // Becomes running only after every terminal has been attempted. Cancellation throws from
-        // the delay and skips this.
-        _status = "running";
+        // the delay and skips this. A pause during connecting stays in force.
+        _status = _paused ? "paused" : "running";
         Publish("jt808.fleet.updated", null, Snapshot());
     }
 
