@@ -107,7 +107,8 @@ public sealed class Jt808Tests
     public async Task FleetTerminalThatFailedToConnectRegistersOnceAndReportsAfterReconnect()
     {
         // The platform comes up only after the first connect failed, so the terminal goes through
-        // a reconnect; afterwards it must report locations, not re-register every 3 s.
+        // a reconnect; afterwards it must report locations, not re-register every 3 s. With only
+        // the far-off reconnect queued, the scheduler must still wake for newly queued actions.
         var port = TestSupport.FreeTcpPort();
         await using var engine = await TestSupport.StartEngineAsync();
         await engine.CallAsync("jt808.fleet.start", new { host = "127.0.0.1", port, version = "2013", terminalCount = 1, locationIntervalMs = 500, connectTimeoutMs = 500 });

@@ -163,8 +163,9 @@ public sealed class Jt808FleetCoordinator : IAsyncDisposable
             if (wait > TimeSpan.Zero)
             {
                 // Wakes early on a new Schedule call, because the new action may be due before the
-                // one peeked. The continue peeks again rather than dispatching.
-                await Task.WhenAny(_scheduleSignal.WaitAsync(token), Task.Delay(wait, token)).ConfigureAwait(false);
+                // one peeked. The continue peeks again rather than dispatching. A timed wait leaves
+                // no waiter behind to swallow the next Schedule's signal.
+                await _scheduleSignal.WaitAsync(wait, token).ConfigureAwait(false);
                 continue;
             }
             lock (_scheduleGate)
