@@ -143,8 +143,8 @@ public sealed class Jt808FleetCoordinator : IAsyncDisposable
             await Task.Delay(cadence, token).ConfigureAwait(false);
         }
         // Becomes running only after every terminal has been attempted. Cancellation throws from
-        // the delay and skips this.
-        _status = "running";
+        // the delay and skips this. A pause during connecting stays in force.
+        _status = _paused ? "paused" : "running";
         Publish("jt808.fleet.updated", null, Snapshot());
     }
 
@@ -163,8 +163,9 @@ public sealed class Jt808FleetCoordinator : IAsyncDisposable
             if (wait > TimeSpan.Zero)
             {
                 // Wakes early on a new Schedule call, because the new action may be due before the
-                // one peeked. The continue peeks again rather than dispatching.
-                await Task.WhenAny(_scheduleSignal.WaitAsync(token), Task.Delay(wait, token)).ConfigureAwait(false);
+                // one peeked. The continue peeks again rather than dispatching. A timed wait leaves
+                // no waiter behind to swallow the next Schedule's signal.
+                await _scheduleSignal.WaitAsync(wait, token).ConfigureAwait(false);
                 continue;
             }
             lock (_scheduleGate)
@@ -201,7 +202,17 @@ public sealed class Jt808FleetCoordinator : IAsyncDisposable
                 {
                     case "heartbeat": await terminal.SendAsync(0x0002, Array.Empty<byte>(), token).ConfigureAwait(false); Interlocked.Increment(ref _sent); break;
                     case "location": await terminal.SendLocationAsync(_options, token).ConfigureAwait(false); Interlocked.Increment(ref _sent); break;
-                    case "reconnect": await terminal.ConnectAsync(token).ConfigureAwait(false); await terminal.SendRegistrationAsync(token).ConfigureAwait(false); break;
+                    case "reconnect":
+                        // A failed heartbeat and location each queue a reconnect; the one that
+                        // finds the terminal connected again has nothing left to do. A successful
+                        // reconnect restarts the heartbeat and location chains instead of
+                        // queuing itself again.
+                        if (terminal.Connected) continue;
+                        await terminal.ConnectAsync(token).ConfigureAwait(false);
+                        await terminal.SendRegistrationAsync(token).ConfigureAwait(false);
+                        Schedule(new("heartbeat", terminal, Stopwatch.GetTimestamp()), TimeSpan.FromSeconds(_options.HeartbeatSeconds));
+                        Schedule(new("location", terminal, Stopwatch.GetTimestamp()), TimeSpan.FromMilliseconds(_options.LocationIntervalMs));
+                        continue;
                 }
                 Reschedule(action);
             }
