@@ -225,19 +225,6 @@ public sealed class AutomationTests
     public async Task CatalogAndCapabilitiesRunTheRuntimeProbe()
     {
         await using var engine = await TestSupport.StartEngineAsync();
-        // Until the placeholder runtimes are written, exactly their checks are blocked.
-        var placeholders = new[]
-        {
-            ("002_DRALALIN/src/Protocols/Modbus/ModbusTcpSlaveRuntime.cs", "modbus.tcp.runtime-and-mbap"),
-            ("002_DRALALIN/src/Protocols/Jt808/Jt808TerminalRuntime.cs", "jt808.runtime-and-frame")
-        }.Where(x => File.ReadLines(Path.Combine(TestSupport.RepositoryRoot, x.Item1)).First().StartsWith("// PLACEHOLDER")).Select(x => x.Item2).ToArray();
-        if (placeholders.Length > 0)
-        {
-            var blocked = await engine.CallFailsAsync("automation.capabilities");
-            Assert.Equal("DRIVER_CAPABILITY_MISSING", blocked.Code);
-            Assert.Equal(placeholders, blocked.Message[(blocked.Message.IndexOf('：') + 1)..].Split(", "));
-            return;
-        }
         var catalog = await engine.CallAsync("automation.catalog.get");
         Assert.Equal("PASS", catalog.GetProperty("runtimeCapabilities").GetProperty("status").GetString());
         Assert.Equal(64, catalog.GetProperty("runtimeCapabilities").GetProperty("capabilitySetHash").GetString()!.Length);

@@ -146,22 +146,6 @@ public sealed class Jt808Tests
     }
 
     [Fact]
-    public async Task CapabilityProbePassesTheJt808Check()
-    {
-        await using var engine = await TestSupport.StartEngineAsync();
-        try
-        {
-            var catalog = await engine.CallAsync("automation.capabilities");
-            Assert.Contains(catalog.GetProperty("runtimeCapabilities").GetProperty("protocols").EnumerateArray(), item => item.GetString() == "JT808");
-        }
-        catch (EngineException exception) when (exception.Code == "DRIVER_CAPABILITY_MISSING")
-        {
-            // The probe fails as a whole while any check is blocked; it names the blocked ones.
-            Assert.DoesNotContain("jt808.", exception.Message);
-        }
-    }
-
-    [Fact]
     public async Task CommandsFailCleanlyOnBadInputOrWhenNothingRuns()
     {
         await using var engine = await TestSupport.StartEngineAsync();

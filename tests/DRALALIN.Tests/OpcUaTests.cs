@@ -84,15 +84,7 @@ public sealed class OpcUaTests
     public async Task CapabilityProbeProvesTheDeviceWorker()
     {
         await using var engine = await TestSupport.StartEngineAsync();
-        try
-        {
-            var capabilities = await engine.CallAsync("automation.capabilities");
-            Assert.Contains("OPC_UA", capabilities.GetProperty("protocols").EnumerateArray().Select(item => item.GetString()));
-        }
-        catch (EngineException error) when (error.Code == "DRIVER_CAPABILITY_MISSING")
-        {
-            // Other areas' checks may still fail; the OPC UA check must not be among them.
-            Assert.DoesNotContain("opcua.", error.Message);
-        }
+        var capabilities = await engine.CallAsync("automation.capabilities");
+        Assert.Contains("OPC_UA", capabilities.GetProperty("runtimeCapabilities").GetProperty("protocols").EnumerateArray().Select(item => item.GetString()));
     }
 }
