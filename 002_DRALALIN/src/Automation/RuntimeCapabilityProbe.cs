@@ -382,8 +382,8 @@ public static class RuntimeCapabilityProbe
         {
             var configured = JsonSerializer.SerializeToElement(await runtime.ExecuteAsync("dlt645.writeAuthorization.set", JsonSerializer.SerializeToElement(new
             {
-                password = Convert.ToHexString(writePassword),
-                operatorCode = Convert.ToHexString(operatorCode)
+                passwordHex = Convert.ToHexString(writePassword),
+                operatorCodeHex = Convert.ToHexString(operatorCode)
             }), deadline.Token), DRALALINJson.Options);
             if (!configured.GetProperty("configured").GetBoolean())
                 throw new InvalidOperationException("DL/T 645 write authorization configuration was not confirmed.");
