@@ -113,11 +113,14 @@ public sealed class PowerProtocolTests
         var stream = master.GetStream();
         var codec = new Iec104Codec();
         int sent = 0, received = 0;
-        async Task SendAsync(Iec104TypeId type, Iec104InformationObject item) => await stream.WriteAsync(codec.EncodeIFrame(sent++, received,
-            new Iec104Asdu { TypeId = type, Cause = Iec104Cause.Activation, CommonAddress = 7, InformationObjects = [item] }), token);
+        async Task SendAsync(Iec104TypeId type, Iec104InformationObject item, int commonAddress = 7, Iec104Cause cause = Iec104Cause.Activation) =>
+            await stream.WriteAsync(codec.EncodeIFrame(sent++, received,
+                new Iec104Asdu { TypeId = type, Cause = cause, CommonAddress = commonAddress, InformationObjects = [item] }), token);
         async Task<Iec104Asdu> NextAsduAsync()
         {
             var frame = await ReadApduAsync(stream, codec, token);
+            // The outstation acknowledges every w = 8 received I-frames with an S-frame.
+            if (frame.FrameType == Iec104FrameType.S) frame = await ReadApduAsync(stream, codec, token);
             Assert.Equal(Iec104FrameType.I, frame.FrameType);
             Assert.Equal(received++, frame.SendSequence);
             return frame.Asdu!;
@@ -157,6 +160,16 @@ public sealed class PowerProtocolTests
         var telemetry = await NextAsduAsync();
         Assert.Equal((Iec104TypeId.M_ME_NC_1, Iec104Cause.Spontaneous, 7), (telemetry.TypeId, telemetry.Cause, telemetry.CommonAddress));
         Assert.Equal((3.25f, Iec104Quality.Invalid), ((float)telemetry.InformationObjects[0].Value!, telemetry.InformationObjects[0].Quality));
+
+        // Refusals name the first failed check: common address, then cause, then the object.
+        await SendAsync(Iec104TypeId.C_SC_NA_1, new Iec104InformationObject { InformationObjectAddress = 1001, Value = true }, commonAddress: 8);
+        await SendAsync(Iec104TypeId.C_IC_NA_1, new Iec104InformationObject { Qualifier = 20 }, cause: Iec104Cause.Spontaneous);
+        await SendAsync(Iec104TypeId.C_SC_NA_1, new Iec104InformationObject { InformationObjectAddress = 2001, Value = true });
+        foreach (var cause in new[] { Iec104Cause.UnknownCommonAddress, Iec104Cause.UnknownCause, Iec104Cause.UnknownInformationObjectAddress })
+        {
+            var refused = await NextAsduAsync();
+            Assert.Equal((cause, true), (refused.Cause, refused.Negative));
+        }
 
         var connections = await engine.CallAsync("iec104.connections.get", new { sessionId = id });
         var link = Assert.Single(connections.GetProperty("connections").EnumerateArray());
@@ -217,6 +230,12 @@ public sealed class PowerProtocolTests
         var acknowledged = (await ReadAsync()).Asdu;
         Assert.Equal((20, 1, 9), (acknowledged[2], acknowledged[6], acknowledged[11]));
         Assert.Equal(12, (await ReadAsync()).Asdu[2]);
+        // A repeat with the same FCB replays the answer without running the command again.
+        if (peer is null) await udp.SendAsync(command, device!, token);
+        else await peer.GetStream().WriteAsync(command, token);
+        Assert.Empty((await ReadAsync()).Asdu);
+        Assert.Equal(20, (await ReadAsync()).Asdu[2]);
+        Assert.Equal(12, (await ReadAsync()).Asdu[2]);
         points = await engine.CallAsync("iec103.points.get", new { sessionId = id });
         Assert.Equal(1, points.GetProperty("executionCount").GetInt32());
         Assert.False(points.GetProperty("points")[0].GetProperty("value").GetBoolean());
@@ -255,6 +274,9 @@ public sealed class PowerProtocolTests
 
         var broken = await engine.CallAsync("frame.decode", new { protocol = "IEC104", rawHex = "680401000000FF" });
         Assert.Equal("ERROR", broken.GetProperty("status").GetString());
+        dlt[^2] ^= 1;
+        var badChecksum = await engine.CallAsync("frame.decode", new { protocol = "DLT645_2007", rawHex = Convert.ToHexString(dlt) });
+        Assert.Equal("ERROR", badChecksum.GetProperty("status").GetString());
     }
 
     [Fact]
