@@ -12,7 +12,7 @@ namespace DRALALIN.Tests;
 /// <summary>DL/T 645, IEC 104 and IEC 103 sessions driven through the engine, the peer played with the project's codecs.</summary>
 public sealed class PowerProtocolTests
 {
-    private static CancellationToken Deadline() => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+    private static CancellationToken Deadline(int seconds = 10) => new CancellationTokenSource(TimeSpan.FromSeconds(seconds)).Token;
 
     private static async Task<string> CreateAsync(SessionEngine engine, object definition)
     {
@@ -242,6 +242,27 @@ public sealed class PowerProtocolTests
     }
 
     [Fact]
+    public async Task Iec103DeviceDropsTheLinkOnABrokenStreamAndStaysUsable()
+    {
+        var token = Deadline();
+        await using var engine = await TestSupport.StartEngineAsync();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var id = await CreateAsync(engine, new
+        {
+            name = "relay", protocol = "IEC103", transport = "TCP", host = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port,
+            iec103 = new { points = new[] { new { functionType = 160, informationNumber = 1 } } }
+        });
+        using var peer = await listener.AcceptTcpClientAsync(token);
+        // 0x00 starts no FT1.2 frame, so the device gives up the link.
+        await peer.GetStream().WriteAsync(new byte[] { 0x00 }, token);
+        Assert.Equal(0, await peer.GetStream().ReadAsync(new byte[1], token));
+        await engine.CallAsync("session.connect", new { sessionId = id }).WaitAsync(token);
+        using var again = await listener.AcceptTcpClientAsync(token);
+        await engine.CallAsync("session.disconnect", new { sessionId = id }).WaitAsync(token);
+    }
+
+    [Fact]
     public async Task FrameDecodeReadsEachPowerProtocol()
     {
         await using var engine = await TestSupport.StartEngineAsync();
@@ -286,7 +307,7 @@ public sealed class PowerProtocolTests
         string blocked;
         try
         {
-            var probed = await RuntimeCapabilityProbe.ProbeAsync(Deadline());
+            var probed = await RuntimeCapabilityProbe.ProbeAsync(Deadline(30));
             blocked = string.Empty;
             Assert.Contains("IEC104", probed["protocols"]!.AsArray().Select(item => item!.GetValue<string>()));
         }

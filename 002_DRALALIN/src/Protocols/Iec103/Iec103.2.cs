@@ -285,7 +285,9 @@ public sealed class Iec103DeviceRuntime : SessionRuntimeBase
         catch (Exception error) when (!cancellation.IsCancellationRequested)
         {
             Error(error);
-            try { await DisconnectAsync(); } catch { }
+            // DisconnectCore awaits this loop's own task, so it runs apart from the loop; awaited
+            // here it would wait for itself and hold the lifecycle gate for good.
+            _ = Task.Run(async () => { try { await DisconnectAsync(); } catch { } });
         }
     }
 
