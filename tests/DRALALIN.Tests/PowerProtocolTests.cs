@@ -43,7 +43,8 @@ public sealed class PowerProtocolTests
 
         async Task<Dlt645Frame> AskAsync(Dlt645Operation operation, byte[] data)
         {
-            await stream.WriteAsync(codec.EncodeRequest(version, "123456789012", operation, data), token);
+            // A master wakes the meter with four FE bytes before each request.
+            await stream.WriteAsync(codec.EncodeRequest(version, "123456789012", operation, data, includePreamble: true), token);
             var header = new byte[10];
             await stream.ReadExactlyAsync(header, token);
             var frame = new byte[12 + header[9]];
