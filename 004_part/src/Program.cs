@@ -258,8 +258,8 @@ async Task RunAsync(string[] args)
                     var runtimePid = result.GetProperty("output").GetProperty("lease").GetProperty("runtimePid").GetInt32();
                     await RuntimeHostLifecycle.WaitForExitAsync(runtimePid, default);
                     await RuntimeHostLifecycle.WaitForShutdownVerificationAsync(
-                        result.GetProperty("output").GetProperty("evidenceDirectory").GetString()
-                            ?? throw new InvalidOperationException("cleanup response did not include evidenceDirectory."),
+                        result.GetProperty("output").GetProperty("evidenceRoot").GetString()
+                            ?? throw new InvalidOperationException("cleanup response did not include evidenceRoot."),
                         runtimePid,
                         default);
                 }

@@ -109,8 +109,8 @@ try
                     int runtimePid = response.GetProperty("output").GetProperty("lease").GetProperty("runtimePid").GetInt32();
                     await RuntimeHostLifecycle.WaitForExitAsync(runtimePid);
                     await RuntimeHostLifecycle.WaitForShutdownVerificationAsync(
-                        response.GetProperty("output").GetProperty("evidenceDirectory").GetString()
-                            ?? throw new InvalidOperationException("cleanup response did not include evidenceDirectory."),
+                        response.GetProperty("output").GetProperty("evidenceRoot").GetString()
+                            ?? throw new InvalidOperationException("cleanup response did not include evidenceRoot."),
                         runtimePid);
                 }
                 catch (Exception ex)
@@ -205,12 +205,12 @@ try
             var scenario = await File.ReadAllTextAsync(scenarioFile);
             // The start request returns a runId. The final snapshot comes from polling until the
             // run reaches a terminal status.
-            var responseElement = await client.RequestAsync("scenario.run", new { scenario, environment });
+            var responseElement = await client.RequestAsync("scenario.run", new { yaml = scenario, environment });
             var run = responseElement;
             string activeRunId = responseElement.GetProperty("runId").GetString()!;
             responseElement = await AwaitRunAsync(client, activeRunId);
             run = responseElement;
-            var exportElement = await client.RequestAsync("run.report.export", new { runId = activeRunId, dir = reportDir, formats });
+            var exportElement = await client.RequestAsync("run.report.export", new { runId = activeRunId, path = reportDir, formats });
             // One JSON line is written per scenario, serialized without DRALALINJson.Options.
             Console.WriteLine(JsonSerializer.Serialize(new { scenario = scenarioFile, result = JsonSerializer.Deserialize<object>(run.GetRawText()), exportedArtifacts = JsonSerializer.Deserialize<object>(exportElement.GetRawText()) }));
 
@@ -330,7 +330,7 @@ try
         var response = await client.RequestAsync("run.report.export", new
         {
             runId,
-            dir = Arg(args, "--report-dir") ?? Path.Combine(Environment.CurrentDirectory, "artifacts"),
+            path = Arg(args, "--report-dir") ?? Path.Combine(Environment.CurrentDirectory, "artifacts"),
             formats = ExportFormats(args)
         });
         var payload = response;

@@ -986,7 +986,11 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
             after = new { connections = 0, subscriptions = 0, schedulers = 0, waiters = agent.Lease.WaiterCount, publishTasks = 0, pipeHandles = 0 },
             lease = agent.Lease,
             evidenceRoot = agent.Writer.RootDirectory,
-            runtimeOwnershipConfirmed = agent.RuntimeOwnershipConfirmed
+            runtimeOwnershipConfirmed = agent.RuntimeOwnershipConfirmed,
+            // A batch-owned runtime stops once its last agent is cleaned; the host then starts the
+            // exit verifier, and the CLI/MCP wait for the exit and its verification.
+            runtimeShutdownRequired = agent.RuntimeOwnershipConfirmed
+                                      && _agents.Values.All(other => other.State == DeviceAgentState.Cleaned)
         });
     }
 

@@ -6,6 +6,8 @@ namespace DRALALIN.Host;
 public static class RuntimeHostLifecycle
 {
     private const string ExitVerifierArgument = "--verify-runtime-exit";
+    // The file DeviceEvidencePackWriter.WriteRuntimeShutdownVerificationAsync writes.
+    private const string RuntimeShutdownVerificationFileName = "runtime-shutdown-verification.json";
 
     /// <summary>
     /// Launches a second copy of the host executable that waits for the runtime PID to exit and
@@ -102,6 +104,41 @@ public static class RuntimeHostLifecycle
         return await WaitForExitAsync(result.GetProperty("processId").GetInt32(), token);
     }
 
-    // PLACEHOLDER: to be written (issue 7).
-    public static Task WaitForShutdownVerificationAsync(string evidenceDirectory, int runtimeProcessId, CancellationToken token = default) => throw new NotImplementedException();
+    /// <summary>
+    /// Waits, up to 10 seconds like the exit wait, for the verification that the exit verifier
+    /// writes into the evidence directory once the runtime PID has exited.
+    /// </summary>
+    public static async Task WaitForShutdownVerificationAsync(string evidenceDirectory, int runtimeProcessId, CancellationToken token = default)
+    {
+        var path = Path.Combine(Path.GetFullPath(evidenceDirectory), RuntimeShutdownVerificationFileName);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(TimeSpan.FromSeconds(10));
+        try
+        {
+            while (true)
+            {
+                if (File.Exists(path) && VerificationNames(path, runtimeProcessId)) return;
+                await Task.Delay(100, timeout.Token);
+            }
+        }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        {
+            throw new EngineException("RUNTIME_SHUTDOWN_VERIFICATION_TIMEOUT", $"Runtime Host PID {runtimeProcessId} shutdown was not verified within 10 seconds: {path}");
+        }
+    }
+
+    private static bool VerificationNames(string path, int runtimeProcessId)
+    {
+        // A file still being written, or one left by another runtime, is read again on the next turn.
+        try
+        {
+            using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+            return document.RootElement.TryGetProperty("runtimeProcessId", out var pid)
+                   && pid.TryGetInt32(out var value) && value == runtimeProcessId;
+        }
+        catch (Exception error) when (error is IOException or System.Text.Json.JsonException or InvalidOperationException)
+        {
+            return false;
+        }
+    }
 }
