@@ -184,7 +184,8 @@ try
             ?? Arg(args, "--report-dir")
             ?? Path.Combine(Environment.CurrentDirectory, "artifacts");
         string? scenarioRoot = Arg(args, "--scenario-root") ?? DRALALINEnvironment.Get("SOLDEBEX_DRALALIN_SCENARIO_ROOT");
-        string reportDir = Path.Combine(cleanupBatchDirectory, "dralalin-reports");
+        // Full paths: the runtime host resolves a relative path against its own folder.
+        string reportDir = Path.GetFullPath(Path.Combine(cleanupBatchDirectory, "dralalin-reports"));
         string[] formats = ExportFormats(args);
         // The manifest, and with it the device evidence and the cleanup marking, exists only with
         // an explicit --batch-dir.
@@ -330,7 +331,7 @@ try
         var response = await client.RequestAsync("run.report.export", new
         {
             runId,
-            path = Arg(args, "--report-dir") ?? Path.Combine(Environment.CurrentDirectory, "artifacts"),
+            path = Path.GetFullPath(Arg(args, "--report-dir") ?? Path.Combine(Environment.CurrentDirectory, "artifacts")),
             formats = ExportFormats(args)
         });
         var payload = response;
