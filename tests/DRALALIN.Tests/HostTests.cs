@@ -1,0 +1,305 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using DRALALIN.Automation;
+using DRALALIN.Engine;
+using DRALALIN.Host;
+
+namespace DRALALIN.Tests;
+
+/// <summary>
+/// The runtime host, the CLI and the MCP server as a user runs them from bin/&lt;Configuration&gt;/,
+/// each test on its own pipe and data directory.
+/// </summary>
+public sealed class HostTests : IAsyncLifetime
+{
+    private const string PassYaml = """
+        schemaVersion: 2
+        id: Soldebex_pass
+        name: Soldebex_pass
+        steps:
+          - id: wait
+            action: delay
+            durationMs: 10
+            timeoutMs: 1000
+        """;
+
+    // Needs a "token" from the environment and fails its assertion.
+    private const string FailYaml = """
+        schemaVersion: 2
+        id: Soldebex_fail
+        name: Soldebex_fail
+        requiredEnvironment: [token]
+        steps:
+          - id: wait
+            action: delay
+            durationMs: 10
+            timeoutMs: 1000
+            assertions:
+              - selector: payload.text
+                operator: equals
+                expected: "${token}"
+        """;
+
+    private readonly string _pipe = "DRALALIN.Test." + Guid.NewGuid().ToString("N")[..12];
+    private readonly string _work = TestSupport.NewDirectory();
+    private readonly string _data = TestSupport.NewDirectory();
+
+    public Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("SOLDEBEX_RUNTIME_PIPE", _pipe);
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        // A host a program left running on this test's pipe is stopped.
+        try { await RuntimeHostLifecycle.ShutdownOwnedAsync(await RuntimeRpcClient.ConnectOrStartAsync()); }
+        catch (EngineException) { }
+        Environment.SetEnvironmentVariable("SOLDEBEX_RUNTIME_PIPE", null);
+    }
+
+    [Fact]
+    public async Task PipeServerAnswersEveryClientInTheWebEnvelopeAndStopsAfterTheShutdownAnswer()
+    {
+        await using var engine = await TestSupport.StartEngineAsync(_data);
+        var server = new RuntimeRpcServer(engine);
+        var shutdown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.ShutdownRequested += (_, _) => shutdown.TrySetResult();
+        await server.StartAsync();
+        try
+        {
+            var first = await RuntimeRpcClient.ConnectOrStartAsync();
+            var second = await RuntimeRpcClient.ConnectOrStartAsync();
+            // Null params go as {}, which the validator requires of session.list.
+            Assert.Equal(JsonValueKind.Array, (await second.RequestAsync("session.list")).ValueKind);
+            Assert.Equal(_data, (await first.RequestAsync("app.getDiagnostics")).GetProperty("dataPath").GetString());
+            var invalid = await Assert.ThrowsAsync<EngineException>(() => second.RequestAsync("session.list", new { bogus = 1 }));
+            Assert.Equal("REQUEST_INVALID", invalid.Code);
+            // agent.execute reaches device.agent.<operation>.
+            var unknown = await Assert.ThrowsAsync<EngineException>(() => first.RequestAsync("agent.execute", new { operation = "nope", request = new { } }));
+            Assert.Equal("DEVICE_AGENT_METHOD_UNKNOWN", unknown.Code);
+            Assert.False(shutdown.Task.IsCompleted);
+            var answer = await first.RequestAsync("runtime.shutdown");
+            Assert.Equal(Environment.ProcessId, answer.GetProperty("processId").GetInt32());
+            await shutdown.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        }
+        finally
+        {
+            await server.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        }
+    }
+
+    [Fact]
+    public async Task SuiteResolverTakesFilesAndSuitesUnderTheScenarioRoot()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_work, "scenarios")).FullName;
+        var suite = Directory.CreateDirectory(Path.Combine(root, "smoke")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(suite, "b.yaml"), PassYaml);
+        await File.WriteAllTextAsync(Path.Combine(suite, "a.yml"), PassYaml);
+        await File.WriteAllTextAsync(Path.Combine(suite, "notes.txt"), "");
+        await File.WriteAllTextAsync(Path.Combine(root, "single.yaml"), PassYaml);
+        Directory.CreateDirectory(Path.Combine(root, "empty"));
+
+        var file = Path.Combine(suite, "b.yaml");
+        Assert.Equal([file], await ScenarioSuiteResolver.ResolveAsync(file, null));
+        Assert.Equal([Path.Combine(suite, "a.yml"), file], await ScenarioSuiteResolver.ResolveAsync("smoke", root));
+        Assert.Equal([Path.Combine(root, "single.yaml")], await ScenarioSuiteResolver.ResolveAsync("single", root));
+        foreach (var (name, scenarioRoot, code) in new[]
+                 {
+                     ("smoke", (string?)null, "SCENARIO_MAPPING_REQUIRED"),
+                     ("smoke", Path.Combine(_work, "absent"), "SCENARIO_MAPPING_INVALID"),
+                     ("../scenarios/smoke", suite, "SCENARIO_MAPPING_INVALID"),
+                     ("empty", root, "SCENARIO_MAPPING_MISSING"),
+                     ("other", root, "SCENARIO_MAPPING_MISSING")
+                 })
+        {
+            var error = await Assert.ThrowsAsync<EngineException>(() => ScenarioSuiteResolver.ResolveAsync(name, scenarioRoot));
+            Assert.Equal(code, error.Code);
+        }
+    }
+
+    [Fact]
+    public async Task RuntimeHostStartsForTheCliServesTwoClientsAndStopsOnShutdownOrSigint()
+    {
+        // `sessions list` starts the host, which keeps running for the next clients.
+        var list = await RunAsync("dralalin.exe", "sessions", "list");
+        Assert.Equal(0, list.Exit);
+        Assert.Equal("[]", list.Output.Trim());
+        var first = await RuntimeRpcClient.ConnectOrStartAsync();
+        var second = await RuntimeRpcClient.ConnectOrStartAsync();
+        Assert.Equal(JsonValueKind.Array, (await second.RequestAsync("session.list")).ValueKind);
+        Assert.Equal(JsonValueKind.Array, (await first.RequestAsync("session.list")).ValueKind);
+        var pid = await RuntimeHostLifecycle.ShutdownOwnedAsync(first);
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
+
+        // Ctrl+C, unless this test process runs with SIGINT ignored (a background job), which its
+        // children inherit.
+        if (OperatingSystem.IsWindows() || SigintIgnored()) return;
+        using var host = Process.Start(Start("DRALALIN.RuntimeHost.exe"))!;
+        // The host handles Ctrl+C from just after it starts listening.
+        await (await ConnectWhenListeningAsync()).RequestAsync("session.list");
+        await Task.Delay(200);
+        Assert.Equal(0, kill(host.Id, 2));
+        await host.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(0, host.ExitCode);
+    }
+
+    [Fact]
+    public async Task CliRunsFilesAndSuitesAndMapsResultsToExitCodes()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_work, "scenarios")).FullName;
+        var suite = Directory.CreateDirectory(Path.Combine(root, "mixed")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(_work, "pass.yaml"), PassYaml);
+        await File.WriteAllTextAsync(Path.Combine(suite, "1-pass.yaml"), PassYaml);
+        await File.WriteAllTextAsync(Path.Combine(suite, "2-fail.yaml"), FailYaml);
+        await File.WriteAllTextAsync(Path.Combine(_work, "env.json"), """{"token":"abc"}""");
+        await File.WriteAllTextAsync(Path.Combine(_work, "policy.json"), """{"allowedHosts":["127.0.0.1"]}""");
+
+        var passed = await RunAsync("dralalin.exe", "run", "pass.yaml", "--report-dir", "out", "--format", "junit");
+        Assert.Equal(0, passed.Exit);
+        var line = JsonDocument.Parse(passed.Output).RootElement;
+        Assert.Equal("passed", line.GetProperty("result").GetProperty("status").GetString());
+        // Reports land under the caller's folder, not the host's.
+        var junit = line.GetProperty("exportedArtifacts").GetProperty("artifacts").EnumerateArray()
+            .Single(artifact => artifact.GetProperty("format").GetString() == "junit").GetProperty("path").GetString()!;
+        Assert.StartsWith(Path.Combine(_work, "out", "dralalin-reports"), junit);
+        Assert.True(File.Exists(junit));
+
+        var failed = await RunAsync("dralalin.exe", "execute", "mixed", "--scenario-root", root,
+            "--environment", "env.json", "--policy", "policy.json", "--report-dir", "out", "--format", "json");
+        Assert.Equal(3, failed.Exit);
+        var runs = failed.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(text => JsonDocument.Parse(text).RootElement.GetProperty("result")).ToArray();
+        Assert.Equal(["passed", "failed"], runs.Select(run => run.GetProperty("status").GetString()));
+        var runId = runs[1].GetProperty("runId").GetString()!;
+
+        var shown = await RunAsync("dralalin.exe", "runs", "show", runId);
+        Assert.Equal((0, "failed"), (shown.Exit, JsonDocument.Parse(shown.Output).RootElement.GetProperty("status").GetString()));
+        var exported = await RunAsync("dralalin.exe", "runs", "export", runId, "--report-dir", "export", "--format", "html");
+        Assert.Equal(0, exported.Exit);
+        Assert.True(File.Exists(Path.Combine(_work, "export", runId, "report.html")));
+
+        Assert.Equal(5, (await RunAsync("dralalin.exe", "run", "mixed")).Exit);
+        Assert.Equal(2, (await RunAsync("dralalin.exe", "agent", "get", "--json", "x", "--json")).Exit);
+        Assert.Equal(2, (await RunAsync("dralalin.exe", "frobnicate")).Exit);
+    }
+
+    [Fact]
+    public async Task McpServerListsItsToolsAndCallsThemThroughTheRuntime()
+    {
+        using var mcp = Process.Start(Start("DRALALIN.McpServer.exe"))!;
+        var id = 0;
+        async Task<JsonElement> Call(string method, object? parameters = null)
+        {
+            await mcp.StandardInput.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = ++id, method, @params = parameters }));
+            await mcp.StandardInput.FlushAsync();
+            var answer = await mcp.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            var root = JsonDocument.Parse(answer!).RootElement;
+            Assert.Equal(id, root.GetProperty("id").GetInt32());
+            return root;
+        }
+        async Task<JsonElement> Tool(string name, object arguments)
+        {
+            var answer = await Call("tools/call", new { name, arguments });
+            Assert.True(answer.TryGetProperty("result", out var result), answer.GetRawText());
+            return JsonDocument.Parse(result.GetProperty("content")[0].GetProperty("text").GetString()!).RootElement;
+        }
+        async Task<string> ToolError(string name, object arguments) =>
+            (await Call("tools/call", new { name, arguments })).GetProperty("error").GetProperty("message").GetString()!;
+
+        try
+        {
+            Assert.Equal("DRALALIN", (await Call("initialize", new { })).GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
+            var tools = (await Call("tools/list")).GetProperty("result").GetProperty("tools").EnumerateArray()
+                .Select(tool => tool.GetProperty("name").GetString()).ToArray();
+            Assert.Contains("device_agent_cleanup", tools);
+            Assert.Contains("jt808_fleet_start", tools);
+
+            Assert.Equal(JsonValueKind.Array, (await Tool("sessions_list", new { })).ValueKind);
+            Assert.True((await Tool("scenario_validate", new { yaml = PassYaml })).GetProperty("valid").GetBoolean());
+            Assert.True((await Tool("scenario_save", new { yaml = PassYaml })).GetProperty("valid").GetBoolean());
+            var runId = (await Tool("scenario_run", new { scenarioId = "Soldebex_pass" })).GetProperty("runId").GetString()!;
+            var run = await Tool("run_get", new { runId });
+            for (var tries = 0; tries < 100 && run.GetProperty("status").GetString() is not ("passed" or "failed"); tries++, await Task.Delay(50))
+                run = await Tool("run_get", new { runId });
+            Assert.Equal("passed", run.GetProperty("status").GetString());
+            var exported = await Tool("run_report_export", new { runId, path = Path.Combine(_work, "mcp-export"), formats = new[] { "json" } });
+            Assert.True(File.Exists(exported.GetProperty("artifacts")[0].GetProperty("path").GetString()));
+            var artifactId = run.GetProperty("artifacts").EnumerateObject().First().Name;
+            Assert.True((await Tool("artifact_get", new { runId, artifactId })).GetProperty("inline").GetBoolean());
+            Assert.Equal(JsonValueKind.Object, (await Tool("run_cancel", new { runId })).ValueKind);
+            Assert.Equal(JsonValueKind.Array, (await Tool("logs_query", new { limit = 5 })).ValueKind);
+            Assert.Equal("stopped", (await Tool("jt808_fleet_get", new { })).GetProperty("status").GetString());
+            // A device agent call reaches the coordinator, whose own rules answer.
+            Assert.Contains("agentId", await ToolError("device_agent_get", new { agentId = "agent-x", requestId = "r1", stageId = "s1" }), StringComparison.OrdinalIgnoreCase);
+
+            Assert.Contains("unknown field 'x'", await ToolError("sessions_list", new { x = 1 }));
+            Assert.Contains("missing required field 'runId'", await ToolError("run_get", new { }));
+        }
+        finally
+        {
+            mcp.StandardInput.Close();
+            await mcp.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        }
+    }
+
+    private ProcessStartInfo Start(string program, params string[] arguments)
+    {
+        var start = new ProcessStartInfo(Path.Combine(Programs, program))
+        {
+            WorkingDirectory = _work,
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        foreach (var name in start.Environment.Keys.Where(key => key.StartsWith("SOLDEBEX_", StringComparison.Ordinal)).ToArray())
+            start.Environment.Remove(name);
+        start.Environment["SOLDEBEX_RUNTIME_PIPE"] = _pipe;
+        start.Environment["SOLDEBEX_DRALALIN_DATA_DIRECTORY"] = _data;
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(_data, "user");
+        return start;
+    }
+
+    private async Task<(int Exit, string Output, string Error)> RunAsync(string program, params string[] arguments)
+    {
+        using var process = Process.Start(Start(program, arguments))!;
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        try
+        {
+            await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        catch (TimeoutException)
+        {
+            process.Kill(true);
+            throw;
+        }
+        return (process.ExitCode, await output, await error);
+    }
+
+    private static async Task<RuntimeRpcClient> ConnectWhenListeningAsync()
+    {
+        for (var tries = 0; ; tries++)
+        {
+            try { return await RuntimeRpcClient.ConnectOrStartAsync(); }
+            catch (EngineException error) when (error.Code == "RUNTIME_HOST_NOT_FOUND" && tries < 50) { }
+        }
+    }
+
+    private static string Programs => Path.Combine(
+        TestSupport.RepositoryRoot, "bin",
+        Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)))!);
+
+    private static bool SigintIgnored()
+    {
+        var mask = File.ReadLines("/proc/self/status").FirstOrDefault(line => line.StartsWith("SigIgn:", StringComparison.Ordinal));
+        return mask is not null && (Convert.ToUInt64(mask["SigIgn:".Length..].Trim(), 16) & 2) != 0;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int kill(int pid, int signal);
+}
