@@ -133,7 +133,7 @@ public static class RuntimeHostLifecycle
         try
         {
             using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
-            return document.RootElement.TryGetProperty("runtimeProcessId", out var pid)
+            return document.RootElement.TryGetProperty("runtimePid", out var pid)
                    && pid.TryGetInt32(out var value) && value == runtimeProcessId;
         }
         catch (Exception error) when (error is IOException or System.Text.Json.JsonException or InvalidOperationException)
