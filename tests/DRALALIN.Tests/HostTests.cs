@@ -44,6 +44,8 @@ public sealed class HostTests : IAsyncLifetime
     private readonly string _pipe = "DRALALIN.Test." + Guid.NewGuid().ToString("N")[..12];
     private readonly string _work = TestSupport.NewDirectory();
     private readonly string _data = TestSupport.NewDirectory();
+    // Set on top of the programs' environment; null removes a variable.
+    private readonly Dictionary<string, string?> _environment = new();
 
     public Task InitializeAsync()
     {
@@ -244,6 +246,84 @@ public sealed class HostTests : IAsyncLifetime
         }
     }
 
+
+    [Fact]
+    public async Task BatchRunUsesItsOwnRuntimeAndStopVerifiesTheCleanup()
+    {
+        var batch = "Soldebex_" + Guid.NewGuid().ToString("N")[..8];
+        await File.WriteAllTextAsync(Path.Combine(_work, "pass.yaml"), PassYaml);
+        // Without a pipe of its own, the CLI derives the batch's pipe.
+        _environment["SOLDEBEX_RUNTIME_PIPE"] = null;
+
+        var started = await RunAsync("dralalin.exe", "start", "pass.yaml", "--batch-dir", batch);
+        Assert.True(started.Exit == 0, started.Error);
+        Assert.Equal(batch, JsonDocument.Parse(started.Output).RootElement.GetProperty("batchId").GetString());
+        var run = await RunAsync("dralalin.exe", "run", "pass.yaml", "--batch-dir", batch, "--format", "json");
+        Assert.True(run.Exit == 0, run.Error);
+        Assert.Equal("passed", JsonDocument.Parse(run.Output).RootElement.GetProperty("result").GetProperty("status").GetString());
+        // The ephemeral runtime was shut down at the end of the run.
+        Environment.SetEnvironmentVariable("SOLDEBEX_RUNTIME_PIPE", $"DRALALIN.Runtime.Batch.{batch}");
+        Assert.Equal("RUNTIME_HOST_NOT_FOUND", (await Assert.ThrowsAsync<EngineException>(() => RuntimeRpcClient.ConnectOrStartAsync())).Code);
+
+        var stopped = await RunAsync("dralalin.exe", "stop", "--batch-dir", batch, "--verify-cleanup");
+        Assert.True(stopped.Exit == 0, stopped.Error);
+        Assert.Equal("COMPLETE", JsonDocument.Parse(stopped.Output).RootElement.GetProperty("cleanupStatus").GetString());
+    }
+
+    [Fact]
+    public async Task AgentCleanupStopsTheBatchRuntimeAndItsExitIsVerified()
+    {
+        using var peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        peer.Start();
+        var port = ((System.Net.IPEndPoint)peer.LocalEndpoint).Port;
+        _ = peer.AcceptTcpClientAsync();
+        const string batch = "Soldebex_agents";
+        _environment["SOLDEBEX_RUNTIME_EPHEMERAL"] = "1";
+        _environment["SOLDEBEX_BATCH_ID"] = batch;
+        var contract = Path.Combine(_work, "contract.json");
+        await File.WriteAllTextAsync(contract, JsonSerializer.Serialize(new
+        {
+            captureContractVersion = "1.0",
+            evidenceContractVersion = "3.0",
+            scenarioId = "Soldebex_agent",
+            stages = new[] { "prepare", "connect", "cleanup" }.Select(command => new
+            {
+                stageId = "s-" + command, command, station = "S1", phase = "P1", budgetMs = 60_000, featureIds = new[] { "F-" + command }
+            })
+        }));
+        async Task<JsonElement> Agent(string command, object request)
+        {
+            await File.WriteAllTextAsync(Path.Combine(_work, command + ".json"), JsonSerializer.Serialize(request));
+            var result = await RunAsync("dralalin.exe", "agent", command, "--request", command + ".json", "--json");
+            Assert.True(result.Exit == 0, result.Output + result.Error);
+            return JsonDocument.Parse(result.Output).RootElement;
+        }
+
+        var prepared = await Agent("prepare", new
+        {
+            requestId = "r-prepare",
+            stageId = "s-prepare",
+            runContext = new
+            {
+                batchId = batch, scenarioId = "Soldebex_agent", productId = "Soldebex_product", deviceKey = "Soldebex_device",
+                clientId = "Soldebex_client", revision = "r1", digest = "d1", messageId = "m-1", correlationId = "c-1", commandId = "cmd-1"
+            },
+            captureContractPath = contract,
+            sessionDefinition = new { protocol = "TCP", host = "127.0.0.1", port, autoReconnect = false },
+            evidenceRoot = Path.Combine(_work, "evidence")
+        });
+        var agentId = prepared.GetProperty("agentId").GetString();
+        await Agent("connect", new { agentId, requestId = "r-connect", stageId = "s-connect" });
+        // The CLI answers only after the runtime has exited and the verifier has recorded it.
+        var output = (await Agent("cleanup", new { agentId, requestId = "r-cleanup", stageId = "s-cleanup" })).GetProperty("output");
+        Assert.True(output.GetProperty("runtimeShutdownRequired").GetBoolean());
+        var runtimePid = output.GetProperty("lease").GetProperty("runtimePid").GetInt32();
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(runtimePid));
+        var verification = JsonDocument.Parse(await File.ReadAllTextAsync(
+            Path.Combine(output.GetProperty("evidenceRoot").GetString()!, "runtime-shutdown-verification.json"))).RootElement;
+        Assert.Equal(runtimePid, verification.GetProperty("runtimePid").GetInt32());
+    }
+
     private ProcessStartInfo Start(string program, params string[] arguments)
     {
         var start = new ProcessStartInfo(Path.Combine(Programs, program))
@@ -260,6 +340,11 @@ public sealed class HostTests : IAsyncLifetime
         start.Environment["SOLDEBEX_RUNTIME_PIPE"] = _pipe;
         start.Environment["SOLDEBEX_DRALALIN_DATA_DIRECTORY"] = _data;
         start.Environment["XDG_DATA_HOME"] = Path.Combine(_data, "user");
+        foreach (var (name, value) in _environment)
+        {
+            if (value is null) start.Environment.Remove(name);
+            else start.Environment[name] = value;
+        }
         return start;
     }
 
