@@ -33,8 +33,13 @@ public sealed class RuntimeRpcClient : IAsyncDisposable
         var client = await TryConnectAsync(pipeName, 300, token);
         if (client is not null) return client;
 
-        var host = StartHost();
+        // Clients that find no host start one at a time, so a second host never takes the pipe
+        // name over (on Unix a new server replaces the socket file); the others then connect.
         var deadline = DateTime.UtcNow + StartTimeout;
+        using var startLock = await AcquireStartLockAsync(pipeName, deadline, token);
+        client = await TryConnectAsync(pipeName, 100, token);
+        if (client is not null) return client;
+        var host = StartHost();
         while (true)
         {
             client = await TryConnectAsync(pipeName, 200, token);
@@ -46,6 +51,17 @@ public sealed class RuntimeRpcClient : IAsyncDisposable
                 throw new EngineException("RUNTIME_START_FAILED", $"Runtime Host exited with code {host.ExitCode} before it listened on pipe {pipeName}.");
             if (DateTime.UtcNow > deadline)
                 throw new EngineException("RUNTIME_START_TIMEOUT", $"Runtime Host did not listen on pipe {pipeName} within {StartTimeout.TotalSeconds:0} seconds.", true);
+        }
+    }
+
+    private static async Task<FileStream> AcquireStartLockAsync(string pipeName, DateTime deadline, CancellationToken token)
+    {
+        var path = Path.Combine(Path.GetTempPath(), pipeName + ".start.lock");
+        while (true)
+        {
+            // The lock goes with the handle, also when this process dies.
+            try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (DateTime.UtcNow < deadline) { await Task.Delay(50, token); }
         }
     }
 

@@ -236,8 +236,8 @@ public sealed class RuntimeRpcServer : IAsyncDisposable
         _stopping.Cancel();
         await _acceptLoop;
         // Requests still running are cancelled through the same token; their connections close.
-        await Task.WhenAll(_connections.Values);
-        _stopping.Dispose();
+        // A request that ignores the token does not hold the host up for long.
+        await Task.WhenAny(Task.WhenAll(_connections.Values), Task.Delay(TimeSpan.FromSeconds(5)));
     }
 
     private sealed record AgentExecuteRequest(string Operation, JsonElement Request);
