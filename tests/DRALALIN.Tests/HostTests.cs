@@ -182,6 +182,10 @@ public sealed class HostTests : IAsyncLifetime
         Assert.Equal(0, exported.Exit);
         Assert.True(File.Exists(Path.Combine(_work, "export", runId, "report.html")));
 
+        await File.WriteAllTextAsync(Path.Combine(_work, "contract.json"), "{}");
+        Assert.Equal(0, (await RunAsync("dralalin.exe", "scenario", "validate", "pass.yaml")).Exit);
+        var contract = await RunAsync("dralalin.exe", "contract", "validate", "contract.json", "--json");
+        Assert.Equal((2, false), (contract.Exit, JsonDocument.Parse(contract.Output).RootElement.GetProperty("valid").GetBoolean()));
         Assert.Equal(5, (await RunAsync("dralalin.exe", "run", "mixed")).Exit);
         Assert.Equal(2, (await RunAsync("dralalin.exe", "agent", "get", "--json", "x", "--json")).Exit);
         Assert.Equal(2, (await RunAsync("dralalin.exe", "frobnicate")).Exit);
