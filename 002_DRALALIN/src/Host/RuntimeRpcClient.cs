@@ -59,8 +59,9 @@ public sealed class RuntimeRpcClient : IAsyncDisposable
         var path = Path.Combine(Path.GetTempPath(), pipeName + ".start.lock");
         while (true)
         {
-            // The lock goes with the handle, also when this process dies.
-            try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            // The lock goes with the handle, also when this process dies. It is released only once
+            // the host listens, so a client that gets a lock file another just deleted connects.
+            try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose); }
             catch (IOException) when (DateTime.UtcNow < deadline) { await Task.Delay(50, token); }
         }
     }
