@@ -13,24 +13,22 @@ app.Lifetime.ApplicationStopped.Register(() => engine.DisposeAsync().AsTask().Ge
 app.MapPost("/rpc", async (HttpContext context) =>
 {
     WebRpcRequest? request = null;
+    try { request = await JsonSerializer.DeserializeAsync<WebRpcRequest>(context.Request.Body, DRALALINJson.Options, context.RequestAborted); }
+    catch (JsonException) { }
+    if (request is null)
+        return Results.Json(WebRpcResponse.Failure(string.Empty, new EngineException("WEB_RPC_INVALID", "网页请求格式无效")), DRALALINJson.Options);
     object response;
     try
     {
-        request = await JsonSerializer.DeserializeAsync<WebRpcRequest>(context.Request.Body, DRALALINJson.Options, context.RequestAborted)
-            ?? throw new EngineException("WEB_RPC_INVALID", "网页请求格式无效");
         response = WebRpcResponse.Success(request.Id, await dispatcher.DispatchAsync(request, context.RequestAborted));
-    }
-    catch (JsonException)
-    {
-        response = WebRpcResponse.Failure(string.Empty, new EngineException("WEB_RPC_INVALID", "网页请求格式无效"));
     }
     catch (EngineException error)
     {
-        response = WebRpcResponse.Failure(request?.Id ?? string.Empty, error);
+        response = WebRpcResponse.Failure(request.Id, error);
     }
     catch (Exception error)
     {
-        response = WebRpcResponse.Failure(request?.Id ?? string.Empty, error);
+        response = WebRpcResponse.Failure(request.Id, error);
     }
     return Results.Json(response, DRALALINJson.Options);
 });

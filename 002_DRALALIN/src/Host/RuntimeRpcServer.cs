@@ -123,6 +123,7 @@ public sealed class RuntimeRpcServer : IAsyncDisposable
     private async Task<(object Response, Action? AfterAnswer)> HandleAsync(string line)
     {
         var id = string.Empty;
+        var parsed = false;
         try
         {
             using var document = JsonDocument.Parse(line);
@@ -149,6 +150,7 @@ public sealed class RuntimeRpcServer : IAsyncDisposable
             }
             var method = methodElement.GetString()!;
             var parameters = parametersElement.Clone();
+            parsed = true;
 
             // The engine has no such method: the host answers with its own PID and stops only
             // after the answer has gone out.
@@ -181,7 +183,7 @@ public sealed class RuntimeRpcServer : IAsyncDisposable
         {
             return (Failure(id, new BridgeError(error.Code, error.Message, error.InnerException?.Message, error.Retryable)), null);
         }
-        catch (JsonException error)
+        catch (JsonException error) when (!parsed)
         {
             return (Failure(id, new BridgeError("RUNTIME_RPC_INVALID", "运行时请求格式无效", error.Message)), null);
         }
