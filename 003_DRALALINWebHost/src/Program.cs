@@ -20,7 +20,9 @@ app.MapPost("/rpc", async (HttpContext context) =>
     object response;
     try
     {
-        response = WebRpcResponse.Success(request.Id, await dispatcher.DispatchAsync(request, context.RequestAborted));
+        // The engine gets the host's lifetime, not the request's: runtimes tie their receive loops to
+        // the token session.connect is given, so a session must outlive the request that connected it.
+        response = WebRpcResponse.Success(request.Id, await dispatcher.DispatchAsync(request, app.Lifetime.ApplicationStopping));
     }
     catch (EngineException error)
     {

@@ -63,6 +63,52 @@ public sealed class WebHostTests(WebHostProcess host) : IClassFixture<WebHostPro
         Assert.Contains(listed.GetProperty("result").EnumerateArray(), session => session.GetProperty("name").GetString() == "web-tcp");
     }
 
+    /// <summary>
+    /// A client that gives up on session.reconnectAll while one session is still connecting must not
+    /// leave the sessions already reconnected deaf: they outlive the request.
+    /// </summary>
+    [Fact]
+    public async Task SessionsKeepReceivingAfterTheConnectingRequestIsAborted()
+    {
+        var peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        var stall = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        peer.Start();
+        stall.Start();
+        // The MQTT "broker" never answers CONNECT and drops the link after 1.5 s.
+        var stalling = Task.Run(async () =>
+        {
+            using var client = await stall.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            await Task.Delay(1500);
+        });
+        Task<JsonElement> CallAsync(string method, object parameters) =>
+            PostAsync(JsonSerializer.Serialize(new { version = 1, id = "1", method, @params = parameters }));
+        async Task<string> CreateAsync(object definition) =>
+            (await CallAsync("session.create", new { persist = false, definition })).GetProperty("result").GetProperty("session").GetProperty("id").GetString()!;
+        var tcp = await CreateAsync(new { name = "web-live", protocol = "TCP", host = "127.0.0.1", port = ((System.Net.IPEndPoint)peer.LocalEndpoint).Port });
+        var mqtt = await CreateAsync(new { name = "web-stall", protocol = "MQTT", host = "127.0.0.1", port = ((System.Net.IPEndPoint)stall.LocalEndpoint).Port, autoReconnect = false });
+        using (var abort = new CancellationTokenSource(500))
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => host.Http.PostAsync(host.Url + "/rpc",
+                new StringContent("""{"version":1,"id":"r","method":"session.reconnectAll","params":{}}"""), abort.Token));
+        }
+
+        using var link = await peer.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await stalling;
+        await link.GetStream().WriteAsync("ping"u8.ToArray());
+        var received = false;
+        for (var attempt = 0; attempt < 30 && !received; attempt++, await Task.Delay(100))
+        {
+            var logs = await CallAsync("logs.query", new { sessionId = tcp });
+            received = logs.GetProperty("result").EnumerateArray().Any(log => log.GetProperty("direction").GetString() == "in");
+        }
+
+        Assert.True(received);
+        await CallAsync("session.delete", new { sessionId = tcp });
+        await CallAsync("session.delete", new { sessionId = mqtt });
+        peer.Stop();
+        stall.Stop();
+    }
+
     [Theory]
     [InlineData("""{"version":1,"id":"3","method":"session.connect","params":{"sessionId":"missing"}}""", "SESSION_NOT_FOUND")]
     [InlineData("""{"version":1,"id":"4","method":"app.shutdown","params":{}}""", "WEB_METHOD_FORBIDDEN")]
