@@ -274,8 +274,9 @@ public sealed class PowerProtocolTests
             return decoded.GetProperty("fields");
         }
 
-        var dlt = new Dlt645Codec().Encode(Dlt645ProtocolVersion.Dlt645_2007, "000000000001", Dlt645Operation.ReadData, [0x00, 0x00, 0x01, 0x00, 0x78, 0x56, 0x34, 0x12]);
+        var dlt = new Dlt645Codec().Encode(Dlt645ProtocolVersion.Dlt645_2007, "000000000001", Dlt645Operation.ReadData, [0x00, 0x00, 0x01, 0x00, 0x78, 0x56, 0x34, 0x12], includePreamble: true);
         var dltFields = await FieldsAsync("DLT645_2007", dlt);
+        Assert.True(dltFields.GetProperty("dlt645.preamble").GetBoolean());
         Assert.Equal("00010000", dltFields.GetProperty("dlt645.dataIdentifier").GetString());
         Assert.Equal("78563412", dltFields.GetProperty("dlt645.valueHex").GetString());
 

@@ -397,7 +397,7 @@ internal sealed class Dlt645ObservationAdapter(string protocol, Dlt645ProtocolVe
             }
             return;
         }
-        var frame = _codec.Decode(message.Payload, _version, acceptPreamble: false);
+        var frame = _codec.Decode(message.Payload, _version);
         // The decoded frame's version replaces the adapter's configured version.
         fields["dlt645.version"] = frame.Version.Code();
         fields["dlt645.meterAddress"] = frame.MeterAddress;
