@@ -131,7 +131,11 @@ public sealed class MqttProtocolConnection : ProtocolConnectionBase
             _sdkDisconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
-                await _client.ConnectAsync(_options, token);
+                // MQTTnet applies the options' timeout only to a token that cannot be cancelled, so
+                // the deadline is linked here for the hosts' long-lived tokens too.
+                using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+                deadline.CancelAfter(_options.Timeout);
+                await _client.ConnectAsync(_options, deadline.Token);
                 await SetStateAsync(SessionState.Connected, "Connected", token);
             }
             catch (Exception ex)

@@ -169,7 +169,10 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 .WithTimeout(TimeSpan.FromMilliseconds(Math.Max(500, Definition.TimeoutMs)));
             if (!string.IsNullOrWhiteSpace(Definition.Username)) builder.WithCredentials(Definition.Username, Definition.Password);
             if (Definition.UseTls) builder.WithTlsOptions(tls => tls.UseTls());
-            await _mqttClient.ConnectAsync(builder.Build(), token);
+            // MQTTnet applies the options' timeout only to a token that cannot be cancelled.
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+            deadline.CancelAfter(TimeSpan.FromMilliseconds(Math.Max(500, Definition.TimeoutMs)));
+            await _mqttClient.ConnectAsync(builder.Build(), deadline.Token);
             var filter = new MqttTopicFilterBuilder()
                 .WithTopic(Definition.RequestTopic)
                 .WithQualityOfServiceLevel((MqttQualityOfServiceLevel)Math.Clamp(Definition.Qos, 0, 2))
