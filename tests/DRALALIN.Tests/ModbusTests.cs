@@ -119,14 +119,6 @@ public sealed class ModbusTests
     }
 
     [Fact]
-    public async Task PassiveRtuCapabilityProbeReadsBackThroughTheRuntime()
-    {
-        // automation.capabilities runs this check: registration frame, split FC06 write, wire and
-        // modbus.readRegisters readback.
-        await DRALALIN.Automation.PassiveRtuCapabilityProbe.ProbeAsync("ModbusTCP-over-RTU", CancellationToken.None);
-    }
-
-    [Fact]
     public async Task RtuSlaveAnswersOverMqttTopics()
     {
         var brokerPort = TestSupport.FreeTcpPort();

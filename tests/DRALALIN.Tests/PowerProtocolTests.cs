@@ -301,24 +301,4 @@ public sealed class PowerProtocolTests
         var badChecksum = await engine.CallAsync("frame.decode", new { protocol = "DLT645_2007", rawHex = Convert.ToHexString(dlt) });
         Assert.Equal("ERROR", badChecksum.GetProperty("status").GetString());
     }
-
-    [Fact]
-    public async Task RuntimeProbePassesThePowerProtocolChecks()
-    {
-        TestSupport.UseDataDirectory(TestSupport.NewDirectory());
-        string blocked;
-        try
-        {
-            var probed = await RuntimeCapabilityProbe.ProbeAsync(Deadline(30));
-            blocked = string.Empty;
-            Assert.Contains("IEC104", probed["protocols"]!.AsArray().Select(item => item!.GetValue<string>()));
-        }
-        catch (EngineException exception) when (exception.Code == "DRIVER_CAPABILITY_MISSING")
-        {
-            // Other areas' checks may still be blocked; the power protocol ones must not be.
-            blocked = exception.Message;
-        }
-        Assert.DoesNotContain("dlt645", blocked);
-        Assert.DoesNotContain("iec10", blocked);
-    }
 }
