@@ -261,6 +261,18 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
         {
             case "modbus.start": await ConnectAsync(token); return Snapshot;
             case "modbus.stop": await DisconnectAsync(token); return Snapshot;
+            case "modbus.readRegisters" or "modbus.registers.get" or "modbus.registers.set" or "modbus.writeRegisters" or "modbus.registers.export":
+                return ExecuteRegisterCommand(command, parameters, _store, _thingModels);
+            default:
+                return await base.ExecuteAsync(command, parameters, token);
+        }
+    }
+
+    /// <summary>The data-table commands, shared with the Modbus TCP slave.</summary>
+    internal static object ExecuteRegisterCommand(string command, JsonElement parameters, ModbusDataStore store, ModbusThingModelRegistry thingModels)
+    {
+        switch (command)
+        {
             case "modbus.readRegisters":
             case "modbus.registers.get":
             {
@@ -270,8 +282,8 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 var start = checked((ushort)parameters.GetProperty("start").GetInt32());
                 var count = checked((ushort)parameters.GetProperty("count").GetInt32());
                 return (area == ModbusArea.Coils || area == ModbusArea.DiscreteInputs)
-                    ? new { area = area.ToString(), start, values = _store.ReadBits(area, start, count) }
-                    : (object)new { area = area.ToString(), start, values = _store.ReadRegisters(area, start, count) };
+                    ? new { area = area.ToString(), start, values = store.ReadBits(area, start, count) }
+                    : (object)new { area = area.ToString(), start, values = store.ReadRegisters(area, start, count) };
             }
             case "modbus.registers.set":
             case "modbus.writeRegisters":
@@ -279,9 +291,9 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 var area = ParseArea(parameters.GetProperty("area").GetString());
                 var start = checked((ushort)parameters.GetProperty("start").GetInt32());
                 if (area == ModbusArea.Coils || area == ModbusArea.DiscreteInputs)
-                    _thingModels.WriteOperatorBits(area, start, parameters.GetProperty("values").EnumerateArray().Select(x => x.GetBoolean()).ToArray());
+                    thingModels.WriteOperatorBits(area, start, parameters.GetProperty("values").EnumerateArray().Select(x => x.GetBoolean()).ToArray());
                 else
-                    _thingModels.WriteOperatorRegisters(area, start, parameters.GetProperty("values").EnumerateArray().Select(x => checked((ushort)x.GetInt32())).ToArray());
+                    thingModels.WriteOperatorRegisters(area, start, parameters.GetProperty("values").EnumerateArray().Select(x => checked((ushort)x.GetInt32())).ToArray());
                 return new { ok = true };
             }
             case "modbus.registers.export":
@@ -291,11 +303,11 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 var count = checked((ushort)parameters.GetProperty("count").GetInt32());
                 // Values are boxed to object so that bit and register results share one array
                 // type.
-                var values = area is ModbusArea.Coils or ModbusArea.DiscreteInputs ? _store.ReadBits(area, start, count).Cast<object>().ToArray() : _store.ReadRegisters(area, start, count).Cast<object>().ToArray();
+                var values = area is ModbusArea.Coils or ModbusArea.DiscreteInputs ? store.ReadBits(area, start, count).Cast<object>().ToArray() : store.ReadRegisters(area, start, count).Cast<object>().ToArray();
                 return new { area = area.ToString(), start, count, values };
             }
             default:
-                return await base.ExecuteAsync(command, parameters, token);
+                throw new EngineException("COMMAND_NOT_SUPPORTED", "当前会话不支持命令：" + command);
         }
     }
 
@@ -569,11 +581,14 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
     /// <summary>
     /// Parsing ignores case, so "coils" is accepted.
     /// </summary>
-    private static ModbusArea ParseArea(string? value) => Enum.TryParse<ModbusArea>(value, true, out var area) ? area : throw new EngineException("MODBUS_AREA_INVALID", "未知 Modbus 数据区：" + value);
+    internal static ModbusArea ParseArea(string? value) => Enum.TryParse<ModbusArea>(value, true, out var area) ? area : throw new EngineException("MODBUS_AREA_INVALID", "未知 Modbus 数据区：" + value);
 
-    private void EmitThingModelActivity(ModbusThingModelActivity activity)
+    private void EmitThingModelActivity(ModbusThingModelActivity activity) => EmitMessage(ThingModelActivityMessage(Clock, activity));
+
+    /// <summary>The log entry of a thing-model activity, shared with the Modbus TCP slave.</summary>
+    internal static DRALALIN.Engine.RuntimeMessage ThingModelActivityMessage(TimeProvider clock, ModbusThingModelActivity activity)
     {
-        EmitMessage(new DRALALIN.Engine.RuntimeMessage(Clock)
+        return new DRALALIN.Engine.RuntimeMessage(clock)
         {
             Payload = JsonSerializer.SerializeToUtf8Bytes(activity, DRALALINJson.Options),
             Direction = "event",
@@ -591,6 +606,6 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 ["modbus.length"] = activity.Length,
                 ["origin"] = activity.Origin
             }
-        });
+        };
     }
 }

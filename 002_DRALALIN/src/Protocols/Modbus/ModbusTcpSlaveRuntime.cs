@@ -103,31 +103,8 @@ public sealed class ModbusTcpSlaveRuntime : SessionRuntimeBase, IModbusThingMode
         {
             case "modbus.start": await ConnectAsync(token); return Snapshot;
             case "modbus.stop": await DisconnectAsync(token); return Snapshot;
-            case "modbus.readRegisters":
-            case "modbus.registers.get":
-            case "modbus.registers.export":
-            {
-                var area = ParseArea(parameters.GetProperty("area").GetString());
-                var start = checked((ushort)parameters.GetProperty("start").GetInt32());
-                var count = checked((ushort)parameters.GetProperty("count").GetInt32());
-                object[] values = area is ModbusArea.Coils or ModbusArea.DiscreteInputs
-                    ? _store.ReadBits(area, start, count).Cast<object>().ToArray()
-                    : _store.ReadRegisters(area, start, count).Cast<object>().ToArray();
-                return command == "modbus.registers.export"
-                    ? new { area = area.ToString(), start, count, values }
-                    : new { area = area.ToString(), start, values };
-            }
-            case "modbus.registers.set":
-            case "modbus.writeRegisters":
-            {
-                var area = ParseArea(parameters.GetProperty("area").GetString());
-                var start = checked((ushort)parameters.GetProperty("start").GetInt32());
-                if (area is ModbusArea.Coils or ModbusArea.DiscreteInputs)
-                    _thingModels.WriteOperatorBits(area, start, parameters.GetProperty("values").EnumerateArray().Select(x => x.GetBoolean()).ToArray());
-                else
-                    _thingModels.WriteOperatorRegisters(area, start, parameters.GetProperty("values").EnumerateArray().Select(x => checked((ushort)x.GetInt32())).ToArray());
-                return new { ok = true };
-            }
+            case "modbus.readRegisters" or "modbus.registers.get" or "modbus.registers.set" or "modbus.writeRegisters" or "modbus.registers.export":
+                return ModbusRtuSlaveRuntime.ExecuteRegisterCommand(command, parameters, _store, _thingModels);
             default:
                 return await base.ExecuteAsync(command, parameters, token);
         }
@@ -268,32 +245,9 @@ public sealed class ModbusTcpSlaveRuntime : SessionRuntimeBase, IModbusThingMode
         EmitMessage(errorMessage);
     }
 
-    private void EmitThingModelActivity(ModbusThingModelActivity activity)
-    {
-        EmitMessage(new DRALALIN.Engine.RuntimeMessage(Clock)
-        {
-            Payload = JsonSerializer.SerializeToUtf8Bytes(activity, DRALALINJson.Options),
-            Direction = "event",
-            Source = "ThingModel",
-            Route = "local://modbus-thing-model",
-            Metadata =
-            {
-                ["eventType"] = activity.Kind,
-                ["modelName"] = activity.ModelName,
-                ["identifier"] = activity.Identifier,
-                ["oldValue"] = activity.OldValue,
-                ["newValue"] = activity.NewValue,
-                ["modbus.area"] = activity.DataArea.ToString(),
-                ["modbus.address"] = activity.Address,
-                ["modbus.length"] = activity.Length,
-                ["origin"] = activity.Origin
-            }
-        });
-    }
+    private void EmitThingModelActivity(ModbusThingModelActivity activity) => EmitMessage(ModbusRtuSlaveRuntime.ThingModelActivityMessage(Clock, activity));
 
     private static string FrameSha256(byte[] frame) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(frame)).ToLowerInvariant();
-
-    private static ModbusArea ParseArea(string? value) => Enum.TryParse<ModbusArea>(value, true, out var area) ? area : throw new EngineException("MODBUS_AREA_INVALID", "未知 Modbus 数据区：" + value);
 
     private static IPAddress ResolveBindAddress(string host)
     {
