@@ -236,7 +236,8 @@ async Task RunAsync(string[] args)
                     : JsonSerializer.SerializeToElement(new { });
                 ValidateSchema(name, arguments, toolSchemas[name]);
                 // Each call gets a fresh client from ConnectOrStartAsync instead of reusing the
-                // startup one.
+                // startup one; the one before it is disposed, so no pipe stays open.
+                await current.DisposeAsync();
                 current = await RuntimeRpcClient.ConnectOrStartAsync(default);
                 // Strips the prefix, so "device.agent.waitDownlink" is sent on as operation
                 // "waitDownlink".

@@ -227,6 +227,49 @@ public sealed class DeviceAgentTests
     }
 
     [Fact]
+    public async Task AnMqttAgentWhoseIdentityTheRedactorMasksIsRecoveredWithItAndNoPasswordIsStored()
+    {
+        var port = TestSupport.FreeTcpPort();
+        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+        await broker.StartAsync();
+        Environment.SetEnvironmentVariable("SOLDEBEX_TEST_AGENT_PASSWORD", "Soldebex-secret-pw");
+        try
+        {
+            var data = TestSupport.NewDirectory();
+            string agentId;
+            AgentFlow flow;
+            await using (var first = await TestSupport.StartEngineAsync(data))
+            {
+                flow = new AgentFlow(first, WriteContract(Operations));
+                var request = JsonSerializer.SerializeToNode(flow.PrepareRequest(new
+                {
+                    protocol = "MQTT", host = "127.0.0.1", port, username = "u",
+                    subscriptions = new[] { new { topic = "dev/13912345678/down", qos = 1, active = true } }
+                }))!.AsObject();
+                request["runContext"]!["clientId"] = "13912345678";
+                request["passwordEnvironmentVariable"] = "SOLDEBEX_TEST_AGENT_PASSWORD";
+                agentId = (await first.CallAsync("device.agent.prepare", request)).GetProperty("agentId").GetString()!;
+                Assert.Equal("SUCCESS", (await first.CallAsync("device.agent.connect", new { agentId, requestId = "r-connect", stageId = "s-connect" })).GetProperty("status").GetString());
+            }
+
+            await using var second = await TestSupport.StartEngineAsync(data);
+            var get = await second.CallAsync("device.agent.get", new { agentId, requestId = "r-get", stageId = "s-get" });
+            Assert.True(get.GetProperty("status").GetString() == "SUCCESS", get.GetRawText());
+            var output = get.GetProperty("output");
+            Assert.Equal("CONNECTED", output.GetProperty("state").GetString());
+            Assert.Equal("13912345678", output.GetProperty("session").GetProperty("clientId").GetString());
+            Assert.Contains("dev/13912345678/down", output.GetProperty("session").GetRawText());
+            foreach (var file in Directory.GetFiles(flow.PackDirectory(agentId), "*", SearchOption.AllDirectories))
+                Assert.DoesNotContain("Soldebex-secret-pw", await File.ReadAllTextAsync(file));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SOLDEBEX_TEST_AGENT_PASSWORD", null);
+            await broker.StopAsync();
+        }
+    }
+
+    [Fact]
     public async Task AnAlteredEvidencePackBlocksRecovery()
     {
         var data = TestSupport.NewDirectory();

@@ -243,6 +243,18 @@ public sealed class EngineCoreTests
 
         await engine.CallAsync("logs.clear", new { sessionId });
         Assert.Equal(0, (await engine.CallAsync("logs.query", new { sessionId })).GetArrayLength());
+
+        // An ephemeral session's frames live in memory; logs.clear, with its id or without one, empties them.
+        var ephemeral = (await engine.CallAsync("session.create", new { persist = false, definition = new { name = "eph", protocol = "TCP", host = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port } }))
+            .GetProperty("session").GetProperty("id").GetString()!;
+        await engine.CallAsync("session.connect", new { sessionId = ephemeral });
+        foreach (var clear in new object[] { new { sessionId = ephemeral }, new { } })
+        {
+            await engine.CallAsync("message.send", new { sessionId = ephemeral, payload = "x" });
+            await WaitForLogAsync(engine, ephemeral, log => log.GetProperty("direction").GetString() == "out");
+            await engine.CallAsync("logs.clear", clear);
+            Assert.Equal(0, (await engine.CallAsync("logs.query", new { sessionId = ephemeral })).GetArrayLength());
+        }
     }
 
     [Fact]
@@ -383,6 +395,13 @@ public sealed class EngineCoreTests
         Assert.Equal([1, 4], replies.Select(reply => reply.GetProperty("params").GetProperty("status").GetInt32()));
         Assert.Equal("OTA_ENDPOINT_REJECTED", replies.Last().GetProperty("params").GetProperty("errorCode").GetString());
         Assert.Equal(1, (await engine.CallAsync("ota.state.get", new { sessionId })).GetProperty("handledCommands").GetInt32());
+
+        // OTA carries on across a reconnect: a command with a new id is answered again.
+        await engine.CallAsync("session.reconnect", new { sessionId });
+        await broker.InjectApplicationMessage(new InjectedMqttApplicationMessage(new MqttApplicationMessageBuilder().WithTopic("ota/dev42/command").WithPayload(
+            "{\"id\":\"cmd-2\",\"method\":\"thing.service.ota.upgrade.invoke\",\"params\":{\"taskId\":8,\"version\":\"2.0.0\",\"url\":\"http://127.0.0.1:8080/fw.bin\"}}").Build()));
+        await WaitUntilAsync(() => Task.FromResult(replies.Count >= 4));
+        Assert.Equal(2, (await engine.CallAsync("ota.state.get", new { sessionId })).GetProperty("handledCommands").GetInt32());
         await engine.CallAsync("session.disconnect", new { sessionId });
         await broker.StopAsync();
     }

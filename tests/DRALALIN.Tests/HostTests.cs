@@ -223,6 +223,10 @@ public sealed class HostTests : IAsyncLifetime
             Assert.Contains("jt808_fleet_start", tools);
 
             Assert.Equal(JsonValueKind.Array, (await Tool("sessions_list", new { })).ValueKind);
+            // Each call's pipe client is disposed, so the server's open descriptors stay flat.
+            var descriptors = Directory.GetFiles($"/proc/{mcp.Id}/fd").Length;
+            for (var call = 0; call < 40; call++) await Tool("sessions_list", new { });
+            Assert.InRange(Directory.GetFiles($"/proc/{mcp.Id}/fd").Length, 0, descriptors + 10);
             Assert.True((await Tool("scenario_validate", new { yaml = PassYaml })).GetProperty("valid").GetBoolean());
             Assert.True((await Tool("scenario_save", new { yaml = PassYaml })).GetProperty("valid").GetBoolean());
             var runId = (await Tool("scenario_run", new { scenarioId = "Soldebex_pass" })).GetProperty("runId").GetString()!;

@@ -16,7 +16,8 @@ namespace DRALALIN.Automation;
 /// inside a commit: the commit lock is held in .commit/commit.lock, and .commit/tx-*/ keeps a
 /// copy of the files a commit rewrites, so an interrupted commit can be rolled back to the last
 /// completed generation. Everything written passes through EvidenceRedactor; only the run context
-/// is kept verbatim, because recovery re-hashes it.
+/// and a checkpoint's session definition are kept verbatim, because recovery re-hashes the one and
+/// rebuilds the session from the other.
 /// </summary>
 public sealed class DeviceEvidencePackWriter
 {
@@ -161,7 +162,7 @@ public sealed class DeviceEvidencePackWriter
 
     public async Task WriteCheckpointAsync(DeviceAgentCheckpoint checkpoint, CancellationToken token)
     {
-        await WriteFileAsync(CheckpointFile, SerializeKeepingContext(checkpoint, checkpoint.RunContext), token);
+        await WriteFileAsync(CheckpointFile, SerializeKeepingContext(checkpoint, checkpoint.RunContext, checkpoint.SessionDefinition), token);
     }
 
     public async Task AppendCommandAsync(DeviceAgentEnvelope envelope, AgentLeaseSnapshot lease, CancellationToken token)
@@ -477,10 +478,17 @@ public sealed class DeviceEvidencePackWriter
         await SaveManifestAsync(RootDirectory, _manifest, token);
     }
 
-    private static byte[] SerializeKeepingContext(object value, DeviceRunContext context)
+    private static byte[] SerializeKeepingContext(object value, DeviceRunContext context, SessionDefinition? definition = null)
     {
         var node = JsonSerializer.SerializeToNode(EvidenceRedactor.RedactObject(value), DeviceAgentJson.StrictOptions)!.AsObject();
         node["runContext"] = JsonSerializer.SerializeToNode(context, DeviceAgentJson.StrictOptions);
+        if (definition is not null)
+        {
+            // Recovery reads the password again from passwordEnvironmentVariable.
+            var kept = JsonSerializer.SerializeToNode(definition, DeviceAgentJson.StrictOptions)!.AsObject();
+            kept.Remove("password");
+            node["sessionDefinition"] = kept;
+        }
         return JsonSerializer.SerializeToUtf8Bytes(node, FileOptions);
     }
 

@@ -126,8 +126,10 @@ public sealed class RawSessionRuntime : SessionRuntimeBase
             Interlocked.Exchange(ref _explicitConnect, 1);
             SetState("connecting");
             // The device worker starts before the transport connects, so frames that arrive right
-            // after connecting have a queue to land in.
+            // after connecting have a queue to land in. A configured OTA device carries on across a
+            // reconnect, so its worker starts again too.
             StartDeviceCommands();
+            if (IsOtaDeviceConfigured()) StartOtaCommands();
             await _connection.ConnectAsync(token);
             SetState("connected");
 

@@ -568,6 +568,9 @@ public sealed class SessionEngine : IAsyncDisposable
         {
           var sessionId = parameters.TryGetProperty("sessionId", out var clearSession) ? clearSession.GetString() : null;
           await _store.ClearLogsAsync(sessionId, token);
+          // Ephemeral sessions keep their logs in memory, so those are cleared there.
+          foreach (var (id, queue) in _ephemeralLogs)
+            if (string.IsNullOrWhiteSpace(sessionId) || id == sessionId) queue.Clear();
           Publish("logs.cleared", sessionId, new { sessionId });
           return new { ok = true };
         }
