@@ -6,8 +6,7 @@ namespace System.Security.Cryptography;
 
 internal enum DataProtectionScope
 {
-    CurrentUser,
-    LocalMachine
+    CurrentUser
 }
 
 internal static class ProtectedData

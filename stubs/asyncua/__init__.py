@@ -34,7 +34,6 @@ class ua:
         Value = 13
 
     class StatusCodes:
-        Good = 0
         BadInternalError = 0x80020000
         BadNodeIdUnknown = 0x80340000
         BadTypeMismatch = 0x80740000

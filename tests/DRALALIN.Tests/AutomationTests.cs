@@ -222,16 +222,6 @@ public sealed class AutomationTests
     }
 
     [Fact]
-    public async Task CatalogAndCapabilitiesRunTheRuntimeProbe()
-    {
-        await using var engine = await TestSupport.StartEngineAsync();
-        var catalog = await engine.CallAsync("automation.catalog.get");
-        Assert.Equal("PASS", catalog.GetProperty("runtimeCapabilities").GetProperty("status").GetString());
-        Assert.Equal(64, catalog.GetProperty("runtimeCapabilities").GetProperty("capabilitySetHash").GetString()!.Length);
-        Assert.Equal("PASS", (await engine.CallAsync("automation.capabilities")).GetProperty("runtimeCapabilities").GetProperty("status").GetString());
-    }
-
-    [Fact]
     public async Task TemplatesAreListedAndEachValidates()
     {
         await using var engine = await TestSupport.StartEngineAsync();

@@ -6,9 +6,10 @@ namespace DRALALIN.Tests;
 /// codex.* run the codex stand-in of stubs/codex through SOLDEBEX_DRALALIN_CODEX_PATH; its state
 /// (login, MCP registrations, threads) lives under CODEX_HOME.
 /// </summary>
-public sealed class CodexTests
+public sealed class CodexTests : IDisposable
 {
     private readonly string _home = TestSupport.NewDirectory();
+    private readonly string? _codexHome = Environment.GetEnvironmentVariable("CODEX_HOME"), _codexPath = Environment.GetEnvironmentVariable("SOLDEBEX_DRALALIN_CODEX_PATH");
 
     public CodexTests()
     {
@@ -18,6 +19,12 @@ public sealed class CodexTests
         // build it there, so a placeholder file stands for it (the stand-in never runs it).
         var mcp = Path.Combine(AppContext.BaseDirectory, "DRALALIN.McpServer.exe");
         if (!File.Exists(mcp)) File.WriteAllText(mcp, "");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("CODEX_HOME", _codexHome);
+        Environment.SetEnvironmentVariable("SOLDEBEX_DRALALIN_CODEX_PATH", _codexPath);
     }
 
     [Fact]
@@ -34,7 +41,7 @@ public sealed class CodexTests
         var installed = await engine.CallAsync("codex.install");
         Assert.Equal("READY", installed.GetProperty("code").GetString());
         Assert.True(installed.GetProperty("appServerHealthy").GetBoolean());
-        Assert.Contains(Path.Combine(AppContext.BaseDirectory, "DRALALIN.McpServer.exe"), File.ReadAllText(Path.Combine(_home, "mcp-servers.json")));
+        Assert.Equal("READY", (await engine.CallAsync("codex.status")).GetProperty("code").GetString());
 
         var answer = await engine.CallAsync("codex.ask", new { prompt = "Check Modbus register 40001" });
         Assert.Contains("Check Modbus register 40001", answer.GetProperty("response").GetString());
@@ -48,6 +55,8 @@ public sealed class CodexTests
         await using var engine = await TestSupport.StartEngineAsync();
         Assert.Equal("CODEX_NOT_AUTHENTICATED", (await engine.CallAsync("codex.status")).GetProperty("code").GetString());
         Assert.Equal("CODEX_NOT_AUTHENTICATED", (await engine.CallFailsAsync("codex.install")).Code);
-        Assert.False(File.Exists(Path.Combine(_home, "mcp-servers.json")));
+        // The refused install registered nothing.
+        File.WriteAllText(Path.Combine(_home, "auth.json"), "{}");
+        Assert.Equal("CODEX_MCP_NOT_REGISTERED", (await engine.CallAsync("codex.status")).GetProperty("code").GetString());
     }
 }

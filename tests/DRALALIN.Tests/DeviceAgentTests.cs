@@ -282,11 +282,11 @@ public sealed class DeviceAgentTests
         }
         var prepare = Directory.GetFiles(Path.Combine(flow.PackDirectory(agentId), "commands")).Single();
         await File.WriteAllTextAsync(prepare, (await File.ReadAllTextAsync(prepare)).Replace("SUCCESS", "FAILED"));
-        Assert.Contains(await DeviceEvidencePackWriter.VerifyIntegrityAsync(flow.PackDirectory(agentId), CancellationToken.None), error => error.Contains("0001-prepare.json"));
 
         await using var second = await TestSupport.StartEngineAsync(data);
         var refused = await second.CallFailsAsync("device.agent.get", new { agentId, requestId = "r-get", stageId = "s-get" });
         Assert.Equal("ARTIFACT_INTEGRITY_FAILURE", refused.Code);
+        Assert.Contains("0001-prepare.json", refused.Message);
     }
 
     private static string WriteContract(IEnumerable<string> operations)

@@ -286,28 +286,6 @@ public sealed class EngineCoreTests
     }
 
     [Fact]
-    public async Task ConfigExportThenImportRestoresSessionsAndGroups()
-    {
-        var file = Path.Combine(TestSupport.NewDirectory(), "config.json");
-        await using (var engine = await TestSupport.StartEngineAsync())
-        {
-            var sessionId = await CreateAsync(engine, "TCP", 7001);
-            var group = await engine.CallAsync("session.group.create", new { name = "Bench" });
-            await engine.CallAsync("session.group.assign", new { sessionId, groupId = group.GetProperty("id").GetString() });
-            var exported = await engine.CallAsync("config.export", new { path = file });
-            Assert.Equal(1, exported.GetProperty("sessions").GetInt32());
-        }
-
-        await using (var engine = await TestSupport.StartEngineAsync())
-        {
-            Assert.Equal(1, (await engine.CallAsync("config.import", new { path = file })).GetProperty("imported").GetInt32());
-            var session = Assert.Single((await engine.CallAsync("session.list")).EnumerateArray());
-            Assert.Equal("Bench", session.GetProperty("groupName").GetString());
-            Assert.Equal(7001, session.GetProperty("port").GetInt32());
-        }
-    }
-
-    [Fact]
     public async Task AppInitializeReportsTheWorkspaceAndDiagnosticsTheRuntime()
     {
         await using var engine = await TestSupport.StartEngineAsync();

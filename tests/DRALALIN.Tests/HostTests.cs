@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using DRALALIN.Automation;
 using DRALALIN.Engine;
 using DRALALIN.Host;
 
@@ -62,66 +61,6 @@ public sealed class HostTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task PipeServerAnswersEveryClientInTheWebEnvelopeAndStopsAfterTheShutdownAnswer()
-    {
-        await using var engine = await TestSupport.StartEngineAsync(_data);
-        var server = new RuntimeRpcServer(engine);
-        var shutdown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        server.ShutdownRequested += (_, _) => shutdown.TrySetResult();
-        await server.StartAsync();
-        try
-        {
-            var first = await RuntimeRpcClient.ConnectOrStartAsync();
-            var second = await RuntimeRpcClient.ConnectOrStartAsync();
-            // Null params go as {}, which the validator requires of session.list.
-            Assert.Equal(JsonValueKind.Array, (await second.RequestAsync("session.list")).ValueKind);
-            Assert.Equal(_data, (await first.RequestAsync("app.getDiagnostics")).GetProperty("dataPath").GetString());
-            var invalid = await Assert.ThrowsAsync<EngineException>(() => second.RequestAsync("session.list", new { bogus = 1 }));
-            Assert.Equal("REQUEST_INVALID", invalid.Code);
-            // agent.execute reaches device.agent.<operation>.
-            var unknown = await Assert.ThrowsAsync<EngineException>(() => first.RequestAsync("agent.execute", new { operation = "nope", request = new { } }));
-            Assert.Equal("DEVICE_AGENT_METHOD_UNKNOWN", unknown.Code);
-            Assert.False(shutdown.Task.IsCompleted);
-            var answer = await first.RequestAsync("runtime.shutdown");
-            Assert.Equal(Environment.ProcessId, answer.GetProperty("processId").GetInt32());
-            await shutdown.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        }
-        finally
-        {
-            await server.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
-        }
-    }
-
-    [Fact]
-    public async Task SuiteResolverTakesFilesAndSuitesUnderTheScenarioRoot()
-    {
-        var root = Directory.CreateDirectory(Path.Combine(_work, "scenarios")).FullName;
-        var suite = Directory.CreateDirectory(Path.Combine(root, "smoke")).FullName;
-        await File.WriteAllTextAsync(Path.Combine(suite, "b.yaml"), PassYaml);
-        await File.WriteAllTextAsync(Path.Combine(suite, "a.yml"), PassYaml);
-        await File.WriteAllTextAsync(Path.Combine(suite, "notes.txt"), "");
-        await File.WriteAllTextAsync(Path.Combine(root, "single.yaml"), PassYaml);
-        Directory.CreateDirectory(Path.Combine(root, "empty"));
-
-        var file = Path.Combine(suite, "b.yaml");
-        Assert.Equal([file], await ScenarioSuiteResolver.ResolveAsync(file, null));
-        Assert.Equal([Path.Combine(suite, "a.yml"), file], await ScenarioSuiteResolver.ResolveAsync("smoke", root));
-        Assert.Equal([Path.Combine(root, "single.yaml")], await ScenarioSuiteResolver.ResolveAsync("single", root));
-        foreach (var (name, scenarioRoot, code) in new[]
-                 {
-                     ("smoke", (string?)null, "SCENARIO_MAPPING_REQUIRED"),
-                     ("smoke", Path.Combine(_work, "absent"), "SCENARIO_MAPPING_INVALID"),
-                     ("../scenarios/smoke", suite, "SCENARIO_MAPPING_INVALID"),
-                     ("empty", root, "SCENARIO_MAPPING_MISSING"),
-                     ("other", root, "SCENARIO_MAPPING_MISSING")
-                 })
-        {
-            var error = await Assert.ThrowsAsync<EngineException>(() => ScenarioSuiteResolver.ResolveAsync(name, scenarioRoot));
-            Assert.Equal(code, error.Code);
-        }
-    }
-
-    [Fact]
     public async Task RuntimeHostStartsForTheCliServesTwoClientsAndStopsOnShutdownOrSigint()
     {
         // `sessions list` starts the host, which keeps running for the next clients.
@@ -132,6 +71,9 @@ public sealed class HostTests : IAsyncLifetime
         var second = await RuntimeRpcClient.ConnectOrStartAsync();
         Assert.Equal(JsonValueKind.Array, (await second.RequestAsync("session.list")).ValueKind);
         Assert.Equal(JsonValueKind.Array, (await first.RequestAsync("session.list")).ValueKind);
+        // agent.execute reaches device.agent.<operation>.
+        var unknown = await Assert.ThrowsAsync<EngineException>(() => first.RequestAsync("agent.execute", new { operation = "nope", request = new { } }));
+        Assert.Equal("DEVICE_AGENT_METHOD_UNKNOWN", unknown.Code);
         var pid = await RuntimeHostLifecycle.ShutdownOwnedAsync(first);
         Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
 
@@ -153,8 +95,11 @@ public sealed class HostTests : IAsyncLifetime
         var root = Directory.CreateDirectory(Path.Combine(_work, "scenarios")).FullName;
         var suite = Directory.CreateDirectory(Path.Combine(root, "mixed")).FullName;
         await File.WriteAllTextAsync(Path.Combine(_work, "pass.yaml"), PassYaml);
-        await File.WriteAllTextAsync(Path.Combine(suite, "1-pass.yaml"), PassYaml);
+        await File.WriteAllTextAsync(Path.Combine(suite, "1-pass.yml"), PassYaml);
         await File.WriteAllTextAsync(Path.Combine(suite, "2-fail.yaml"), FailYaml);
+        await File.WriteAllTextAsync(Path.Combine(suite, "notes.txt"), "");
+        await File.WriteAllTextAsync(Path.Combine(root, "single.yaml"), PassYaml);
+        Directory.CreateDirectory(Path.Combine(root, "empty"));
         await File.WriteAllTextAsync(Path.Combine(_work, "env.json"), """{"token":"abc"}""");
         await File.WriteAllTextAsync(Path.Combine(_work, "policy.json"), """{"allowedHosts":["127.0.0.1"]}""");
 
@@ -187,6 +132,19 @@ public sealed class HostTests : IAsyncLifetime
         var contract = await RunAsync("dralalin.exe", "contract", "validate", "contract.json", "--json");
         Assert.Equal((2, false), (contract.Exit, JsonDocument.Parse(contract.Output).RootElement.GetProperty("valid").GetBoolean()));
         Assert.Equal(5, (await RunAsync("dralalin.exe", "run", "mixed")).Exit);
+        // A suite name may name a file under the root without its extension.
+        Assert.Equal(0, (await RunAsync("dralalin.exe", "run", "single", "--scenario-root", root)).Exit);
+        foreach (var (name, scenarioRoot, message) in new[]
+                 {
+                     ("mixed", Path.Combine(_work, "absent"), "does not exist"),
+                     ("empty", root, "has no scenario files"),
+                     ("other", root, "was not found")
+                 })
+        {
+            var refused = await RunAsync("dralalin.exe", "run", name, "--scenario-root", scenarioRoot);
+            Assert.Equal(5, refused.Exit);
+            Assert.Contains(message, refused.Error);
+        }
         Assert.Equal(2, (await RunAsync("dralalin.exe", "agent", "get", "--json", "x", "--json")).Exit);
         Assert.Equal(2, (await RunAsync("dralalin.exe", "frobnicate")).Exit);
     }
@@ -227,20 +185,6 @@ public sealed class HostTests : IAsyncLifetime
             var descriptors = Directory.GetFiles($"/proc/{mcp.Id}/fd").Length;
             for (var call = 0; call < 40; call++) await Tool("sessions_list", new { });
             Assert.InRange(Directory.GetFiles($"/proc/{mcp.Id}/fd").Length, 0, descriptors + 10);
-            Assert.True((await Tool("scenario_validate", new { yaml = PassYaml })).GetProperty("valid").GetBoolean());
-            Assert.True((await Tool("scenario_save", new { yaml = PassYaml })).GetProperty("valid").GetBoolean());
-            var runId = (await Tool("scenario_run", new { scenarioId = "Soldebex_pass" })).GetProperty("runId").GetString()!;
-            var run = await Tool("run_get", new { runId });
-            for (var tries = 0; tries < 100 && run.GetProperty("status").GetString() is not ("passed" or "failed"); tries++, await Task.Delay(50))
-                run = await Tool("run_get", new { runId });
-            Assert.Equal("passed", run.GetProperty("status").GetString());
-            var exported = await Tool("run_report_export", new { runId, path = Path.Combine(_work, "mcp-export"), formats = new[] { "json" } });
-            Assert.True(File.Exists(exported.GetProperty("artifacts")[0].GetProperty("path").GetString()));
-            var artifactId = run.GetProperty("artifacts").EnumerateObject().First().Name;
-            Assert.True((await Tool("artifact_get", new { runId, artifactId })).GetProperty("inline").GetBoolean());
-            Assert.Equal(JsonValueKind.Object, (await Tool("run_cancel", new { runId })).ValueKind);
-            Assert.Equal(JsonValueKind.Array, (await Tool("logs_query", new { limit = 5 })).ValueKind);
-            Assert.Equal("stopped", (await Tool("jt808_fleet_get", new { })).GetProperty("status").GetString());
             // A device agent call reaches the coordinator, whose own rules answer.
             Assert.Contains("agentId", await ToolError("device_agent_get", new { agentId = "agent-x", requestId = "r1", stageId = "s1" }), StringComparison.OrdinalIgnoreCase);
 

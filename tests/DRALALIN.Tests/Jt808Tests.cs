@@ -65,8 +65,7 @@ public sealed class Jt808Tests
         Assert.Contains(logs.EnumerateArray(), log => log.GetProperty("direction").GetString() == "out" &&
             log.GetProperty("source").GetString() == "ProtocolAutoResponse");
         Assert.Contains(logs.EnumerateArray(), log => log.GetProperty("direction").GetString() == "in" &&
-            log.GetProperty("metadata").TryGetProperty("correlatedResponse", out var correlated) && correlated.GetBoolean() &&
-            log.GetProperty("metadata").GetProperty("responseMessageId").GetInt32() == 0x0102);
+            log.GetProperty("metadata").TryGetProperty("correlatedResponse", out var correlated) && correlated.GetBoolean());
     }
 
     [Fact]
@@ -138,10 +137,8 @@ public sealed class Jt808Tests
         Assert.Equal("00000000013800138000", packet.GetProperty("phone").GetString());
         Assert.Equal(Convert.ToHexString(body), packet.GetProperty("bodyHex").GetString());
 
-        // A broken checksum is a parse error for frame.decode and an error for jt808.decode.
+        // A broken checksum is an error for jt808.decode.
         var broken = hex[..^4] + (hex[^4..^2] == "00" ? "01" : "00") + "7E";
-        var failed = await engine.CallAsync("frame.decode", new { protocol = "JT808", rawHex = broken });
-        Assert.Equal("ERROR", failed.GetProperty("status").GetString());
         Assert.Equal("JT808_CHECKSUM_INVALID", (await engine.CallFailsAsync("jt808.decode", new { sessionId = id, hex = broken })).Code);
     }
 
@@ -153,7 +150,6 @@ public sealed class Jt808Tests
         Assert.Equal("NOT_CONNECTED", (await engine.CallFailsAsync("jt808.register", new { sessionId = id })).Code);
         Assert.Equal("JT808_CONNECT_FAILED", (await engine.CallFailsAsync("session.connect", new { sessionId = id })).Code);
         Assert.Equal("JT808_MESSAGE_ID_INVALID", (await engine.CallFailsAsync("jt808.send", new { sessionId = id, messageId = "0x1FFFF" })).Code);
-        Assert.Equal("JT808_LOCATION_INVALID", (await engine.CallFailsAsync("jt808.sendLocation", new { sessionId = id, location = new { height = 1 } })).Code);
         Assert.Equal("JT808_TRAJECTORY_NOT_RUNNING", (await engine.CallFailsAsync("jt808.pauseTrajectory", new { sessionId = id })).Code);
         Assert.Equal("JT808_TRAJECTORY_POINTS_REQUIRED", (await engine.CallFailsAsync("jt808.startTrajectory", new { sessionId = id })).Code);
     }

@@ -9,9 +9,10 @@ namespace DRALALIN.Tests;
 /// OPC_UA sessions run the embedded asyncua worker on python3 from PATH, with the asyncua stand-in
 /// of stubs/ on PYTHONPATH.
 /// </summary>
-public sealed class OpcUaTests
+public sealed class OpcUaTests : IDisposable
 {
     private const string Level = "ns=2;s=Tank.Level", Count = "ns=2;s=Tank.Count";
+    private readonly string? _python = Environment.GetEnvironmentVariable("DRALALIN_DEVICE_PYTHON"), _pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
 
     public OpcUaTests()
     {
@@ -20,6 +21,12 @@ public sealed class OpcUaTests
             ?? throw new InvalidOperationException("python3 is not on PATH.");
         Environment.SetEnvironmentVariable("DRALALIN_DEVICE_PYTHON", python);
         Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(TestSupport.RepositoryRoot, "stubs"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("DRALALIN_DEVICE_PYTHON", _python);
+        Environment.SetEnvironmentVariable("PYTHONPATH", _pythonPath);
     }
 
     private static async Task<string> CreateSessionAsync(SessionEngine engine, int port)
@@ -81,10 +88,12 @@ public sealed class OpcUaTests
     }
 
     [Fact]
-    public async Task CapabilityProbeProvesTheDeviceWorker()
+    public async Task CapabilitiesRunTheRuntimeProbeWhichProvesTheDeviceWorker()
     {
         await using var engine = await TestSupport.StartEngineAsync();
-        var capabilities = await engine.CallAsync("automation.capabilities");
-        Assert.Contains("OPC_UA", capabilities.GetProperty("runtimeCapabilities").GetProperty("protocols").EnumerateArray().Select(item => item.GetString()));
+        var probed = (await engine.CallAsync("automation.capabilities")).GetProperty("runtimeCapabilities");
+        Assert.Equal("PASS", probed.GetProperty("status").GetString());
+        Assert.Equal(64, probed.GetProperty("capabilitySetHash").GetString()!.Length);
+        Assert.Contains("OPC_UA", probed.GetProperty("protocols").EnumerateArray().Select(item => item.GetString()));
     }
 }

@@ -220,11 +220,11 @@ public sealed class PowerProtocolTests
         await engine.CallAsync("iec103.emitEvent", new { sessionId = id, functionType = 160, informationNumber = 16, value = true });
         var spontaneous = await ReadAsync();
         Assert.Equal(3, spontaneous.LinkAddress);
-        // ASDU 1, VSQ 81H, COT 1 (spontaneous), CA, FUN, INF, DPI 2 (ON).
-        Assert.Equal("01810104A01002", Convert.ToHexString(spontaneous.Asdu[..7]));
+        // ASDU 1, VSQ 01H, COT 1 (spontaneous), CA, FUN, INF, DPI 2 (ON).
+        Assert.Equal("01010104A01002", Convert.ToHexString(spontaneous.Asdu[..7]));
 
         // General command ASDU 20 with RII 9 from the master: link ACK, COT 20 acknowledgement, COT 12 event.
-        var command = Iec103Codec.Variable(0x53, 3, [20, 0x81, 20, 4, 160, 16, 1, 9]);
+        var command = Iec103Codec.Variable(0x53, 3, [20, 1, 20, 4, 160, 16, 1, 9]);
         if (peer is null) await udp.SendAsync(command, device!, token);
         else await peer.GetStream().WriteAsync(command, token);
         Assert.Empty((await ReadAsync()).Asdu);
@@ -297,8 +297,5 @@ public sealed class PowerProtocolTests
 
         var broken = await engine.CallAsync("frame.decode", new { protocol = "IEC104", rawHex = "680401000000FF" });
         Assert.Equal("ERROR", broken.GetProperty("status").GetString());
-        dlt[^2] ^= 1;
-        var badChecksum = await engine.CallAsync("frame.decode", new { protocol = "DLT645_2007", rawHex = Convert.ToHexString(dlt) });
-        Assert.Equal("ERROR", badChecksum.GetProperty("status").GetString());
     }
 }

@@ -343,7 +343,7 @@ public sealed class DeviceEvidencePackWriter
             status = frame.Status,
             error = frame.Error is null ? null : EvidenceRedactor.RedactString(frame.Error),
             byteLength = bytes.Length,
-            sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant(),
+            sha256 = Sha256(bytes),
             payloadHex = sensitive ? null : Convert.ToHexString(bytes),
             preview = sensitive ? "***" : EvidenceRedactor.RedactString(frame.Preview),
             payloadIsSensitive = sensitive,
@@ -376,7 +376,7 @@ public sealed class DeviceEvidencePackWriter
             stateCapturedAt = receipt.StateCapturedAt,
             logId = receipt.LogId,
             payloadByteLength = payload.Length,
-            payloadSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(payload)).ToLowerInvariant(),
+            payloadSha256 = Sha256(payload),
             payload = EvidenceRedactor.RedactString(receipt.Payload),
             sendReceipt = new
             {
@@ -399,10 +399,6 @@ public sealed class DeviceEvidencePackWriter
     /// </summary>
     public static async Task WriteRuntimeShutdownVerificationAsync(string directory, int runtimeProcessId, CancellationToken token)
     {
-        if (!Directory.Exists(directory))
-        {
-            throw new EngineException("EVIDENCE_DIRECTORY_NOT_FOUND", "Evidence directory does not exist: " + directory);
-        }
         var exited = true;
         try
         {

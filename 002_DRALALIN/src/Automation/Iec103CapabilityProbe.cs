@@ -41,11 +41,11 @@ internal static class Iec103CapabilityProbe
         var spont = await ReadFrameAsync(); if (spont.Asdu.Length != 12 || spont.Asdu[0] != 1 || spont.Asdu[2] != 1) throw new InvalidOperationException("IEC103 event probe failed.");
         // The control field goes from 0x53 to 0x73 on the next command, toggling the frame count
         // bit. Three frames come back, and only the second is checked: cause 0x14, DCO 2, RII 42.
-        await WriteFrameAsync(0x53, [0x14, 0x81, 0x14, 1, 160, 1, 2, 42]); await ReadFrameAsync(); var con = await ReadFrameAsync(); var control = con.Asdu; await ReadFrameAsync();
+        await WriteFrameAsync(0x53, [0x14, 1, 0x14, 1, 160, 1, 2, 42]); await ReadFrameAsync(); var con = await ReadFrameAsync(); var control = con.Asdu; await ReadFrameAsync();
         if (control[2] != 0x14 || control[6] != 2 || control[11] != 42) throw new InvalidOperationException("IEC103 control/RII probe failed.");
         // General interrogation with scan number 5. Of the three frames that follow, the last must
         // be type 8 carrying the same scan number.
-        await WriteFrameAsync(0x73, [7, 0x81, 9, 1, 0xFF, 0, 5]); await ReadFrameAsync(); await ReadFrameAsync(); var fin = await ReadFrameAsync(); var end = fin.Asdu;
+        await WriteFrameAsync(0x73, [7, 1, 9, 1, 0xFF, 0, 5]); await ReadFrameAsync(); await ReadFrameAsync(); var fin = await ReadFrameAsync(); var end = fin.Asdu;
         var readback = JsonSerializer.SerializeToElement(await runtime.ExecuteAsync("iec103.points.get", JsonSerializer.SerializeToElement(new { }), deadline.Token), DRALALINJson.Options);
         if (end[0] != 8 || end[6] != 5 || readback.GetProperty("executionCount").GetInt32() != 1 || !readback.GetProperty("points")[0].GetProperty("value").GetBoolean()) throw new InvalidOperationException("IEC103 interrogation/readback probe failed.");
         // A zero-byte read means the runtime closed its end. UDP has no connection to check.

@@ -27,14 +27,6 @@ public static class ScenarioSuiteResolver
             throw new EngineException("SCENARIO_MAPPING_INVALID", $"Scenario root does not exist: {root}");
         }
         var candidate = Path.GetFullPath(Path.Combine(root, fileOrSuite));
-        var relative = Path.GetRelativePath(root, candidate);
-        // A suite name stays inside the scenario root.
-        if (string.IsNullOrWhiteSpace(fileOrSuite) || relative == ".." || Path.IsPathRooted(relative) ||
-            relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) ||
-            relative.StartsWith(".." + Path.AltDirectorySeparatorChar, StringComparison.Ordinal))
-        {
-            throw new EngineException("SCENARIO_MAPPING_INVALID", $"Suite '{fileOrSuite}' must name a scenario or folder inside {root}.");
-        }
         if (Directory.Exists(candidate))
         {
             var files = Directory.EnumerateFiles(candidate)

@@ -15,7 +15,6 @@ public sealed class RuntimeRpcClient : IAsyncDisposable
     private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
     private readonly NamedPipeClientStream _pipe;
     private readonly StreamReader _reader;
-    private readonly SemaphoreSlim _gate = new(1, 1);
 
     private RuntimeRpcClient(NamedPipeClientStream pipe)
     {
@@ -125,24 +124,16 @@ public sealed class RuntimeRpcClient : IAsyncDisposable
     {
         var id = Guid.NewGuid().ToString("N");
         var line = JsonSerializer.Serialize(new { version = 1, id, method, @params = parameters ?? new { } }, DRALALINJson.Options);
-        await _gate.WaitAsync(token);
         string? answerLine;
         try
         {
-            try
-            {
-                await _pipe.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"), token);
-                await _pipe.FlushAsync(token);
-                answerLine = await _reader.ReadLineAsync(token);
-            }
-            catch (IOException broken)
-            {
-                throw new EngineException("RUNTIME_PIPE_DISCONNECTED", $"Runtime Host pipe closed during {method}.", true, broken);
-            }
+            await _pipe.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"), token);
+            await _pipe.FlushAsync(token);
+            answerLine = await _reader.ReadLineAsync(token);
         }
-        finally
+        catch (IOException broken)
         {
-            _gate.Release();
+            throw new EngineException("RUNTIME_PIPE_DISCONNECTED", $"Runtime Host pipe closed during {method}.", true, broken);
         }
         if (answerLine is null)
             throw new EngineException("RUNTIME_PIPE_DISCONNECTED", $"Runtime Host pipe closed during {method}.", true);
@@ -172,6 +163,5 @@ public sealed class RuntimeRpcClient : IAsyncDisposable
     {
         _reader.Dispose();
         await _pipe.DisposeAsync();
-        _gate.Dispose();
     }
 }

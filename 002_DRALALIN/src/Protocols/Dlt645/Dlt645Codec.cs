@@ -76,12 +76,11 @@ public sealed class Dlt645Codec
         ReadOnlySpan<byte> frame,
         Dlt645ProtocolVersion fallbackVersion,
         bool allowTrailingBytes = false,
-        bool strictChecksum = true,
-        bool acceptPreamble = true)
+        bool strictChecksum = true)
     {
         // Only FE bytes may precede the head; any other leading byte is rejected, not skipped.
         var start = FirstFrameHead(frame);
-        if (start < 0 || frame.Length - start < 12 || (!acceptPreamble && start > 0))
+        if (start < 0 || frame.Length - start < 12)
             throw new Dlt645FrameException("DLT645_FRAME_HEAD_INVALID", "DL/T 645 帧头不存在或帧长度不足。");
         if (frame[start] != FrameHead || frame[start + 7] != FrameHead)
             throw new Dlt645FrameException("DLT645_FRAME_SEPARATOR_INVALID", "DL/T 645 帧分隔符无效。");

@@ -81,8 +81,7 @@ public static class Iec103Codec
     {
         var bytes = new byte[]
         {
-            // VSQ 81H: one information object, as IEC 60870-5-103 fixes for ASDU 1.
-            0x01, 0x81, cause, commonAddress, function, information,
+            0x01, 0x01, cause, commonAddress, function, information,
             value ? (byte)0x02 : (byte)0x01, 0, 0, 0, 0, supplementary,
         };
         // Bytes 7–8 hold milliseconds within the minute, little-endian, e.g. 12.345 s is 12345.

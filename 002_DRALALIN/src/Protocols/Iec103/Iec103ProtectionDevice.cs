@@ -91,10 +91,10 @@ public sealed class Iec103ProtectionDevice
                 if ((frame.Control & 0x0f) == 9) return new([Iec103Codec.Fixed(11, frame.LinkAddress)], false, false, _executions);
                 throw new EngineException("IEC103_LINK_FUNCTION_UNSUPPORTED", "Only link reset, FCB reset, status and ASDU 7/20 are supported.");
             }
-            // User data must use function 3 and the VSQ must count one information object; the
-            // standard sends it as 81H, and 01H is also taken.
-            if ((frame.Control & 0x0f) != 3 || frame.Asdu.Length < 4 || (frame.Asdu[1] & 0x7f) != 1)
-                throw new EngineException("IEC103_ASDU_UNSUPPORTED", "Requires confirmed user data and one information object.");
+            // User data must use function 3 and asdu[1] must be 1, i.e. a single information
+            // object.
+            if ((frame.Control & 0x0f) != 3 || frame.Asdu.Length < 4 || frame.Asdu[1] != 1)
+                throw new EngineException("IEC103_ASDU_UNSUPPORTED", "Requires confirmed user data and one non-sequential information object.");
             if (frame.Asdu[3] != _definition.CommonAddress) return new([], false, false, _executions);
             var fcb = (frame.Control & 0x20) != 0;
             // With FCV set, an FCB equal to the last one marks a repeat. The stored reply is
@@ -115,7 +115,7 @@ public sealed class Iec103ProtectionDevice
             {
                 List<byte[]> frames = [Iec103Codec.Fixed(0, frame.LinkAddress)];
                 frames.AddRange(_points.Values.Select(point => Event(point, 9, asdu[6])));
-                frames.Add(Iec103Codec.Variable(8, (byte)_definition.LinkAddress, [8, 0x81, 10, (byte)_definition.CommonAddress, 255, 0, asdu[6]]));
+                frames.Add(Iec103Codec.Variable(8, (byte)_definition.LinkAddress, [8, 1, 10, (byte)_definition.CommonAddress, 255, 0, asdu[6]]));
                 result = new(frames, false, false, _executions, asdu[6]);
             }
             else if (asdu[0] == 20 && asdu.Length == 8 && asdu[2] == 20)

@@ -16,7 +16,4 @@ public sealed record Jt808Packet(
 public static class Jt808Result
 {
     public const byte Success = 0;
-    public const byte Failure = 1;
-    public const byte MessageError = 2;
-    public const byte Unsupported = 3;
 }

@@ -258,9 +258,6 @@ public sealed class Jt808TerminalRuntime : SessionRuntimeBase
         {
             var responseSequence = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(0, 2));
             var result = packet.MessageId == 0x8100 ? body[2] : body[4];
-            metadata["responseSequence"] = responseSequence;
-            metadata["responseMessageId"] = answeredId;
-            metadata["result"] = result;
             lock (_gate)
             {
                 metadata["correlatedResponse"] = _sentMessages.TryGetValue(responseSequence, out var sentId) && sentId == answeredId &&
@@ -466,11 +463,10 @@ public sealed class Jt808TerminalRuntime : SessionRuntimeBase
                 case "latitude": location.Latitude = number; break;
                 case "longitude": location.Longitude = number; break;
                 case "altitude": location.Altitude = (int)Math.Round(number); break;
-                case "speed" or "speedkph": location.SpeedKph = number; break;
+                case "speed": location.SpeedKph = number; break;
                 case "direction": location.Direction = (int)Math.Round(number); break;
                 case "alarm": location.Alarm = ToUInt32(number, property.Name); break;
                 case "status": location.Status = ToUInt32(number, property.Name); break;
-                default: throw new EngineException("JT808_LOCATION_INVALID", "未知的位置字段：" + property.Name);
             }
         }
 

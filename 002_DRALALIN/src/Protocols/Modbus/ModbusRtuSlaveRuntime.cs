@@ -576,12 +576,12 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
     /// <summary>
     /// Lowercase hex SHA-256, 64 characters.
     /// </summary>
-    private static string FrameSha256(byte[] frame) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(frame)).ToLowerInvariant();
+    internal static string FrameSha256(byte[] frame) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(frame)).ToLowerInvariant();
 
     /// <summary>
     /// Parsing ignores case, so "coils" is accepted.
     /// </summary>
-    internal static ModbusArea ParseArea(string? value) => Enum.TryParse<ModbusArea>(value, true, out var area) ? area : throw new EngineException("MODBUS_AREA_INVALID", "未知 Modbus 数据区：" + value);
+    private static ModbusArea ParseArea(string? value) => Enum.TryParse<ModbusArea>(value, true, out var area) ? area : throw new EngineException("MODBUS_AREA_INVALID", "未知 Modbus 数据区：" + value);
 
     private void EmitThingModelActivity(ModbusThingModelActivity activity) => EmitMessage(ThingModelActivityMessage(Clock, activity));
 

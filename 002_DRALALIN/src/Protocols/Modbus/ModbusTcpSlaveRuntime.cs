@@ -201,7 +201,7 @@ public sealed class ModbusTcpSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 ["unitId"] = frame[6],
                 ["functionCode"] = frame.Length > 7 ? frame[7] : null,
                 ["transport"] = "TCP",
-                ["requestSha256"] = FrameSha256(frame)
+                ["requestSha256"] = ModbusRtuSlaveRuntime.FrameSha256(frame)
             });
             var response = _codec.ProcessTcpAdu(frame);
             await client.WriteAsync(response, token);
@@ -219,7 +219,7 @@ public sealed class ModbusTcpSlaveRuntime : SessionRuntimeBase, IModbusThingMode
             responseMessage.Metadata["transport"] = "TCP";
             // The request address is big-endian right after the function code.
             responseMessage.Metadata["requestAddress"] = frame.Length >= 10 ? (frame[8] << 8) | frame[9] : null;
-            responseMessage.Metadata["requestSha256"] = FrameSha256(frame);
+            responseMessage.Metadata["requestSha256"] = ModbusRtuSlaveRuntime.FrameSha256(frame);
             responseMessage.Metadata["requestLogId"] = request.Id;
             EmitMessage(responseMessage);
         }
@@ -241,13 +241,11 @@ public sealed class ModbusTcpSlaveRuntime : SessionRuntimeBase, IModbusThingMode
         };
         errorMessage.Metadata["errorCode"] = exception is ModbusFrameException mf ? mf.Code : "MODBUS_TCP_ERROR";
         errorMessage.Metadata["requestLogId"] = request?.Id;
-        errorMessage.Metadata["requestSha256"] = request is null ? null : FrameSha256(request.Payload);
+        errorMessage.Metadata["requestSha256"] = request is null ? null : ModbusRtuSlaveRuntime.FrameSha256(request.Payload);
         EmitMessage(errorMessage);
     }
 
     private void EmitThingModelActivity(ModbusThingModelActivity activity) => EmitMessage(ModbusRtuSlaveRuntime.ThingModelActivityMessage(Clock, activity));
-
-    private static string FrameSha256(byte[] frame) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(frame)).ToLowerInvariant();
 
     private static IPAddress ResolveBindAddress(string host)
     {

@@ -313,7 +313,7 @@ public sealed partial class ModbusThingModelRegistry
     /// Fixed-width formats need a set register count. ASCII takes its count from the configured
     /// length.
     /// </summary>
-    private static int RequiredRegisterLength(string wire, int configuredLength) => wire switch
+    internal static int RequiredRegisterLength(string wire, int configuredLength) => wire switch
     {
         "BOOLEAN" or "INT16" or "UINT16" or "ENUM" => 1,
         "FLOAT32" or "INT32" or "UINT32" => 2,

@@ -48,7 +48,7 @@ internal static class ModbusThingModelValueCodec
                 registers[index / 2] |= (ushort)(index % 2 == 0 ? bytes[index] << 8 : bytes[index]);
             return registers.Select(register => SwapBytes(map, register)).ToArray();
         }
-        var raw = new byte[RegisterCount(wire) * 2];
+        var raw = new byte[ModbusThingModelRegistry.RequiredRegisterLength(wire, map.Length) * 2];
         switch (wire)
         {
             case "BOOLEAN": BinaryPrimitives.WriteUInt16BigEndian(raw, ToBoolean(value) ? (ushort)1 : (ushort)0); break;
@@ -86,8 +86,6 @@ internal static class ModbusThingModelValueCodec
             _ => throw Invalid("不支持的 Modbus 线格式。")
         };
     }
-
-    private static int RegisterCount(string wire) => wire switch { "INT32" or "UINT32" or "FLOAT32" => 2, "FLOAT64" => 4, _ => 1 };
 
     private static ushort EncodeWord(string wire, JsonElement value) => wire == "INT16"
         ? unchecked((ushort)checked((short)ToInteger(value)))

@@ -13,7 +13,6 @@ public sealed class WindowsSerialChannel : ISerialByteChannel
 
     public WindowsSerialChannel(SerialPortDefinition definition)
     {
-        SerialPortDefinition.Validate(definition);
         _port = new SerialPort(
             definition.PortName,
             definition.BaudRate,

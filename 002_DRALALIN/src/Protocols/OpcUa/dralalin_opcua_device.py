@@ -47,14 +47,9 @@ def sdk_version():
         return getattr(asyncua, "__version__", "unknown")
 
 
-def checked_value(data_type, value):
-    """Same rules as OpcUaDeviceDefinition.ValidateValue: Int32 range, finite Double, String <= 4096."""
-    ok = {"Boolean": lambda: isinstance(value, bool),
-          "Int32": lambda: isinstance(value, int) and not isinstance(value, bool) and -2**31 <= value < 2**31,
-          "Double": lambda: isinstance(value, (int, float)) and not isinstance(value, bool) and math.isfinite(value),
-          "String": lambda: isinstance(value, str) and len(value.encode("utf-16-le")) // 2 <= 4096}.get(data_type)
-    if ok is None or not ok():
-        raise DeviceError("OPC_UA_VALUE_INVALID", f"Value does not match the node's {data_type} data type.")
+def node_value(data_type, value):
+    """A JSON number such as 5 is stored in a Double node as 5.0; OpcUaDeviceDefinition.ValidateValue
+    has checked the value before start and set."""
     return float(value) if data_type == "Double" else value
 
 
@@ -102,7 +97,7 @@ class Device:
         device = await server.nodes.objects.add_object(DEVICE_ID, f"{index}:Soldebex_device")
         for node in definition["nodes"]:
             variable = await device.add_variable(node["nodeId"], f"{index}:{node['browseName']}",
-                                                 checked_value(node["dataType"], node["value"]), varianttype=TYPES[node["dataType"]])
+                                                 node_value(node["dataType"], node["value"]), varianttype=TYPES[node["dataType"]])
             if node.get("writable"):
                 await variable.set_writable()
         for method in definition.get("methods", []):
@@ -181,7 +176,7 @@ class Device:
         node = self.nodes.get(params.get("nodeId"))
         if node is None:
             raise DeviceError("OPC_UA_NODE_UNKNOWN", "Node is not declared by the device.")
-        value = checked_value(node["dataType"], params.get("value"))
+        value = node_value(node["dataType"], params.get("value"))
         await self.server.write_attribute_value(ua.NodeId.from_string(node["nodeId"]),
                                                 ua.DataValue(ua.Variant(value, TYPES[node["dataType"]])))
         return {"nodeId": node["nodeId"], "value": await self.read(node["nodeId"])}
@@ -199,12 +194,10 @@ class Device:
             target = client.get_node(method["targetNodeId"])
             await target.write_value(ua.DataValue(ua.Variant(42.0, ua.VariantType.Double)))
             device = client.get_node(DEVICE_ID)
-            first = await device.call_method(client.get_node(method["nodeId"]), "Soldebex_probe", argument)
-            second = await device.call_method(client.get_node(method["nodeId"]), "Soldebex_probe", argument)
-            read_back = await target.read_value()
-        state = await self.get(params)
-        state.update({"methodResults": [first, second], "readBack": read_back})
-        return state
+            await device.call_method(client.get_node(method["nodeId"]), "Soldebex_probe", argument)
+            await device.call_method(client.get_node(method["nodeId"]), "Soldebex_probe", argument)
+            await target.read_value()
+        return await self.get(params)
 
     async def stop(self, params=None):
         server, self.server = self.server, None
