@@ -24,10 +24,10 @@ public sealed class AssertionEngine : IAssertionEngine
             "equals" => Equal(actual, assertion.Expected),
             "notEquals" => !Equal(actual, assertion.Expected),
             "contains" => Text(actual).Contains(Text(assertion.Expected), StringComparison.Ordinal),
-            "regex" => Regex.IsMatch(Text(actual), Text(assertion.Expected), RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(250)),
+            "regex" => RegexMatches(Text(actual), Text(assertion.Expected)),
             "exists" => actual is not null,
             "range" => Number(actual) >= Number(assertion.Min) && Number(actual) <= Number(assertion.Max),
-            "count" => Count(actual) == Convert.ToInt32(assertion.Expected, CultureInfo.InvariantCulture),
+            "count" => Count(actual) == ToCount(assertion.Expected),
             "latency" => Number(actual) <= Number(assertion.Expected),
             "hexEquals" => Hex(actual) == Hex(assertion.Expected),
             "hexPrefix" => Hex(actual).StartsWith(Hex(assertion.Expected), StringComparison.Ordinal),
@@ -103,5 +103,15 @@ public sealed class AssertionEngine : IAssertionEngine
     /// </summary>
     private static bool MaskMatches(string actual, string expectedAndMask) { var parts = expectedAndMask.Split('/', 2); if (parts.Length != 2) return false; var expected = Hex(parts[0]); var mask = Hex(parts[1]); return actual.Length == expected.Length && expected.Length == mask.Length && Convert.FromHexString(actual).Zip(Convert.FromHexString(expected).Zip(Convert.FromHexString(mask))).All(x => ((x.First & x.Second.Second) == (x.Second.First & x.Second.Second))); }
     private static string Text(object? value) => Convert.ToString(Normalize(value), CultureInfo.InvariantCulture) ?? string.Empty;
+    private static bool RegexMatches(string input, string pattern)
+    {
+        try { return Regex.IsMatch(input, pattern, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(250)); }
+        catch (Exception ex) when (ex is ArgumentException or RegexMatchTimeoutException) { return false; }
+    }
+    private static int? ToCount(object? value)
+    {
+        try { return Convert.ToInt32(value, CultureInfo.InvariantCulture); }
+        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) { return null; }
+    }
     private static string Format(object? value) => value is null ? "<missing>" : JsonSerializer.Serialize(value, DRALALIN.Engine.DRALALINJson.Options);
 }
