@@ -356,10 +356,7 @@ public sealed class CodexIntegrationService : IAsyncDisposable
         if (isCommand)
         {
             startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe");
-            startInfo.ArgumentList.Add("/d");
-            startInfo.ArgumentList.Add("/s");
-            startInfo.ArgumentList.Add("/c");
-            startInfo.ArgumentList.Add(QuoteCommandArgument(executable) + " " + string.Join(" ", arguments.Select(QuoteCommandArgument)));
+            startInfo.Arguments = "/d /s /c \"" + QuoteCommandArgument(executable) + " " + string.Join(" ", arguments.Select(QuoteCommandArgument)) + "\"";
         }
         else
         {
