@@ -878,7 +878,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
     {
         RequireState(agent, DeviceAgentState.Disconnected, DeviceAgentState.Reconnecting);
         var oldGeneration = agent.DisconnectedGeneration;
-        if (oldGeneration <= 0)
+        if (oldGeneration <= 0 && !agent.ReconnectBaselineRestored)
         {
             throw new EngineException("RECONNECT_BASELINE_MISSING", "No disconnect generation was recorded.");
         }
@@ -1451,6 +1451,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
                     // fresh host just created. Its "generation > baseline" check then accepts the
                     // restored connection. For example, a restored generation 5 gives baseline 4.
                     recovered.DisconnectedGeneration = Math.Max(0, restoredSnapshot.ConnectionGeneration - 1);
+                    recovered.ReconnectBaselineRestored = true;
                 }
                 else
                 {
@@ -2139,6 +2140,7 @@ public sealed class DeviceAgentCoordinator : IAsyncDisposable
         public int ActiveWaiters;
         public long LastConnectedGeneration { get; set; }
         public long DisconnectedGeneration { get; set; }
+        public bool ReconnectBaselineRestored { get; set; }
         public long LastReconnectGeneration { get; set; }
         public int RuntimeCrashCount { get; set; }
         public string? RecoveryBlockCode { get; set; }
