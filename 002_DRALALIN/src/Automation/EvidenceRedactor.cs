@@ -89,6 +89,10 @@ public static partial class EvidenceRedactor
         // The element is reparsed from raw text into a mutable tree, so the caller's element is
         // never modified.
         JsonNode root = JsonNode.Parse(value.GetRawText())!;
+        if (root is JsonValue rootValue && rootValue.TryGetValue<string>(out var rootText))
+        {
+            root = JsonValue.Create(RedactString(rootText))!;
+        }
         RedactNode(root, null);
         return JsonSerializer.SerializeToElement(root, DeviceAgentJson.StrictOptions);
     }
@@ -240,9 +244,8 @@ public static partial class EvidenceRedactor
                     RedactNode(pair.Value, pair.Key);
                     continue;
                 }
-                // Secret names are matched against the key as written, but personal names are
-                // matched after removing underscores.
-                if (SecretNames.Any(name => pair.Key.Contains(name, StringComparison.OrdinalIgnoreCase)))
+                // Secret names and personal names are both matched after removing underscores.
+                if (SecretNames.Any(name => pair.Key.Replace("_", string.Empty).Contains(name, StringComparison.OrdinalIgnoreCase)))
                 {
                     obj[pair.Key] = "***";
                     continue;
