@@ -76,8 +76,8 @@ internal sealed class HtmlRunReportWriter : IRunReportWriter
     public async Task<ReportArtifact> WriteAsync(TestRunSnapshot run, ReportWriteOptions options, CancellationToken token)
     {
         var path = Path.Combine(options.OutputDirectory, "report.html");
-        var steps = string.Join(Environment.NewLine, run.Steps.Select(step => $"""<tr><td>{Encode(step.StepId)}</td><td>{Encode(step.Action)}</td><td><span class="status {Encode(step.Status)}">{Encode(step.Status)}</span></td><td>{step.ElapsedMs} ms</td><td>{Encode(step.Error)}</td></tr>"""));
-        var assertions = string.Join(Environment.NewLine, run.Steps.SelectMany(step => step.Assertions.Select(assertion => $"""<tr><td>{Encode(step.StepId)}</td><td>{Encode(assertion.Selector ?? assertion.Type)}</td><td>{Encode(assertion.Expected)}</td><td>{Encode(assertion.Actual)}</td><td>{Encode(assertion.Passed ? "PASS" : "FAIL")}</td></tr>""")));
+        var steps = string.Join(Environment.NewLine, run.Steps.Select(step => $"""<tr><td>{Encode(step.StepId)}</td><td>{Encode(step.Action)}</td><td><span class="status {Encode(step.Status)}">{Encode(step.Status)}</span></td><td>{step.ElapsedMs} ms</td><td>{Encode(SecretRedactor.Redact(step.Error))}</td></tr>"""));
+        var assertions = string.Join(Environment.NewLine, run.Steps.SelectMany(step => step.Assertions.Select(assertion => $"""<tr><td>{Encode(step.StepId)}</td><td>{Encode(assertion.Selector ?? assertion.Type)}</td><td>{Encode(SecretRedactor.Redact(Convert.ToString(assertion.Expected)))}</td><td>{Encode(SecretRedactor.Redact(Convert.ToString(assertion.Actual)))}</td><td>{Encode(assertion.Passed ? "PASS" : "FAIL")}</td></tr>""")));
         var html = $$"""
 <!doctype html><html lang="zh-CN"><head><meta charset="utf-8">
 <title>DRALALIN - {{Encode(run.ScenarioName)}}</title>
@@ -165,10 +165,11 @@ internal static class SecretRedactor
     /// </summary>
     private static readonly Regex JsonSecrets = new("(?i)(\"[^\"]*(?:password|passwd|authCode|secretRef|token|credential|operatorCode)[^\"]*\"\\s*:\\s*\")([^\"]*)(\")", RegexOptions.Compiled, TimeSpan.FromMilliseconds(200));
     /// <summary>
-    /// Masks key=value or key: value pairs, with the value ending at whitespace, a comma or a
-    /// semicolon: "apiToken=xyz;" becomes "apiToken=***;".
+    /// Masks key=value or key: value pairs, with the value ending at whitespace, a comma, a
+    /// semicolon, a double quote, a '&lt;' or a backslash; a quote that opens the value is masked
+    /// with it: "apiToken=xyz;" becomes "apiToken=***;".
     /// </summary>
-    private static readonly Regex KeyValueSecrets = new("(?i)\\b([A-Za-z0-9_.-]*(?:password|passwd|authCode|secretRef|token|credential|operatorCode)[A-Za-z0-9_.-]*)(\\s*[=:]\\s*)([^\\s,;]+)", RegexOptions.Compiled, TimeSpan.FromMilliseconds(200));
+    private static readonly Regex KeyValueSecrets = new("(?i)\\b([A-Za-z0-9_.-]*(?:password|passwd|authCode|secretRef|token|credential|operatorCode)[A-Za-z0-9_.-]*)(\\s*[=:]\\s*)((?:\\\\?\")?[^\\s,;\"<\\\\]+)", RegexOptions.Compiled, TimeSpan.FromMilliseconds(200));
 
     public static string? Redact(string? value)
     {
