@@ -71,7 +71,7 @@ public static class ScenarioV2
         foreach (var node in nodes)
         {
             if (string.IsNullOrWhiteSpace(node.Id)) node.Id = Guid.NewGuid().ToString("N");
-            if (string.IsNullOrWhiteSpace(node.Kind)) node.Kind = node.Parallel.Count > 0 ? "parallel" : "action";
+            if (string.IsNullOrWhiteSpace(node.Kind)) node.Kind = node.Parallel.Count > 0 ? "parallel" : node.Steps.Count > 0 && string.IsNullOrWhiteSpace(node.Action) ? "sequence" : "action";
             // A node that lists Parallel children but no Steps is rewritten as a parallel node,
             // overriding any kind it declared.
             if (node.Parallel.Count > 0 && node.Steps.Count == 0) { node.Kind = "parallel"; node.Steps = node.Parallel; node.Parallel = []; }
