@@ -74,8 +74,8 @@ public sealed class JsonDeviceStateMachine
             Values = _state.ToDictionary(pair => pair.Key, pair => pair.Value.Clone(), StringComparer.Ordinal),
             HistoricalExecutionCount = _executionCount,
             CapturedAt = _clock.GetUtcNow(),
-            RetiredRequestIds = _retiredRequestIds.Concat(_receipts.Values.Where(receipt => receipt.RequestId is not null).Select(receipt => receipt.RequestId!)).Distinct(StringComparer.Ordinal).ToList(),
-            RetiredRequestHashes = _retiredRequestHashes.Concat(_receipts.Values.Where(receipt => receipt.RequestId is null).Select(receipt => receipt.RequestSha256)).Distinct(StringComparer.Ordinal).ToList()
+            RetiredRequestIds = _retiredRequestIds.Concat(_receipts.Values.Where(receipt => !string.IsNullOrWhiteSpace(receipt.RequestId)).Select(receipt => receipt.RequestId!)).Distinct(StringComparer.Ordinal).ToList(),
+            RetiredRequestHashes = _retiredRequestHashes.Concat(_receipts.Values.Where(receipt => string.IsNullOrWhiteSpace(receipt.RequestId)).Select(receipt => receipt.RequestSha256)).Distinct(StringComparer.Ordinal).ToList()
         };
     }
 
