@@ -620,7 +620,7 @@ public abstract class SessionRuntimeBase : ISessionRuntime, IAsyncDisposable
         {
             // The loop is awaited before the source is disposed, so it never observes a disposed
             // token.
-            try { await _scheduleTask; } catch (OperationCanceledException) { }
+            try { await _scheduleTask; } catch (Exception) { }
         }
         cts?.Dispose();
         _scheduleTask = null;
