@@ -352,7 +352,8 @@ public sealed class Dlt645MeterRuntime : SessionRuntimeBase
             return;
         }
 
-        if (!string.Equals(frame.MeterAddress, Definition.Dlt645MeterAddress, StringComparison.OrdinalIgnoreCase))
+        if (frame.Operation != Dlt645Operation.ReadAddress &&
+            !string.Equals(frame.MeterAddress, Definition.Dlt645MeterAddress, StringComparison.OrdinalIgnoreCase))
         {
             EmitMessage(new RuntimeMessage(Clock)
             {
