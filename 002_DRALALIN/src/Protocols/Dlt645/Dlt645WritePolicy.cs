@@ -105,8 +105,11 @@ internal static class Dlt645WriteEvidence
         try
         {
             // Decoding uses the unredacted bytes with a lenient checksum so the evidence survives
-            // a bad checksum, and checksumValid records the result.
-            Dlt645Frame frame = new Dlt645Codec().Decode(raw, version, strictChecksum: false);
+            // a bad checksum, and checksumValid records the result. The 0xFE wake-up bytes before
+            // the head stay with the frame, so its preamble is still recorded.
+            int frameStart = head;
+            while (frameStart > 0 && raw[frameStart - 1] == 0xFE) frameStart--;
+            Dlt645Frame frame = new Dlt645Codec().Decode(raw.AsSpan(frameStart), version, strictChecksum: false);
             evidence["checksumValid"] = frame.ChecksumValid;
             if ((frame.ControlCode & 0x80) != 0) throw new Dlt645FrameException("DLT645_WRITE_RESPONSE_DATA_INVALID", "写响应不得携带授权数据。");
             if (frame.Operation != Dlt645Operation.WriteData || frame.Data.Length <= version.DataIdentifierBytes() + 8)
