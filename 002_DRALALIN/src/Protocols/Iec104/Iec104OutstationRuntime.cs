@@ -397,7 +397,7 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
         {
             var now = RuntimeClock.UtcNow;
             // A master must send STARTDT within t0 of the accept, or the link is closed.
-            if (!connection.DataTransferStarted && now - connection.AcceptedAt >= TimeSpan.FromMilliseconds(Definition.Iec104T0Ms))
+            if (!connection.DataTransferStarted && !connection.DataTransferEverStarted && now - connection.AcceptedAt >= TimeSpan.FromMilliseconds(Definition.Iec104T0Ms))
             {
                 EmitError("IEC104_T0_TIMEOUT", "主站未在 t0 内启动数据传输。", connection.Route);
                 connection.Cancel();
@@ -611,6 +611,7 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
             }
             _activeConnectionId = connection.Id;
             connection.DataTransferStarted = true;
+            connection.DataTransferEverStarted = true;
         }
         // STARTDT confirmation goes out before queued events so the master sees its request
         // confirmed first.
@@ -1351,6 +1352,8 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
         public Task? LifetimeTask { get; set; }
 
         public bool DataTransferStarted { get; set; }
+
+        public bool DataTransferEverStarted { get; set; }
 
         public int SendSequence { get; set; }
 
