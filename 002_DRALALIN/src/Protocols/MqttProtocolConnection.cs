@@ -572,6 +572,7 @@ public sealed class UdpProtocolConnection : ProtocolConnectionBase
                 res = await _udp.ReceiveAsync(token);
             }
             catch (OperationCanceledException) { break; }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
             catch { break; }
             var remote = $"{res.RemoteEndPoint.Address}:{res.RemoteEndPoint.Port}";
             OnMessage(res.Buffer, remote, MessageDirection.Inbound);
