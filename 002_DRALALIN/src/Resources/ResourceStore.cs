@@ -133,14 +133,14 @@ public sealed class ResourceStore
         await _gate.WaitAsync(token);
         try
         {
-            // Returns the live lists, not copies. Only plural names are matched; any other kind,
+            // Returns detached copies, not the live lists. Only plural names are matched; any other kind,
             // including "device", returns the whole catalog.
             return kind.ToLowerInvariant() switch
             {
-                "devices" => _catalog.Devices,
-                "pointmaps" => _catalog.PointMaps,
-                "polling" or "pollingtasks" => _catalog.PollingTasks,
-                _ => _catalog
+                "devices" => Clone(_catalog.Devices),
+                "pointmaps" => Clone(_catalog.PointMaps),
+                "polling" or "pollingtasks" => Clone(_catalog.PollingTasks),
+                _ => Clone(_catalog)
             };
         }
         finally { _gate.Release(); }
@@ -156,9 +156,9 @@ public sealed class ResourceStore
             // An unknown kind or id yields null rather than an exception.
             return kind.ToLowerInvariant() switch
             {
-                "device" or "devices" => _catalog.Devices.FirstOrDefault(item => item.Id == id),
-                "pointmap" or "pointmaps" => _catalog.PointMaps.FirstOrDefault(item => item.Id == id),
-                "polling" or "pollingtasks" => _catalog.PollingTasks.FirstOrDefault(item => item.Id == id),
+                "device" or "devices" => Clone(_catalog.Devices.FirstOrDefault(item => item.Id == id)),
+                "pointmap" or "pointmaps" => Clone(_catalog.PointMaps.FirstOrDefault(item => item.Id == id)),
+                "polling" or "pollingtasks" => Clone(_catalog.PollingTasks.FirstOrDefault(item => item.Id == id)),
                 _ => null
             };
         }
@@ -325,6 +325,9 @@ public sealed class ResourceStore
         await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(_catalog, new JsonSerializerOptions(DRALALINJson.Options) { WriteIndented = true }), token);
         File.Move(temp, _path, true);
     }
+
+    private static T Clone<T>(T value) =>
+        JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value, DRALALINJson.Options), DRALALINJson.Options)!;
 
     private static void Upsert<T>(List<T> list, T item) where T : class
     {
