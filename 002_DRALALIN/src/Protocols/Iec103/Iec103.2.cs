@@ -250,8 +250,11 @@ public sealed class Iec103DeviceRuntime : SessionRuntimeBase
             {
                 while (!cancellation.IsCancellationRequested)
                 {
-                    // Each UDP datagram is processed as exactly one request.
-                    var received = await udp.ReceiveAsync(cancellation);
+                    // Each UDP datagram is processed as exactly one request. A reset reported for an
+                    // earlier reply to a closed port does not end the loop.
+                    UdpReceiveResult received;
+                    try { received = await udp.ReceiveAsync(cancellation); }
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                     await Process(received.Buffer, cancellation);
                 }
             }
