@@ -176,6 +176,11 @@ public sealed class AutomationTests
         Assert.Equal(["cancelled", "failed", "passed"], runs.Select(x => x.GetProperty("status").GetString()));
         Assert.False(runs[1].GetProperty("steps")[2].GetProperty("assertions")[0].GetProperty("passed").GetBoolean());
         Assert.Equal("RUN_NOT_FOUND", (await engine.CallFailsAsync("run.get", new { runId = "missing" })).Code);
+
+        // A step that names neither kind nor action holds a sequence of steps.
+        var nested = await RunToEndAsync(engine, new { yaml = "name: Soldebex_nested\nid: Soldebex_nested\nsteps:\n  - id: group\n    steps:\n      - { id: wait, action: delay, durationMs: 10, timeoutMs: 1000 }\n" });
+        Assert.Equal("passed", nested.GetProperty("status").GetString());
+        Assert.Equal(["wait"], nested.GetProperty("steps").EnumerateArray().Select(x => x.GetProperty("stepId").GetString()));
     }
 
     [Fact]
@@ -183,15 +188,20 @@ public sealed class AutomationTests
     {
         await using var engine = await TestSupport.StartEngineAsync();
         using var peer = EchoPeer.Start();
-        var run = await RunToEndAsync(engine, new { yaml = Echo("goodbye"), environment = new { peerPort = peer.Port.ToString() } });
+        // The echoed text is a secret key=value pair, which the reports mask in place.
+        var run = await RunToEndAsync(engine, new { yaml = Echo("goodbye").Replace("payload: \"hello\"", "payload: \"token=abc\""), environment = new { peerPort = peer.Port.ToString() } });
         var runId = run.GetProperty("runId").GetString()!;
         var target = TestSupport.NewDirectory();
         var exported = await engine.CallAsync("run.report.export", new { runId, path = target, formats = new[] { "html", "json", "junit" } });
         var files = exported.GetProperty("artifacts").EnumerateArray().ToDictionary(x => x.GetProperty("format").GetString()!, x => x.GetProperty("path").GetString()!);
         Assert.All(new[] { "html", "json", "junit", "raw", "device-frames" }, format => Assert.True(File.Exists(files[format]), format));
         Assert.StartsWith(Path.Combine(target, runId), files["html"]);
-        Assert.Contains("wait_reply", await File.ReadAllTextAsync(files["html"]));
-        Assert.Equal("failed", JsonDocument.Parse(await File.ReadAllTextAsync(files["json"])).RootElement.GetProperty("report").GetProperty("status").GetString());
+        var html = await File.ReadAllTextAsync(files["html"]);
+        Assert.Contains("wait_reply", html);
+        Assert.Contains("<td>token=***</td>", html);
+        var json = await File.ReadAllTextAsync(files["json"]);
+        Assert.DoesNotContain("token=abc", json);
+        Assert.Equal("failed", JsonDocument.Parse(json).RootElement.GetProperty("report").GetProperty("status").GetString());
         Assert.Contains("<failure", await File.ReadAllTextAsync(files["junit"]));
 
         var artifact = await engine.CallAsync("artifact.get", new { runId, artifactId = "junit" });

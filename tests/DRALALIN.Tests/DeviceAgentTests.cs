@@ -250,6 +250,8 @@ public sealed class DeviceAgentTests
                 request["passwordEnvironmentVariable"] = "SOLDEBEX_TEST_AGENT_PASSWORD";
                 agentId = (await first.CallAsync("device.agent.prepare", request)).GetProperty("agentId").GetString()!;
                 Assert.Equal("SUCCESS", (await first.CallAsync("device.agent.connect", new { agentId, requestId = "r-connect", stageId = "s-connect" })).GetProperty("status").GetString());
+                // A snake_case secret key in a payload is masked in the pack.
+                Assert.Equal("SUCCESS", (await first.CallAsync("device.agent.publish", new { agentId, requestId = "r-publish", stageId = "s-publish", route = "dev/13912345678/up", payload = """{"auth_code":"A1B2C3D4"}""", qos = 1 })).GetProperty("status").GetString());
             }
 
             await using var second = await TestSupport.StartEngineAsync(data);
@@ -260,13 +262,39 @@ public sealed class DeviceAgentTests
             Assert.Equal("13912345678", output.GetProperty("session").GetProperty("clientId").GetString());
             Assert.Contains("dev/13912345678/down", output.GetProperty("session").GetRawText());
             foreach (var file in Directory.GetFiles(flow.PackDirectory(agentId), "*", SearchOption.AllDirectories))
-                Assert.DoesNotContain("Soldebex-secret-pw", await File.ReadAllTextAsync(file));
+            {
+                var text = await File.ReadAllTextAsync(file);
+                Assert.DoesNotContain("Soldebex-secret-pw", text);
+                Assert.DoesNotContain("A1B2C3D4", text);
+            }
         }
         finally
         {
             Environment.SetEnvironmentVariable("SOLDEBEX_TEST_AGENT_PASSWORD", null);
             await broker.StopAsync();
         }
+    }
+
+    [Fact]
+    public async Task AnAgentDisconnectedBeforeARestartReconnectsAfterIt()
+    {
+        var data = TestSupport.NewDirectory();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        string agentId;
+        await using (var first = await TestSupport.StartEngineAsync(data))
+        {
+            var flow = new AgentFlow(first, WriteContract(Operations));
+            agentId = await flow.PrepareAsync(new { protocol = "TCP", host = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port, autoReconnect = false });
+            await flow.RunAsync("connect");
+            await flow.RunAsync("forceClose");
+        }
+
+        // The fresh host's restored connection is its first, generation 1.
+        await using var second = await TestSupport.StartEngineAsync(data);
+        var reconnect = await second.CallAsync("device.agent.awaitReconnect", new { agentId, requestId = "r-awaitReconnect", stageId = "s-awaitReconnect" });
+        Assert.True(reconnect.GetProperty("status").GetString() == "SUCCESS", reconnect.GetRawText());
+        Assert.Equal("CONNECTED", reconnect.GetProperty("output").GetProperty("state").GetString());
     }
 
     [Fact]

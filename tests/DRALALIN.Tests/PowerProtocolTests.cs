@@ -41,10 +41,10 @@ public sealed class PowerProtocolTests
         var stream = master.GetStream();
         var di = Dlt645Codec.BuildDataIdentifier(version, identifier);
 
-        async Task<Dlt645Frame> AskAsync(Dlt645Operation operation, byte[] data)
+        async Task<Dlt645Frame> AskAsync(Dlt645Operation operation, byte[] data, string address = "123456789012")
         {
             // A master wakes the meter with four FE bytes before each request.
-            await stream.WriteAsync(codec.EncodeRequest(version, "123456789012", operation, data, includePreamble: true), token);
+            await stream.WriteAsync(codec.EncodeRequest(version, address, operation, data, includePreamble: true), token);
             var header = new byte[10];
             await stream.ReadExactlyAsync(header, token);
             var frame = new byte[12 + header[9]];
@@ -53,6 +53,8 @@ public sealed class PowerProtocolTests
             return codec.Decode(frame, version);
         }
 
+        // A master that does not know the address asks for it under the wildcard address.
+        Assert.Equal("123456789012", (await AskAsync(Dlt645Operation.ReadAddress, [], "AAAAAAAAAAAA")).MeterAddress);
         var read = await AskAsync(Dlt645Operation.ReadData, di);
         Assert.Equal(version == Dlt645ProtocolVersion.Dlt645_1997 ? 0x81 : 0x91, read.ControlCode);
         Assert.Equal("123456789012", read.MeterAddress);
@@ -102,7 +104,7 @@ public sealed class PowerProtocolTests
         var port = TestSupport.FreeTcpPort();
         var id = await CreateAsync(engine, new
         {
-            name = "rtu", protocol = "IEC104", transport = "TCP", host = "127.0.0.1", port, iec104CommonAddress = 7,
+            name = "rtu", protocol = "IEC104", transport = "TCP", host = "127.0.0.1", port, iec104CommonAddress = 7, iec104T0Ms = 1000,
             iec104Points = new object[]
             {
                 new { informationObjectAddress = 1001, type = "M_SP_NA_1", value = true, writable = true },
@@ -177,6 +179,19 @@ public sealed class PowerProtocolTests
         Assert.Equal("STARTED", link.GetProperty("dataTransferState").GetString());
         Assert.Equal(received, link.GetProperty("sendSequence").GetInt32());
         Assert.Equal(sent, link.GetProperty("receiveSequence").GetInt32());
+
+        // After STOPDT the link stays open past t0 and still answers a test frame.
+        async Task<Iec104UFunction?> NextUFunctionAsync()
+        {
+            var frame = await ReadApduAsync(stream, codec, token);
+            while (frame.FrameType == Iec104FrameType.S) frame = await ReadApduAsync(stream, codec, token);
+            return frame.UFunction;
+        }
+        await stream.WriteAsync(codec.EncodeUFrame(Iec104UFunction.StopDataTransferActivation), token);
+        Assert.Equal(Iec104UFunction.StopDataTransferConfirmation, await NextUFunctionAsync());
+        await Task.Delay(1500, token);
+        await stream.WriteAsync(codec.EncodeUFrame(Iec104UFunction.TestFrameActivation), token);
+        Assert.Equal(Iec104UFunction.TestFrameConfirmation, await NextUFunctionAsync());
     }
 
     [Theory]
