@@ -17,7 +17,7 @@ public sealed class WebHostProcess : IAsyncLifetime
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var start = new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { Path.Combine(TestSupport.RepositoryRoot, "003_DRALALINWebHost", "bin", configuration, "net10.0", "DRALALINWebHost.dll"), "--urls", Url },
+            ArgumentList = { Path.Combine(TestSupport.RepositoryRoot, "DRALALINWebHost", "bin", configuration, "net10.0", "DRALALINWebHost.dll"), "--urls", Url },
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
