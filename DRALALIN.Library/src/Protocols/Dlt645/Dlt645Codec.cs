@@ -310,18 +310,18 @@ public sealed class Dlt645Codec
         {
             Dlt645ProtocolVersion.Dlt645_1997 => operation switch
             {
-                Dlt645Operation.ReadData => (byte)0x01,
-                Dlt645Operation.ReadNext => (byte)0x02,
-                Dlt645Operation.ReadAddress => (byte)0x03,
-                Dlt645Operation.WriteData => (byte)0x04,
+                Dlt645Operation.ReadData => 0x01,
+                Dlt645Operation.ReadNext => 0x02,
+                Dlt645Operation.ReadAddress => 0x03,
+                Dlt645Operation.WriteData => 0x04,
                 _ => throw UnsupportedOperation(operation)
             },
             Dlt645ProtocolVersion.Dlt645_2007 => operation switch
             {
-                Dlt645Operation.ReadData => (byte)0x11,
-                Dlt645Operation.ReadNext => (byte)0x12,
-                Dlt645Operation.ReadAddress => (byte)0x13,
-                Dlt645Operation.WriteData => (byte)0x14,
+                Dlt645Operation.ReadData => 0x11,
+                Dlt645Operation.ReadNext => 0x12,
+                Dlt645Operation.ReadAddress => 0x13,
+                Dlt645Operation.WriteData => 0x14,
                 _ => throw UnsupportedOperation(operation)
             },
             _ => throw new ArgumentOutOfRangeException(nameof(version), version, null)

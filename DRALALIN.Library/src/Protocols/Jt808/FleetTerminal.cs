@@ -179,7 +179,7 @@ internal sealed class FleetTerminal : IAsyncDisposable
     internal static bool TryTakeFrame(List<byte> pending, out byte[] frame)
     {
         frame = [];
-        var start = pending.IndexOf((byte)0x7e);
+        var start = pending.IndexOf(0x7e);
         if (start < 0)
         {
             pending.Clear();
@@ -189,7 +189,7 @@ internal sealed class FleetTerminal : IAsyncDisposable
         {
             pending.RemoveRange(0, start);
         }
-        var end = pending.IndexOf((byte)0x7e, 1);
+        var end = pending.IndexOf(0x7e, 1);
         if (end < 0)
         {
             return false;

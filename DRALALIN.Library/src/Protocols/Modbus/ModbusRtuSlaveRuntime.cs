@@ -287,7 +287,7 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
                 var count = checked((ushort)parameters.GetProperty("count").GetInt32());
                 return (area == ModbusArea.Coils || area == ModbusArea.DiscreteInputs)
                     ? new { area = area.ToString(), start, values = store.ReadBits(area, start, count) }
-                    : (object)new { area = area.ToString(), start, values = store.ReadRegisters(area, start, count) };
+                    : new { area = area.ToString(), start, values = store.ReadRegisters(area, start, count) };
             }
             case "modbus.registers.set":
             case "modbus.writeRegisters":
