@@ -334,8 +334,7 @@ public sealed class SessionEngine : IAsyncDisposable
         // unchanged.
         var jsonReceipt = (JsonDeviceStateReportReceipt)await jsonRuntime.ExecuteAsync(method, parameters, token);
         var sentFrame = await FindSentReportFrameAsync(jsonReceipt, token);
-        var sentReport = jsonReceipt with { Frame = sentFrame };
-        return sentReport;
+        return jsonReceipt with { Frame = sentFrame };
       case "message.wait":
         return await Automation.WaitMessageAsync(parameters, token);
       case "logs.query":
