@@ -133,8 +133,8 @@ public sealed class ResourceStore
         await _gate.WaitAsync(token);
         try
         {
-            // Returns detached copies, not the live lists. Only plural names are matched; any other kind,
-            // including "device", returns the whole catalog.
+            // Returns detached copies, not the live lists. Only plural names are matched; any other
+            // kind, including "device", returns the whole catalog.
             return kind.ToLowerInvariant() switch
             {
                 "devices" => Clone(_catalog.Devices),

@@ -72,7 +72,8 @@ public sealed class ModbusRtuSlaveRuntime : SessionRuntimeBase, IModbusThingMode
         if (Definition.Transport is not ("TCP" or "MQTT" or "SERIAL")) throw new EngineException("SESSION_CONFIG_INVALID", "RTU supports TCP, MQTT or explicitly configured SERIAL only.");
         if (Definition.Transport == "SERIAL")
         {
-            // An open serial channel is kept while its receive loop runs, so connecting twice does nothing.
+            // An open serial channel is kept while its receive loop runs, so connecting twice does
+            // nothing.
             if (_serial is not null)
             {
                 if (_receiveTask?.IsCompleted != true) return;
