@@ -248,7 +248,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
             var name = Convert.ToString(step.Parameters.GetValueOrDefault("name")) ?? string.Empty;
             var value = Interpolate(Convert.ToString(step.Parameters.GetValueOrDefault("value")) ?? string.Empty, state.Variables);
             ScenarioDeviceOperations.ValidateVariable(name, value);
-            state.Variables[name] = value; state.SensitiveVariables.Add(name);
+            state.Variables[name] = value; lock (state.SensitiveVariables) state.SensitiveVariables.Add(name);
             return new { name, value = "[runtime value]" };
         }
         if (action == "device.compute")
@@ -261,7 +261,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
                 state.Variables.TryGetValue(keyReference[4..], out var secret))
                 lock (state.SecretValues) state.SecretValues.Add(secret);
             var value = ScenarioDeviceOperations.Compute(computeParameters, state.Variables);
-            ScenarioDeviceOperations.ValidateVariable(store, value); state.Variables[store] = value; state.SensitiveVariables.Add(store);
+            ScenarioDeviceOperations.ValidateVariable(store, value); state.Variables[store] = value; lock (state.SensitiveVariables) state.SensitiveVariables.Add(store);
             return new { variable = store, value = "[computed]" };
         }
         if (action == "variable.composeHex")
@@ -271,7 +271,7 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
             if (string.IsNullOrWhiteSpace(store)) throw new EngineException("SCENARIO_HEX_STORE", "variable.composeHex 必须填写 storeAs。");
             var value = ScenarioDeviceOperations.StrictHex(Interpolate(template, state.Variables));
             ScenarioDeviceOperations.ValidateVariable(store, value);
-            state.Variables[store] = value; state.SensitiveVariables.Add(store);
+            state.Variables[store] = value; lock (state.SensitiveVariables) state.SensitiveVariables.Add(store);
             return new { variable = store, value = "[composed frame]" };
         }
         var sessionId = ResolveStepSession(state, step);
@@ -535,10 +535,10 @@ public sealed class ScenarioRunner(SessionEngine engine) : IAsyncDisposable
         public List<string> TemporarySessions { get; } = [];
         public CancellationTokenSource Cancellation { get; } = new();
         public TestRunSnapshot Run { get; } public TestScenario Scenario { get; } public string Yaml { get; }
-        public Dictionary<string, string> Variables { get; } public ScenarioMessageInbox Inbox { get; } public Task? Task { get; set; }
+        public ConcurrentDictionary<string, string> Variables { get; } public ScenarioMessageInbox Inbox { get; } public Task? Task { get; set; }
         public RunState(TestRunSnapshot run, TestScenario scenario, string yaml, Dictionary<string, string> environment, TimeProvider clock)
         {
-            Inbox = new ScenarioMessageInbox(clock); Run = run; Scenario = scenario; Yaml = yaml; Variables = new Dictionary<string, string>(scenario.Variables, StringComparer.OrdinalIgnoreCase);
+            Inbox = new ScenarioMessageInbox(clock); Run = run; Scenario = scenario; Yaml = yaml; Variables = new ConcurrentDictionary<string, string>(scenario.Variables, StringComparer.OrdinalIgnoreCase);
             SecretValues.UnionWith(ScenarioSecrets.Collect(scenario, environment)); Run.ScenarioName = ScenarioSecrets.RedactText(Run.ScenarioName, SecretValues); foreach (var pair in environment) { Variables[pair.Key] = pair.Value; SensitiveVariables.Add(pair.Key); if (Regex.IsMatch(pair.Key, "password|passwd|secret|token|credential|key", RegexOptions.IgnoreCase)) SecretValues.Add(pair.Value); }
         }
     }
