@@ -372,6 +372,8 @@ public sealed class EngineCoreTests
         await WaitUntilAsync(() => Task.FromResult(replies.Count >= 2));
         Assert.Equal([1, 4], replies.Select(reply => reply.GetProperty("params").GetProperty("status").GetInt32()));
         Assert.Equal("OTA_ENDPOINT_REJECTED", replies.Last().GetProperty("params").GetProperty("errorCode").GetString());
+        var ext = replies.First().GetProperty("sys").GetProperty("ext");
+        Assert.Equal(("ota/dev42/command", "ota/dev42/reply"), (ext.GetProperty("commandTopic").GetString(), ext.GetProperty("replyTopic").GetString()));
         Assert.Equal(1, (await engine.CallAsync("ota.state.get", new { sessionId })).GetProperty("handledCommands").GetInt32());
 
         // OTA carries on across a reconnect: a command with a new id is answered again.

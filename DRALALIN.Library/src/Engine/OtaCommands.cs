@@ -91,7 +91,7 @@ public static class OtaUpgradeCommandParser
 
     public static string BuildReply(
         OtaUpgradeCommand command,
-        string deviceKey,
+        OtaDeviceConfiguration configuration,
         int status,
         int progress,
         string? errorCode = null,
@@ -101,7 +101,7 @@ public static class OtaUpgradeCommandParser
             id = command.CommandId,
             method = ReplyMethod,
             code = 200,
-            sys = new { deviceKey, ext = new { commandTopic = command.CommandId, replyTopic = command.CommandId } },
+            sys = new { deviceKey = configuration.DeviceKey, ext = new { commandTopic = configuration.CommandTopic, replyTopic = configuration.ReplyTopic } },
             @params = new
             {
                 taskId = command.TaskId,

@@ -44,7 +44,7 @@ public static class OtaDeviceCapabilityProbe
             throw new InvalidOperationException("OTA probe did not prove the downloaded content hash.");
         using var reply = JsonDocument.Parse(OtaUpgradeCommandParser.BuildReply(
             command,
-            configuration.DeviceKey,
+            configuration,
             status: 4,
             progress: 0,
             errorCode: "OTA_DOWNLOAD_HASH_MISMATCH"));

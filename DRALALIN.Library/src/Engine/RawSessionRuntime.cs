@@ -824,7 +824,7 @@ public sealed class RawSessionRuntime : SessionRuntimeBase
             Route = configuration.ReplyTopic,
             Format = "Text",
             Qos = Math.Clamp(Definition.Qos, 1, 2),
-            Payload = OtaUpgradeCommandParser.BuildReply(command, configuration.DeviceKey, status, progress, errorCode, errorMessage),
+            Payload = OtaUpgradeCommandParser.BuildReply(command, configuration, status, progress, errorCode, errorMessage),
             Source = "OtaDevice",
             CorrelationId = command.CommandId
         }, new Dictionary<string, object?> { ["commandId"] = command.CommandId, ["taskId"] = command.TaskId, ["otaStatus"] = status, ["otaProgress"] = progress }, token);
