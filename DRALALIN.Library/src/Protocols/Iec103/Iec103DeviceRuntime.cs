@@ -267,9 +267,11 @@ public sealed class Iec103DeviceRuntime : SessionRuntimeBase
                 while (!cancellation.IsCancellationRequested)
                 {
                     int read = await stream!.ReadAsync(chunk, cancellation);
-                    // A zero-byte read means the peer closed the stream, so the loop ends.
+                    // A zero-byte read means the peer closed the stream, so the loop ends and the
+                    // connection is torn down apart from the loop, as in the error branch below.
                     if (read == 0)
                     {
+                        _ = Task.Run(async () => { try { await DisconnectAsync(); } catch { } });
                         break;
                     }
                     buffered.AddRange(chunk.AsSpan(0, read).ToArray());
