@@ -194,6 +194,43 @@ public sealed class PowerProtocolTests
         Assert.Equal(Iec104UFunction.TestFrameConfirmation, await NextUFunctionAsync());
     }
 
+    [Fact]
+    public async Task Iec104InterrogationLongerThanTheWindowGoesOutAsTheMasterAcknowledges()
+    {
+        var token = Deadline();
+        await using var engine = await TestSupport.StartEngineAsync();
+        var port = TestSupport.FreeTcpPort();
+        // k = 2, while the answer is ACTCON, one ASDU for each of the four types and ACTTERM.
+        await CreateAsync(engine, new
+        {
+            name = "rtu", protocol = "IEC104", transport = "TCP", host = "127.0.0.1", port, iec104CommonAddress = 7, iec104K = 2, iec104W = 1,
+            iec104Points = new object[]
+            {
+                new { informationObjectAddress = 1, type = "M_SP_NA_1", value = true }, new { informationObjectAddress = 2, type = "M_DP_NA_1", value = "On" },
+                new { informationObjectAddress = 3, type = "M_ME_NB_1", value = 5 }, new { informationObjectAddress = 4, type = "M_ME_NC_1", value = 1.5 }
+            }
+        });
+        using var master = new TcpClient();
+        await master.ConnectAsync(IPAddress.Loopback, port, token);
+        var stream = master.GetStream();
+        var codec = new Iec104Codec();
+        await stream.WriteAsync(codec.EncodeUFrame(Iec104UFunction.StartDataTransferActivation), token);
+        Assert.Equal(Iec104UFunction.StartDataTransferConfirmation, (await ReadApduAsync(stream, codec, token)).UFunction);
+        await stream.WriteAsync(codec.EncodeIFrame(0, 0, new Iec104Asdu
+        {
+            TypeId = Iec104TypeId.C_IC_NA_1, Cause = Iec104Cause.Activation, CommonAddress = 7, InformationObjects = [new Iec104InformationObject { Qualifier = 20 }]
+        }), token);
+        var causes = new List<Iec104Cause>();
+        while (causes.LastOrDefault() != Iec104Cause.ActivationTermination)
+        {
+            var frame = await ReadApduAsync(stream, codec, token);
+            if (frame.FrameType != Iec104FrameType.I) continue;
+            causes.Add(frame.Asdu!.Cause);
+            await stream.WriteAsync(codec.EncodeSFrame(causes.Count), token);
+        }
+        Assert.Equal([Iec104Cause.ActivationConfirmation, .. Enumerable.Repeat(Iec104Cause.InterrogatedByStation, 4), Iec104Cause.ActivationTermination], causes);
+    }
+
     [Theory]
     [InlineData("TCP")]
     [InlineData("UDP")]
@@ -275,6 +312,11 @@ public sealed class PowerProtocolTests
         Assert.Equal(0, await peer.GetStream().ReadAsync(new byte[1], token));
         await engine.CallAsync("session.connect", new { sessionId = id }).WaitAsync(token);
         using var again = await listener.AcceptTcpClientAsync(token);
+        // A gateway that closes the stream normally ends the link too, so connect dials again.
+        again.Close();
+        while ((await engine.CallAsync("session.list")).EnumerateArray().Single().GetProperty("state").GetString() != "disconnected") await Task.Delay(50, token);
+        await engine.CallAsync("session.connect", new { sessionId = id }).WaitAsync(token);
+        using var third = await listener.AcceptTcpClientAsync(token);
         await engine.CallAsync("session.disconnect", new { sessionId = id }).WaitAsync(token);
     }
 

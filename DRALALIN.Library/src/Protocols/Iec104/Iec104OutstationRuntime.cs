@@ -665,10 +665,25 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
             return;
         }
         // Interrogation answers are ACTCON, the data with cause InterrogatedByStation, then
-        // ACTTERM. The data goes straight to this link and bypasses the event queue.
-        await SendResponseAsync(connection, request, Iec104Cause.ActivationConfirmation, negative: false, token);
-        await EmitPointGroupsAsync(_store.Snapshot(), Iec104Cause.InterrogatedByStation, token, connection);
-        await SendResponseAsync(connection, request, Iec104Cause.ActivationTermination, negative: false, token);
+        // ACTTERM. The data goes straight to this link and bypasses the event queue. The answer
+        // can need more I-frames than the window k holds, so it runs apart from the receive loop,
+        // which meanwhile reads the master's acknowledgements, and each frame waits for room.
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await WaitForSendWindowAsync(connection, token);
+                await SendResponseAsync(connection, request, Iec104Cause.ActivationConfirmation, negative: false, token);
+                await EmitPointGroupsAsync(_store.Snapshot(), Iec104Cause.InterrogatedByStation, token, connection);
+                await WaitForSendWindowAsync(connection, token);
+                await SendResponseAsync(connection, request, Iec104Cause.ActivationTermination, negative: false, token);
+            }
+            catch (Exception exception) when (!token.IsCancellationRequested)
+            {
+                EmitError("IEC104_CONNECTION_FAILED", exception.Message, connection.Route);
+                connection.Cancel();
+            }
+        });
     }
 
     private async Task HandleClockSyncAsync(ConnectionState connection, Iec104Asdu request, CancellationToken token)
@@ -770,6 +785,7 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
                 };
                 if (target is not null)
                 {
+                    await WaitForSendWindowAsync(target, token);
                     await SendAsduAsync(target, asdu, "ProtocolAutoResponse", token);
                 }
                 else
@@ -876,7 +892,8 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
             lock (connection.Gate)
             {
                 // The window check throws instead of waiting. Once k frames are unacknowledged,
-                // every further I-frame send fails until an acknowledgement arrives.
+                // every further I-frame send fails until an acknowledgement arrives; only an
+                // interrogation answer waits for room first.
                 if (connection.PendingSent.Count >= Definition.Iec104K)
                 {
                     throw new EngineException("IEC104_SEND_WINDOW_FULL", "IEC104 发送窗口已满。", true);
@@ -913,6 +930,22 @@ public sealed class Iec104OutstationRuntime : SessionRuntimeBase
         finally
         {
             connection.SendGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Waits outside SendGate until fewer than k I-frames are unacknowledged. A master that never
+    /// acknowledges is caught by t1, which cancels the token.
+    /// </summary>
+    private async Task WaitForSendWindowAsync(ConnectionState connection, CancellationToken token)
+    {
+        while (true)
+        {
+            lock (connection.Gate)
+            {
+                if (connection.PendingSent.Count < Definition.Iec104K) return;
+            }
+            await Task.Delay(10, token);
         }
     }
 
